@@ -1,0 +1,130 @@
+namespace OblaLin;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ObfLa;
+
+public static class T023
+{
+    public static readonly int[] Rates = { 60, 75, 85, 100, 110, 112, 120, 144, 155, 160, 165, 170, 175, 180, 200, 240 };
+
+    public static List<T022> M0031(T039 m, T040 adapter, IReadOnlyList<T019> evidences)
+    {
+        T039 monitor = m;
+        var l = new List<T022>();
+        T058 d = T059.M0102(monitor, adapter, true);
+        long cableMax = d.Link?.MaxClockHz ?? 0;
+        int monitorMax = d.MonitorMaxHz;
+        int nw = d.Width;
+        int nh = d.Height;
+
+        // A zero native size yields an empty list, and it also keeps the aspect division below
+        // from dividing by zero.
+        if (nw <= 0 || nh <= 0)
+        {
+            return l;
+        }
+
+        double target = (double)nw / nh;
+        var sizes = new List<(int w, int h)> { (nw, nh) };
+
+        foreach ((int w2, int h2) in monitor.Modes.Select(x => (x.Width, x.Height)).Distinct())
+        {
+            int w = w2, h = h2;
+            // Turn each mode to the native orientation before comparing aspect, so portrait modes
+            // still match a landscape native size.
+            if ((w > h) != (nw > nh))
+            {
+                (w, h) = (h, w);
+            }
+
+            // Keep sizes within 3% of the native aspect and no wider than native. With 2560x1440
+            // native, 1920x1080 passes and 1920x1200 (about 10% off) fails.
+            if (Math.Abs((double)w / h - target) / target <= 0.03 && w <= nw)
+            {
+                sizes.Add((w, h));
+            }
+        }
+
+        foreach ((int w, int h, _) in T059.M0103(monitor, adapter))
+        {
+            sizes.Add((w, h));
+        }
+
+        // Only the six largest distinct sizes by pixel count are kept.
+        sizes = sizes.Distinct().OrderByDescending(x => (long)x.w * x.h).Take(6).ToList();
+        int current = (int)Math.Round(monitor.Hz);
+        int activeW = monitor.Vertical ? monitor.Height : monitor.Width;
+        int activeH = monitor.Vertical ? monitor.Width : monitor.Height;
+
+        foreach ((int size0, int size1) in sizes)
+        {
+            int w = size0, h = size1;
+            var listed = monitor.M0069(w, h).ToHashSet();
+            int listedMax = listed.DefaultIfEmpty(0).Max();
+            int linkMax = cableMax > 0
+                ? T053.M0097(w, h, cableMax, (a,b,c) => T053.M0093(a,b,c), 500)
+                : 0;
+
+            // Offer table rates up to 25 above the highest of link, listed or 60, plus listed
+            // rates of 50 or more. With listed max 144 and no link, table rates run to 165.
+            var rates = Rates.Where(r => r <= Math.Max(Math.Max(linkMax, listedMax), 60) + 25)
+                .Concat(listed.Where(r => r >= 50))
+                .Distinct()
+                .OrderBy(r => r)
+                .ToList();
+
+            var cells = new List<T021>();
+            foreach (int k in rates)
+            {
+                int px = (int)Math.Round(T053.M0093(w, h, k).PixelClockHz / 1e6);
+                T020 status;
+
+                // Check order matters: active first, then listed. Unlisted rates at or below the
+                // listed maximum are dropped. With no cable clock, unlisted rates above it are
+                // dropped too.
+                if (w == activeW && h == activeH && k == current)
+                {
+                    status = T020.Ativo;
+                }
+                else if (listed.Contains(k))
+                {
+                    status = T020.Disponivel;
+                }
+                else if (k <= listedMax)
+                {
+                    continue;
+                }
+                else if (cableMax > 0 && k > linkMax)
+                {
+                    status = T020.AcimaDoCabo;
+                }
+                else if (cableMax == 0)
+                {
+                    continue;
+                }
+                else
+                {
+                    status = monitorMax > 0 && k > monitorMax ? T020.AcimaDosLimites : T020.Destravavel;
+                }
+
+                // Medicao entries never count as evidence, and the first match wins.
+                T019 ev = evidences.FirstOrDefault(e => e.MonitorId == monitor.Id && e.Width == w && e.Height == h && e.Hz == k && e.Outcome != T018.Medicao);
+                cells.Add(new T021(k, status, px, ev?.Outcome, ev?.At));
+            }
+
+            // Unlockable rates count unless last tested as Aceito, Confirmado or EstendidoOuOp.
+            // The result is 0 when no cell qualifies.
+            int reachable = cells.Where(c => c.Status is T020.Disponivel or T020.Ativo ||
+                    c.Status == T020.Destravavel && c.LastTest is not (T018.Aceito or T018.Confirmado or T018.EstendidoOuOp))
+                .Select(c => c.Hz)
+                .DefaultIfEmpty(0)
+                .Max();
+
+            l.Add(new T022(w, h, w == nw && h == nh, listedMax, linkMax, reachable, cells));
+        }
+
+        return l;
+    }
+}

@@ -1,0 +1,65 @@
+namespace OblaLin;
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+public static class T029
+{
+    public static List<T043> M0045(IReadOnlyList<T039> monitors, IReadOnlyList<T043> layout, bool maximumResolution)
+    {
+        var result = new List<T043>();
+        foreach (T043 slot in layout)
+        {
+            T039? m = monitors.FirstOrDefault(x => x.Id == slot.MonitorId);
+            T043 copy = new()
+            {
+                MonitorId = slot.MonitorId,
+                Name = slot.Name,
+                X = slot.X,
+                Y = slot.Y,
+                Width = slot.Width,
+                Height = slot.Height,
+                Hz = slot.Hz,
+                Rotation = slot.Rotation,
+                Primary = slot.Primary
+            };
+
+            // When the monitor is not found, the slot keeps its own size and rate.
+            T038? mode = m is null ? null : maximumResolution ? M0046(m) : T027.M0040(m);
+            if (mode is not null)
+            {
+                // Rotated 90 or 270, the mode's width and height are stored swapped.
+                bool vertical = slot.Rotation is 90 or 270;
+                copy.Width = vertical ? mode.Height : mode.Width;
+                copy.Height = vertical ? mode.Width : mode.Height;
+                copy.Hz = mode.Hz;
+            }
+
+            result.Add(copy);
+        }
+
+        // The copies are then packed side by side with the primary at X 0.
+        return T028.M0042(result);
+    }
+
+    public static T038? M0046(T039 m)
+    {
+        T038? floor = T027.M0040(m);
+        if (floor is null)
+        {
+            return null;
+        }
+
+        double target = (double)floor.Width / floor.Height;
+        // Among sizes within 3% of the default mode's aspect and at least 720 tall, the highest
+        // rate wins, then the larger area. Otherwise the default mode is used.
+        return T027.M0039(m.Modes)
+            .Where(g => Math.Abs((double)g.w / g.h - target) / target <= 0.03 && g.h >= 720)
+            .Select(g => new T038(g.w, g.h, g.rates[0], Bpp: 32))
+            .OrderByDescending(x => x.Hz)
+            .ThenByDescending(x => (long)x.Width * x.Height)
+            .FirstOrDefault()
+            ?? floor;
+    }
+}

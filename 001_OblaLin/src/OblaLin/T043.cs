@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+
+namespace OblaLin;
+
+public sealed record Ceiling(
+    string Label, int Hz, string Detail, T037 Certeza, bool Limiting);
+
+public sealed class Diagnosis
+{
+    public string MonitorId { get; set; } = "";
+    public string Monitor { get; set; } = "";
+    public int Width { get; set; }
+    public int Height { get; set; }
+    public double CurrentHz { get; set; }
+
+    public T006 Verdict { get; set; }
+    public string Headline { get; set; } = "";
+    /// <summary>
+    /// Starts as an empty list, not null, until filled.
+    /// </summary>
+    public List<Ceiling> Ceilings { get; set; } = new();
+
+    public List<T009> Causes { get; set; } = new();
+
+    public List<T011> OtherFixes { get; set; } = new();
+
+    /// <summary>
+    /// Nullable; may hold no remedy, so check before use.
+    /// </summary>
+    public T011? BestFix { get; set; }
+}
