@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DisplayOS.Core;
+using DisplayOS.Core.Unlock;
 
 namespace ObfLa;
 
@@ -108,7 +109,7 @@ public sealed record LinkCeiling(
     long MaxClockHz,
     long SafeClockHz,
     string Text,
-    OblaLin.T037 Certeza);
+    Certainty Certeza);
 
 /// <summary>Modo candidato ao aumento de frequência.</summary>
 public sealed record UnlockCandidate(
@@ -130,5 +131,5 @@ public sealed class RefreshUnlockAnalysis
     public LinkCeiling? Link { get; set; }
     public string Reason { get; set; } = "";
     public List<UnlockCandidate> Candidates { get; set; } = new();
-    public List<T054> Methods { get; set; } = new();
+    public List<UnlockMethod> Methods { get; set; } = new();
 }

@@ -1,11 +1,13 @@
+using DisplayOS.Core;
+
 namespace OblaLin{
 /// <summary>
 /// A record, so two advices with equal fields compare equal.
 /// </summary>
 public sealed record Advice(
-T001 Kind,
+Verdict Kind,
 string Title,
 string Text,
-T002 Action=T002.Nenhuma,
+PrimaryAction Action=PrimaryAction.Nenhuma,
 string? MonitorId=null);
 }

@@ -1,4 +1,6 @@
 using OblaLin;
+using DisplayOS.Core;
+using DisplayOS.Core.Telas;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +13,7 @@ public static (int W,int H) Landscape(int w,int h)=>(Math.Max(w,h),Math.Min(w,h)
 
 /// <summary>Assinatura das telas ligadas de verdade, pelo monitor: o GDI rebatiza
 /// DISPLAY2 quantas vezes o aparelho reconectar.</summary>
-public static (string Ids,string Nomes) Signature(IEnumerable<T039> monitors){
+public static (string Ids,string Nomes) Signature(IEnumerable<MonitorInfo> monitors){
 // One entry per Id, sorted ordinally, so the same set of screens always yields the same signature
 // whatever the enumeration order.
 var names=monitors
@@ -25,14 +27,14 @@ string.Join(" + ",names.Select(m=>m.Name)));
 
 /// <summary>True quando duas telas têm o mesmo nome do GDI, isto é, estão
 /// duplicadas e mostram a mesma imagem.</summary>
-public static bool HasDuplicates(IEnumerable<T039> monitors)
+public static bool HasDuplicates(IEnumerable<MonitorInfo> monitors)
 =>monitors.GroupBy(m=>m.GdiName,StringComparer.OrdinalIgnoreCase).Any(g=>g.Count()>1);
 
 /// <summary>
 /// Issues come out in a fixed order: duplicates first, then resolution or refresh and output limits
 /// per screen, then scaling. With no scales given, the scaling check is skipped.
 /// </summary>
-public static List<ConnIssue> Detect(IReadOnlyList<T039> mons,IReadOnlyDictionary<string,double>? scaleById=null){
+public static List<ConnIssue> Detect(IReadOnlyList<MonitorInfo> mons,IReadOnlyDictionary<string,double>? scaleById=null){
 var out_=new List<ConnIssue>();
 // Mirrored screens share a GDI name; each group yields one issue, keyed by its first monitor's Id.
 foreach(var dup in mons.GroupBy(m=>m.GdiName,StringComparer.OrdinalIgnoreCase).Where(g=>g.Count()>1)){
@@ -44,7 +46,7 @@ nomes+" estão mostrando a mesma imagem. Com as telas estendidas, cada uma fica 
 // 1) O monitor aceita um modo maior ou mais rápido do que o atual: dá para
 //    subir no Windows, sem mexer no aparelho.
 foreach(var m in mons.GroupBy(x=>x.GdiName,StringComparer.OrdinalIgnoreCase).Select(g=>g.First())){
-var usb=m.Connection==T036.UsbDisplayLink;
+var usb=m.Connection==ConnectionType.UsbDisplayLink;
 // Current mode and native mode are both turned landscape, so a rotated screen still compares equal
 // to its best mode.
 var(mw,mh)=Landscape(m.Width,m.Height);
@@ -96,8 +98,8 @@ return out_;
 
 /// <summary>Aplica a resolução recomendada dos monitores pedidos por cima da disposição.
 /// Largura e altura trocam junto com a rotação.</summary>
-public static (List<T043> Layout, List<string> Applied) PlanModes(IReadOnlyList<T043> snapshot,
-IReadOnlyList<T039> mons, IEnumerable<string> monitorIds){
+public static (List<MonitorPlacement> Layout, List<string> Applied) PlanModes(IReadOnlyList<MonitorPlacement> snapshot,
+IReadOnlyList<MonitorInfo> mons, IEnumerable<string> monitorIds){
 var want=new HashSet<string>(monitorIds);
 // Works on copies, so the snapshot is never changed.
 var list=snapshot.Select(Copy).ToList();
@@ -125,14 +127,14 @@ return(list,applied);
 /// nenhuma empilha em cima da outra. Sobrepor sem querer agora pode sumir a tela
 /// embaixo do mouse, então o desenho na vertical só pode estar no que a pessoa fez
 /// de propósito, nunca no que sobrou de uma mudança de resolução.</summary>
-public static bool SideBySide(IReadOnlyList<T043> list)
+public static bool SideBySide(IReadOnlyList<MonitorPlacement> list)
 =>list.All(a=>list.All(b=>a==b||a.Y<b.Y+Math.Max(b.Height,1)&&b.Y<a.Y+Math.Max(a.Height,1)));
 
 /// <summary>Decide o layout a aplicar: a ordem esquerda→direita dos monitores numa
 /// faixa e os que giram para ficar em pé. Separado do Windows para ser conferido
 /// sem ele.</summary>
-public static (List<T043> Layout,List<string> Applied) PlanLayout(IReadOnlyList<T043> snapshot,
-IReadOnlyList<T039> mons,IList<string> orderGdi,ISet<string> standingGdi,ISet<string> askedGdi){
+public static (List<MonitorPlacement> Layout,List<string> Applied) PlanLayout(IReadOnlyList<MonitorPlacement> snapshot,
+IReadOnlyList<MonitorInfo> mons,IList<string> orderGdi,ISet<string> standingGdi,ISet<string> askedGdi){
 var list=snapshot.Select(Copy).ToList();
 var applied=new List<string>();
 foreach(var w in list){
@@ -203,9 +205,9 @@ public static string EffectiveMode(string mode,bool sizable)
 =>!sizable?"manter":(Array.IndexOf( WindowModes,mode)>=0?mode:"manter");
 
 /// <summary>
-/// A T043 property not listed here is lost in every plan.
+/// A MonitorPlacement property not listed here is lost in every plan.
 /// </summary>
-static T043 Copy(T043 x)=>new(){MonitorId=x.MonitorId,Name=x.Name,X=x.X,Y=x.Y,Width=x.Width,Height=x.Height,Hz=x.Hz,Rotation=x.Rotation,Primary=x.Primary};
+static MonitorPlacement Copy(MonitorPlacement x)=>new(){MonitorId=x.MonitorId,Name=x.Name,X=x.X,Y=x.Y,Width=x.Width,Height=x.Height,Hz=x.Hz,Rotation=x.Rotation,Primary=x.Primary};
 }
 
 public sealed class WindowRule{

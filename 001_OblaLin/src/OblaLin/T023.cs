@@ -1,3 +1,7 @@
+using DisplayOS.Core;
+using DisplayOS.Core.Monitors;
+using DisplayOS.Core.Unlock;
+using DisplayOS.Core.Plataforma;
 namespace OblaLin;
 
 using System;
@@ -9,11 +13,11 @@ public static class T023
 {
     public static readonly int[] Rates = { 60, 75, 85, 100, 110, 112, 120, 144, 155, 160, 165, 170, 175, 180, 200, 240 };
 
-    public static List<T022> M0031(T039 m, T040 adapter, IReadOnlyList<T019> evidences)
+    public static List<LabRow> M0031(MonitorInfo m, AdapterInfo adapter, IReadOnlyList<LabTestResult> evidences)
     {
-        T039 monitor = m;
-        var l = new List<T022>();
-        T058 d = T059.M0102(monitor, adapter, true);
+        MonitorInfo monitor = m;
+        var l = new List<LabRow>();
+        RefreshUnlockAnalysis d = ConnectionLimits.Plan(monitor, adapter, true);
         long cableMax = d.Link?.MaxClockHz ?? 0;
         int monitorMax = d.MonitorMaxHz;
         int nw = d.Width;
@@ -47,7 +51,7 @@ public static class T023
             }
         }
 
-        foreach ((int w, int h, _) in T059.M0103(monitor, adapter))
+        foreach ((int w, int h, _) in ConnectionLimits.LowerResolutions(monitor, adapter))
         {
             sizes.Add((w, h));
         }
@@ -61,10 +65,10 @@ public static class T023
         foreach ((int size0, int size1) in sizes)
         {
             int w = size0, h = size1;
-            var listed = monitor.M0069(w, h).ToHashSet();
+            var listed = monitor.ListedModes(w, h).ToHashSet();
             int listedMax = listed.DefaultIfEmpty(0).Max();
             int linkMax = cableMax > 0
-                ? T053.M0097(w, h, cableMax, (a,b,c) => T053.M0093(a,b,c), 500)
+                ? TimingFormulas.LowestLockedRefresh(w, h, cableMax, (a,b,c) => TimingFormulas.CvtRb2(a,b,c), 500)
                 : 0;
 
             // Offer table rates up to 25 above the highest of link, listed or 60, plus listed
@@ -75,22 +79,22 @@ public static class T023
                 .OrderBy(r => r)
                 .ToList();
 
-            var cells = new List<T021>();
+            var cells = new List<LabCell>();
             foreach (int k in rates)
             {
-                int px = (int)Math.Round(T053.M0093(w, h, k).PixelClockHz / 1e6);
-                T020 status;
+                int px = (int)Math.Round(TimingFormulas.CvtRb2(w, h, k).PixelClockHz / 1e6);
+                ModeStatus status;
 
                 // Check order matters: active first, then listed. Unlisted rates at or below the
                 // listed maximum are dropped. With no cable clock, unlisted rates above it are
                 // dropped too.
                 if (w == activeW && h == activeH && k == current)
                 {
-                    status = T020.Ativo;
+                    status = ModeStatus.Ativo;
                 }
                 else if (listed.Contains(k))
                 {
-                    status = T020.Disponivel;
+                    status = ModeStatus.Disponivel;
                 }
                 else if (k <= listedMax)
                 {
@@ -98,7 +102,7 @@ public static class T023
                 }
                 else if (cableMax > 0 && k > linkMax)
                 {
-                    status = T020.AcimaDoCabo;
+                    status = ModeStatus.AcimaDoCabo;
                 }
                 else if (cableMax == 0)
                 {
@@ -106,23 +110,23 @@ public static class T023
                 }
                 else
                 {
-                    status = monitorMax > 0 && k > monitorMax ? T020.AcimaDosLimites : T020.Destravavel;
+                    status = monitorMax > 0 && k > monitorMax ? ModeStatus.AcimaDoMonitor : ModeStatus.Destravavel;
                 }
 
                 // Medicao entries never count as evidence, and the first match wins.
-                T019 ev = evidences.FirstOrDefault(e => e.MonitorId == monitor.Id && e.Width == w && e.Height == h && e.Hz == k && e.Outcome != T018.Medicao);
-                cells.Add(new T021(k, status, px, ev?.Outcome, ev?.At));
+                LabTestResult ev = evidences.FirstOrDefault(e => e.MonitorId == monitor.Id && e.Width == w && e.Height == h && e.Hz == k && e.Outcome != TestOutcome.Medicao);
+                cells.Add(new LabCell(k, status, px, ev?.Outcome, ev?.At));
             }
 
             // Unlockable rates count unless last tested as Aceito, Confirmado or EstendidoOuOp.
             // The result is 0 when no cell qualifies.
-            int reachable = cells.Where(c => c.Status is T020.Disponivel or T020.Ativo ||
-                    c.Status == T020.Destravavel && c.LastTest is not (T018.Aceito or T018.Confirmado or T018.EstendidoOuOp))
+            int reachable = cells.Where(c => c.Status is ModeStatus.Disponivel or ModeStatus.Ativo ||
+                    c.Status == ModeStatus.Destravavel && c.LastTest is not (TestOutcome.Aceito))
                 .Select(c => c.Hz)
                 .DefaultIfEmpty(0)
                 .Max();
 
-            l.Add(new T022(w, h, w == nw && h == nh, listedMax, linkMax, reachable, cells));
+            l.Add(new LabRow(w, h, w == nw && h == nh, listedMax, linkMax, reachable, cells));
         }
 
         return l;

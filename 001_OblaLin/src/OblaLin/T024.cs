@@ -4,11 +4,11 @@ using System;
 
 public static class T024
 {
-    public static T046 M0032(T047 t, T047 primary)
+    public static RelRect M0032(Box t, Box primary)
     {
         // A floor of 1 keeps a zero-sized primary from dividing by zero.
         double w = Math.Max(1, primary.Width), h = Math.Max(1, primary.Height);
-        return new T046
+        return new RelRect
         {
             L = Clamp(((t.Left - primary.Left) / w)),
             T = Clamp(((t.Top - primary.Top) / h)),
@@ -21,7 +21,7 @@ public static class T024
     /// Enforces a minimum of 200x120, capped at the primary's right and bottom edges, so it can
     /// stay smaller near an edge.
     /// </summary>
-    public static T047 M0033(T046 r, T047 primary)
+    public static Box M0033(RelRect r, Box primary)
     {
         int l = primary.Left + (int)Math.Round(r.L * primary.Width);
         int t = primary.Top + (int)Math.Round(r.T * primary.Height);
@@ -37,7 +37,7 @@ public static class T024
             b = Math.Min(primary.Bottom, t + 120);
         }
 
-        return new T047(l, t, rr, b);
+        return new Box(l, t, rr, b);
     }
 
     /// <summary>

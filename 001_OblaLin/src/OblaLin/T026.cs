@@ -10,7 +10,7 @@ public static class T026
     /// Different processes (case ignored) score 0. Otherwise 10, plus 5 for the class, plus 40 for
     /// an exact title or up to 30 by token overlap, so at most 55.
     /// </summary>
-    public static int M0036(T041 reg, T025 open)
+    public static int M0036(WindowItem reg, T025 open)
     {
         if (!string.Equals(reg.Process, open.Process, StringComparison.OrdinalIgnoreCase))
         {
@@ -37,7 +37,7 @@ public static class T026
         return ta.Count == 0 || tb.Count == 0 ? 0 : (double)ta.Intersect(tb).Count() / Math.Max(ta.Count, tb.Count);
     }
 
-    public static List<(T041 Reg, T025 Open)> M0038(IReadOnlyList<T041> registravel, IReadOnlyList<T025> open)
+    public static List<(WindowItem Reg, T025 Open)> M0038(IReadOnlyList<WindowItem> registravel, IReadOnlyList<T025> open)
     {
         var triple = new List<(int score, int ri, int oi)>();
         for (int ri = 0; ri < registravel.Count; ri++)
@@ -51,7 +51,7 @@ public static class T026
 
         var usedR = new HashSet<int>();
         var usedO = new HashSet<int>();
-        var result = new List<(T041, T025)>();
+        var result = new List<(WindowItem, T025)>();
         // Greedy pass: highest score first, ties go to the lower registry index, and each side is
         // used at most once.
         foreach ((_, int ri, int oi) in triple.OrderByDescending(a => a.score).ThenBy(a => a.ri))

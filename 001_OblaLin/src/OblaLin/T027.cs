@@ -2,10 +2,11 @@ namespace OblaLin;
 
 using System.Collections.Generic;
 using System.Linq;
+using DisplayOS.Core;
 
 public static class T027
 {
-    public static List<(int w, int h, List<int> rates)> M0039(IEnumerable<T038> modes)
+    public static List<(int w, int h, List<int> rates)> M0039(IEnumerable<DisplayMode> modes)
     {
         // Modes under 24 bpp are ignored. Rates run highest first, and sizes run largest area
         // first, then widest.
@@ -17,7 +18,7 @@ public static class T027
             .ToList();
     }
 
-    public static T038? M0040(T039 m)
+    public static DisplayMode? M0040(MonitorInfo m)
     {
         var groups = M0039(m.Modes);
         if (groups.Count == 0)
@@ -25,7 +26,7 @@ public static class T027
             return null;
         }
 
-        T038? native = m.Edid?.Native;
+        DisplayMode? native = m.Edid?.Native;
         // A default tuple has null rates, which means the native size was absent. That falls back
         // to the largest size.
         var chosen = native is not null
@@ -38,10 +39,10 @@ public static class T027
         }
 
         // Always reports 32 bpp, whatever the source modes had.
-        return new T038(chosen.w, chosen.h, chosen.rates![0], Bpp: 32);
+        return new DisplayMode(chosen.w, chosen.h, chosen.rates![0], Bpp: 32);
     }
 
-    public static bool M0041(T039 m, int w, int h, int k)
+    public static bool M0041(MonitorInfo m, int w, int h, int k)
     {
         return m.Modes.Any(x => x.Width == w && x.Height == h && x.Hz == k);
     }

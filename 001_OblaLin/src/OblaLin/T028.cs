@@ -2,10 +2,11 @@ namespace OblaLin;
 
 using System.Collections.Generic;
 using System.Linq;
+using DisplayOS.Core;
 
 public static class T028
 {
-    public static List<T043> M0042(IEnumerable<T043> volume)
+    public static List<MonitorPlacement> M0042(IEnumerable<MonitorPlacement> volume)
     {
         // Works on copies, so the caller's items are untouched.
         var list = volume.Select(Clone).OrderBy(x => x.X).ThenBy(x => x.Y).ToList();
@@ -22,7 +23,7 @@ public static class T028
 
         int cursor = 0;
         // Packs monitors left to right in X-then-Y order along Y 0.
-        foreach (T043 item in list)
+        foreach (MonitorPlacement item in list)
         {
             item.X = cursor;
             item.Y = 0;
@@ -32,7 +33,7 @@ public static class T028
         int primaryX = list.First(x => x.Primary).X;
         // Shifts so the primary sits at X 0. Widths 1920 then 2560 with the second primary give X
         // -1920 and 0.
-        foreach (T043 item in list)
+        foreach (MonitorPlacement item in list)
         {
             item.X -= primaryX;
         }
@@ -40,7 +41,7 @@ public static class T028
         return list;
     }
 
-    private static T043 Clone(T043 v) => new()
+    private static MonitorPlacement Clone(MonitorPlacement v) => new()
     {
         MonitorId = v.MonitorId,
         Name = v.Name,
@@ -53,7 +54,7 @@ public static class T028
         Primary = v.Primary
     };
 
-    public static void M0044(T043 t, int rotation)
+    public static void M0044(MonitorPlacement t, int rotation)
     {
         bool currentVertical = t.Rotation is 90 or 270;
         bool next = rotation is 90 or 270;

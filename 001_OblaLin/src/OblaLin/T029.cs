@@ -3,16 +3,17 @@ namespace OblaLin;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DisplayOS.Core;
 
 public static class T029
 {
-    public static List<T043> M0045(IReadOnlyList<T039> monitors, IReadOnlyList<T043> layout, bool maximumResolution)
+    public static List<MonitorPlacement> M0045(IReadOnlyList<MonitorInfo> monitors, IReadOnlyList<MonitorPlacement> layout, bool maximumResolution)
     {
-        var result = new List<T043>();
-        foreach (T043 slot in layout)
+        var result = new List<MonitorPlacement>();
+        foreach (MonitorPlacement slot in layout)
         {
-            T039? m = monitors.FirstOrDefault(x => x.Id == slot.MonitorId);
-            T043 copy = new()
+            MonitorInfo? m = monitors.FirstOrDefault(x => x.Id == slot.MonitorId);
+            MonitorPlacement copy = new()
             {
                 MonitorId = slot.MonitorId,
                 Name = slot.Name,
@@ -26,7 +27,7 @@ public static class T029
             };
 
             // When the monitor is not found, the slot keeps its own size and rate.
-            T038? mode = m is null ? null : maximumResolution ? M0046(m) : T027.M0040(m);
+            DisplayMode? mode = m is null ? null : maximumResolution ? M0046(m) : T027.M0040(m);
             if (mode is not null)
             {
                 // Rotated 90 or 270, the mode's width and height are stored swapped.
@@ -43,9 +44,9 @@ public static class T029
         return T028.M0042(result);
     }
 
-    public static T038? M0046(T039 m)
+    public static DisplayMode? M0046(MonitorInfo m)
     {
-        T038? floor = T027.M0040(m);
+        DisplayMode? floor = T027.M0040(m);
         if (floor is null)
         {
             return null;
@@ -56,7 +57,7 @@ public static class T029
         // rate wins, then the larger area. Otherwise the default mode is used.
         return T027.M0039(m.Modes)
             .Where(g => Math.Abs((double)g.w / g.h - target) / target <= 0.03 && g.h >= 720)
-            .Select(g => new T038(g.w, g.h, g.rates[0], Bpp: 32))
+            .Select(g => new DisplayMode(g.w, g.h, g.rates[0], Bpp: 32))
             .OrderByDescending(x => x.Hz)
             .ThenByDescending(x => (long)x.Width * x.Height)
             .FirstOrDefault()

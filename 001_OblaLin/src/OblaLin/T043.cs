@@ -1,9 +1,10 @@
 using System.Collections.Generic;
+using DisplayOS.Core;
 
 namespace OblaLin;
 
 public sealed record Ceiling(
-    string Label, int Hz, string Detail, T037 Certeza, bool Limiting);
+    string Label, int Hz, string Detail, Certainty Certeza, bool Limiting);
 
 public sealed class Diagnosis
 {
@@ -13,19 +14,19 @@ public sealed class Diagnosis
     public int Height { get; set; }
     public double CurrentHz { get; set; }
 
-    public T006 Verdict { get; set; }
+    public Limiter Verdict { get; set; }
     public string Headline { get; set; } = "";
     /// <summary>
     /// Starts as an empty list, not null, until filled.
     /// </summary>
     public List<Ceiling> Ceilings { get; set; } = new();
 
-    public List<T009> Causes { get; set; } = new();
+    public List<Cause> Causes { get; set; } = new();
 
-    public List<T011> OtherFixes { get; set; } = new();
+    public List<Fix> OtherFixes { get; set; } = new();
 
     /// <summary>
     /// Nullable; may hold no remedy, so check before use.
     /// </summary>
-    public T011? BestFix { get; set; }
+    public Fix? BestFix { get; set; }
 }

@@ -26,12 +26,12 @@ namespace ObfUB
         public DisplayService Displays { get; }
         public WindowService Windows { get; }
 
-        public T049 Store { get; } = new T049(DataDir);
-        public T052 Log { get; } = new T052(LogDir);
-        public T139 License { get; }
-        public T156 Unlock { get; }
-        public List<T044> Profiles { get; private set; }
-        public T045 Settings { get; private set; }
+        public DataStore Store { get; } = new DataStore(DataDir);
+        public AppLog Log { get; } = new AppLog(LogDir);
+        public LicenseService License { get; }
+        public UnlockService Unlock { get; }
+        public List<Profile> Profiles { get; private set; }
+        public Settings Settings { get; private set; }
 
         public string? LastApplyError { get; private set; }
 
@@ -49,12 +49,12 @@ namespace ObfUB
         {
             Displays = new DisplayService(Log);
             Windows = new WindowService(Log);
-            License = new T139(Store, Log);
-            License.M0605();
-            Unlock = new T156(this);
-            Profiles = Store.M0081();
-            Settings = Store.M0083();
-            Log.M0089("DisplayOS iniciado");
+            License = new LicenseService(Store, Log);
+            License.WarmUpBuild();
+            Unlock = new UnlockService(this);
+            Profiles = Store.LoadProfiles();
+            Settings = Store.LoadSettings();
+            Log.Info("DisplayOS iniciado");
             // A pending revert left by a process that exited mid-confirmation is undone before
             // anything else runs.
             RevertUnconfirmedChange();
@@ -64,13 +64,13 @@ namespace ObfUB
 
         #region Methods
 
-        public void SaveProfiles() { Store.M0082(Profiles); Changed?.Invoke(); }
-        public void SaveSettings() { Store.M0084(Settings); Changed?.Invoke(); }
+        public void SaveProfiles() { Store.SaveProfiles(Profiles); Changed?.Invoke(); }
+        public void SaveSettings() { Store.SaveSettings(Settings); Changed?.Invoke(); }
 
-        public T044 CaptureProfile(T044? existing, string name)
+        public Profile CaptureProfile(Profile? existing, string name)
         {
             var monitors = Displays.GetMonitors();
-            var profile = existing ?? new T044 { Name = name, Hotkey = NextFreeHotkey() };
+            var profile = existing ?? new Profile { Name = name, Hotkey = NextFreeHotkey() };
             profile.Windows = Windows.Capture(monitors);
             profile.Displays = Displays.Snapshot();
             profile.UpdatedAt = System.DateTime.Now;
@@ -87,7 +87,7 @@ namespace ObfUB
             return 0;
         }
 
-        public async Task<string> ApplyProfileAsync(T044 p)
+        public async Task<string> ApplyProfileAsync(Profile p)
         {
             // Paired in finally so EndApply runs even when applying throws.
             SmartWindows.BeginApply();
@@ -95,9 +95,9 @@ namespace ObfUB
             finally { SmartWindows.EndApply(); }
         }
 
-        private async Task<string> ApplyProfileCoreAsync(T044 p)
+        private async Task<string> ApplyProfileCoreAsync(Profile p)
         {
-            var g = await License.M0606("perfis");
+            var g = await License.AuthorizeAsync("perfis");
             if (g != null) return g;
             // Displays change before windows, because windows are placed on the monitor list read
             // afterwards.
@@ -124,17 +124,17 @@ namespace ObfUB
             return msg;
         }
 
-        private (int gammaChanged, string? ddcIssue) ApplyMonitorControls(T044 p, IReadOnlyList<T039> monitors)
+        private (int gammaChanged, string? ddcIssue) ApplyMonitorControls(Profile p, IReadOnlyList<MonitorInfo> monitors)
         {
             int gammaChanged = 0;
             var ddcIssues = new List<string>();
             // Without the license feature, monitor controls are skipped silently.
-            if (!License.M0607("perfis")) return (0, null);
+            if (!License.HasGrant("perfis")) return (0, null);
             foreach (var c in p.Controls.Where(c => !c.IsEmpty))
             {
                 var m = monitors.FirstOrDefault(x => x.Id == c.MonitorId);
                 if (m == null) continue;
-                var dev = T198.Read(m);
+                var dev = Ddc.Read(m);
                 // An unreadable monitor is reported as not responding, and none of its controls
                 // are written.
                 if (!dev.Ok) { ddcIssues.Add(m.Name); continue; }
@@ -143,9 +143,9 @@ namespace ObfUB
                 void ApplyVcp(byte code, int? value)
                 {
                     // A value is written only when the monitor reports a current value for that
-                    // code. It is passed through M0060 with the reported maximum.
+                    // code. It is passed through ValueForPercent with the reported maximum.
                     if (value is not int v || !dev.Values.TryGetValue(code, out var current)) return;
-                    if (T198.M0724(m, code, T033.M0060(v, current.Max)) == null) wroteSomething = true; else controlFailed = true;
+                    if (Ddc.Set(m, code, VcpCodes.ValueForPercent(v, current.Max)) == null) wroteSomething = true; else controlFailed = true;
                 }
 
                 // VCP codes: 16 (0x10) brightness, 18 (0x12) contrast, 98 (0x62) volume, 20 (0x14)
@@ -153,24 +153,24 @@ namespace ObfUB
                 ApplyVcp(16, c.Brightness);
                 ApplyVcp(18, c.Contrast);
                 ApplyVcp(98, c.Volume);
-                if (c.Preset is int pr && T033.M0059(20, pr, 0, dev.Caps.M0063(20))) { if (T198.M0724(m, 20, pr) == null) wroteSomething = true; else controlFailed = true; }
+                if (c.Preset is int pr && VcpCodes.AcceptsValue(20, pr, 0, dev.Caps.Values(20))) { if (Ddc.Set(m, 20, pr) == null) wroteSomething = true; else controlFailed = true; }
                 // Only the low byte is compared, and nothing is written when the input already
                 // matches.
                 if (c.Input is int inp && dev.Values.TryGetValue(96, out var iv) && (iv.Current & 0xFF) != (inp & 0xFF)) {
-                    var capsIn = dev.Caps.M0063(96); // Input Select (0x60)
+                    var capsIn = dev.Caps.Values(96); // Input Select (0x60)
                     // An empty capability list is passed as null.
-                    if (T033.M0059(96, inp, 0, capsIn.Count > 0 ? capsIn : null)) { if (T198.M0724(m, 96, inp) == null) wroteSomething = true; else controlFailed = true; }
+                    if (VcpCodes.AcceptsValue(96, inp, 0, capsIn.Count > 0 ? capsIn : null)) { if (Ddc.Set(m, 96, inp) == null) wroteSomething = true; else controlFailed = true; }
                 }
                 // One monitor can count as changed and also be listed as failing when only some
                 // writes succeed.
                 if (wroteSomething) gammaChanged++;
                 if (controlFailed) ddcIssues.Add(m.Name);
             }
-            if (ddcIssues.Count > 0) Log.M0089("Perfil " + p.Name + ": controle do monitor falhou em " + string.Join(", ", ddcIssues));
+            if (ddcIssues.Count > 0) Log.Info("Perfil " + p.Name + ": controle do monitor falhou em " + string.Join(", ", ddcIssues));
             return (gammaChanged, ddcIssues.Count > 0 ? "Não respondeu ao controle: " + string.Join(", ", ddcIssues) + "." : null);
         }
 
-        public async Task<bool> ApplyDisplaysAsync(IReadOnlyList<T043> to, string reason, IReadOnlyList<T043>? revertTo = null)
+        public async Task<bool> ApplyDisplaysAsync(IReadOnlyList<MonitorPlacement> to, string reason, IReadOnlyList<MonitorPlacement>? revertTo = null)
         {
             LastApplyError = null;
             // Does not wait: a second change is refused while one is still awaiting confirmation.
@@ -181,33 +181,33 @@ namespace ObfUB
                 if (before.Count == 0) { LastApplyError = "O Windows não informou as telas agora. Tente de novo em alguns segundos."; return false; }
                 // Saved before applying so that a crash during confirmation can be undone at the
                 // next start.
-                Settings.PendingRevertJson = System.Text.Json.JsonSerializer.Serialize(before, T049.Json);
+                Settings.PendingRevertJson = System.Text.Json.JsonSerializer.Serialize(before, DataStore.Json);
                 SaveSettings();
                 string? err = Displays.Apply(to);
-                if (err != null) { Log.M0090(reason + ": " + err); LastApplyError = err; ClearPendingRevert(); return false; }
+                if (err != null) { Log.Error(reason + ": " + err); LastApplyError = err; ClearPendingRevert(); return false; }
                 var issues = Displays.Verify(to);
                 bool keep;
                 try { keep = await Confirmer(Settings.RevertSeconds, issues, reason); }
-                catch (System.Exception e) { Log.M0090("Confirmar telas", e); keep = false; }
+                catch (System.Exception e) { Log.Error("Confirmar telas", e); keep = false; }
                 if (!keep)
                 {
                     string? revert = Displays.Apply(before);
-                    Log.M0089(reason + ": não confirmado, voltei para a anterior (" + (revert ?? "ok") + ")");
+                    Log.Info(reason + ": não confirmado, voltei para a anterior (" + (revert ?? "ok") + ")");
                     // The pending revert is kept when reverting fails, so the next start tries it
                     // again.
                     if (revert != null) LastApplyError = "Não consegui voltar sozinho (" + revert + "). Aperte Ctrl + Alt + Shift + R para voltar à última configuração confirmada.";
                     else ClearPendingRevert();
-                    Store.M0086(new T051 { Reason = reason + " (desfeito)", Displays = to.ToList() });
+                    Store.AddHistory(new HistoryEntry { Reason = reason + " (desfeito)", Displays = to.ToList() });
                     return false;
                 }
                 ClearPendingRevert();
                 // Records what Windows actually applied rather than the requested layout.
                 var now = Displays.Snapshot();
-                Settings.LastConfirmedDisplaysJson = System.Text.Json.JsonSerializer.Serialize(now, T049.Json);
+                Settings.LastConfirmedDisplaysJson = System.Text.Json.JsonSerializer.Serialize(now, DataStore.Json);
                 SaveSettings();
-                Store.M0086(new T051 { Reason = reason, Displays = now, Confirmed = true });
-                Store.M0086(new T051 { Reason = "Antes de: " + reason, Displays = before, Confirmed = true });
-                Log.M0089(reason + ": confirmado");
+                Store.AddHistory(new HistoryEntry { Reason = reason, Displays = now, Confirmed = true });
+                Store.AddHistory(new HistoryEntry { Reason = "Antes de: " + reason, Displays = before, Confirmed = true });
+                Log.Info(reason + ": confirmado");
                 return true;
             }
             finally { _applyGate.Release(); }
@@ -224,10 +224,10 @@ namespace ObfUB
             if (string.IsNullOrEmpty(raw)) return;
             try
             {
-                var before = System.Text.Json.JsonSerializer.Deserialize<List<T043>>(raw, T049.Json);
-                if (before is { Count: > 0 }) { string? revert = Displays.Apply(before); Log.M0089("Mudança sem confirmação encontrada: voltando (" + (revert ?? "ok") + ")"); }
+                var before = System.Text.Json.JsonSerializer.Deserialize<List<MonitorPlacement>>(raw, DataStore.Json);
+                if (before is { Count: > 0 }) { string? revert = Displays.Apply(before); Log.Info("Mudança sem confirmação encontrada: voltando (" + (revert ?? "ok") + ")"); }
             }
-            catch (System.Exception e) { Log.M0090("Voltar mudança sem confirmação", e); }
+            catch (System.Exception e) { Log.Error("Voltar mudança sem confirmação", e); }
             Settings.PendingRevertJson = null;
             SaveSettings();
         }
@@ -236,9 +236,9 @@ namespace ObfUB
         {
             if (string.IsNullOrEmpty(Settings.LastConfirmedDisplaysJson)) return "Ainda não há configuração confirmada salva.";
             // Null JSON yields an empty list.
-            var telas = System.Text.Json.JsonSerializer.Deserialize<List<T043>>(Settings.LastConfirmedDisplaysJson, T049.Json) ?? new List<T043>();
+            var telas = System.Text.Json.JsonSerializer.Deserialize<List<MonitorPlacement>>(Settings.LastConfirmedDisplaysJson, DataStore.Json) ?? new List<MonitorPlacement>();
             string? err = Displays.Apply(telas);
-            Log.M0089("Emergência: " + (err ?? "voltou para a última confirmada"));
+            Log.Info("Emergência: " + (err ?? "voltou para a última confirmada"));
             return err ?? "Telas de volta para a última configuração confirmada.";
         }
 

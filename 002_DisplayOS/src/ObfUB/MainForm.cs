@@ -30,7 +30,7 @@ internal sealed class MainForm : Form
         Converters = { new FiniteDoubleConverter(), new FiniteFloatConverter() }
     };
 
-    private readonly T136 _core;
+    private readonly AppCore _core;
     private readonly T163 _bridge;
     public bool Busy => _bridge.Busy;
     public SmartWindows Smart { get; }
@@ -59,7 +59,7 @@ internal sealed class MainForm : Form
     [DllImport("dwmapi.dll")]
     private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int value, int size);
 
-    public MainForm(T136 core, bool startMinimized)
+    public MainForm(AppCore core, bool startMinimized)
     {
         _core = core;
         _bridge = new T163(core, this);
@@ -340,8 +340,8 @@ internal sealed class MainForm : Form
     {
         var menu = new ContextMenuStrip
         {
-            BackColor = T181.Card,
-            ForeColor = T181.Text,
+            BackColor = Theme.Card,
+            ForeColor = Theme.Text,
             ShowImageMargin = false,
             Renderer = new DarkMenuRenderer()
         };
@@ -389,7 +389,7 @@ internal sealed class MainForm : Form
 
         protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e)
         {
-            e.TextColor = T181.Text;
+            e.TextColor = Theme.Text;
             base.OnRenderItemText(e);
         }
 
@@ -397,13 +397,13 @@ internal sealed class MainForm : Form
         {
             public override Color MenuItemSelected => Color.FromArgb(28, 54, 44);
             public override Color MenuItemBorder => Color.FromArgb(28, 54, 44);
-            public override Color ToolStripDropDownBackground => T181.Card;
-            public override Color ImageMarginGradientBegin => T181.Card;
-            public override Color ImageMarginGradientMiddle => T181.Card;
-            public override Color ImageMarginGradientEnd => T181.Card;
-            public override Color MenuBorder => T181.Line;
-            public override Color SeparatorDark => T181.Line;
-            public override Color SeparatorLight => T181.Card;
+            public override Color ToolStripDropDownBackground => Theme.Card;
+            public override Color ImageMarginGradientBegin => Theme.Card;
+            public override Color ImageMarginGradientMiddle => Theme.Card;
+            public override Color ImageMarginGradientEnd => Theme.Card;
+            public override Color MenuBorder => Theme.Line;
+            public override Color SeparatorDark => Theme.Line;
+            public override Color SeparatorLight => Theme.Card;
         }
     }
 

@@ -33,15 +33,15 @@ static class Program
 
         // Log handlers are installed only after the single-instance check, so a copy that quits
         // early logs nothing.
-        T135.M0588();
-        var log = new T052(T136.LogDir);
-        Application.ThreadException += (_, e) => { log.M0090("Erro na tela", e.Exception); MessageBox.Show("Algo deu errado: " + e.Exception.Message + "\nO erro foi registrado.", "DisplayOS"); };
+        AppStartup.Initialize();
+        var log = new AppLog(AppCore.LogDir);
+        Application.ThreadException += (_, e) => { log.Error("Erro na tela", e.Exception); MessageBox.Show("Algo deu errado: " + e.Exception.Message + "\nO erro foi registrado.", "DisplayOS"); };
         // ExceptionObject may not be an Exception; the cast then passes null.
-        AppDomain.CurrentDomain.UnhandledException += (_, e) => log.M0090("Erro grave", e.ExceptionObject as Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => log.Error("Erro grave", e.ExceptionObject as Exception);
 
-        T136 nucleo;
-        try { nucleo = new T136(); }
-        catch (Exception ex) { log.M0090("Abrir o DisplayOS", ex); MessageBox.Show("O DisplayOS não conseguiu abrir: " + ex.Message + "\nO erro foi registrado.", "DisplayOS"); return 1; }
+        AppCore nucleo;
+        try { nucleo = new AppCore(); }
+        catch (Exception ex) { log.Error("Abrir o DisplayOS", ex); MessageBox.Show("O DisplayOS não conseguiu abrir: " + ex.Message + "\nO erro foi registrado.", "DisplayOS"); return 1; }
 
         bool bandeja = args.Any(arg => arg.Equals("--bandeja", StringComparison.OrdinalIgnoreCase));
 
@@ -56,7 +56,7 @@ static class Program
             return 0;
         }
 
-        var janela = new T187(nucleo, bandeja);
+        var janela = new MainForm(nucleo, bandeja);
 
         // Outra instância (duplo-clique no atalho depois de fechar) pediu para fechar.
         new Thread(() =>
@@ -64,7 +64,7 @@ static class Program
             // Requests arriving before the window handle exists are dropped without a refusal, so
             // the asking process times out after 6 s and falls back to killing.
             while (pedidoFechar.WaitOne())
-                if (janela.IsHandleCreated) janela.BeginInvoke(new Action(() => { if (!janela.M0722()) pedidoRecusado.Set(); }));
+                if (janela.IsHandleCreated) janela.BeginInvoke(new Action(() => { if (!janela.Quit()) pedidoRecusado.Set(); }));
         })
         { IsBackground = true, Name = "DisplayOS.Fechar" }.Start();
 

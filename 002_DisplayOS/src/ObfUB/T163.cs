@@ -16,8 +16,8 @@ internal sealed class T163
 {
     public const string Version = "2.9.3";
 
-    private readonly T136 _core;
-    private readonly T187 _shell;
+    private readonly AppCore _core;
+    private readonly MainForm _shell;
     private string? _lastFullTest;
     /// <summary>
     /// This holds the paths chosen in PickProgram, compared without case. ProfileSave accepts a
@@ -28,7 +28,7 @@ internal sealed class T163
 
     public bool Busy { get; private set; }
 
-    public T163(T136 core, T187 shell)
+    public T163(AppCore core, MainForm shell)
     {
         _core = core;
         _shell = shell;
@@ -138,7 +138,7 @@ internal sealed class T163
                 var act = await _core.License.Activate(Text(args, "code"));
                 return new { ok = act == null, message = act ?? "Licença ativada. Obrigado pela compra.", state = State() };
             case "openLogs":
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(T136.LogDir) { UseShellExecute = true });
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(AppCore.LogDir) { UseShellExecute = true });
                 return true;
             case "emergency": return _core.Emergency();
             case "assistant": return AssistantState();
@@ -176,22 +176,22 @@ internal sealed class T163
             revertSeconds = _core.Settings.RevertSeconds,
             onboarded = _core.Settings.Onboarded
         },
-        store = new { data = T136.DataDir, logs = T136.LogDir },
+        store = new { data = AppCore.DataDir, logs = AppCore.LogDir },
         busy = Busy,
         busyHotkeys = _shell.BusyHotkeys
     };
 
     /// <summary>
     /// Here n is the 1-based position in the current monitor list, so numbers can shift when
-    /// screens are added or removed. The w and h values are sent as T039 holds them, without the
+    /// screens are added or removed. The w and h values are sent as MonitorInfo holds them, without the
     /// Vertical swap other views apply.
     /// </summary>
-    private static object MonWire(T039 m, int n) => new
+    private static object MonWire(MonitorInfo m, int n) => new
     {
         id = m.Id,
         n,
         name = m.Name,
-        kind = T005.Label(m.Connection),
+        kind = VideoPortDiagnostics.Label(m.Connection),
         connection = m.Connection.ToString(),
         gpu = m.AdapterName,
         x = m.X,
@@ -205,9 +205,9 @@ internal sealed class T163
         signalMhz = Math.Round(m.PixelRate / 1e6)
     };
 
-    private List<T039> Monitors() => _core.Displays.GetMonitors();
+    private List<MonitorInfo> Monitors() => _core.Displays.GetMonitors();
 
-    private T039 MonitorOf(List<T039> mons, string id) =>
+    private MonitorInfo MonitorOf(List<MonitorInfo> mons, string id) =>
         mons.FirstOrDefault(m => m.Id == id) ?? throw new InvalidOperationException("Essa tela não está mais ligada. Atualize a página.");
 
     private void SetBusy(bool v)
@@ -225,7 +225,7 @@ internal sealed class T163
     {
         var mons = Monitors();
         var adapters = _core.Displays.GetAdapters();
-        var all = OblaLin.T004.M0003(mons, adapters);
+        var all = AdapterAdvisor.Advise(mons, adapters);
         return new
         {
             monitors = mons.Select((m, i) => MonWire(m, i + 1)),
@@ -279,7 +279,7 @@ internal sealed class T163
     /// Monitors, adapters and the attempt log are read once, so every diagnosis in one call sees
     /// the same data.
     /// </summary>
-    private List<(T039 mon, T040? ad, Result report)> Frozen()
+    private List<(MonitorInfo mon, AdapterInfo? ad, Result report)> Frozen()
     {
         var mons = Monitors();
         var adapters = _core.Displays.GetAdapters();
@@ -295,7 +295,7 @@ internal sealed class T163
     /// True only when an EDID override exists for the monitor and no stored undo entry records
     /// EdidEmulation for it. Any exception while checking reads as false.
     /// </summary>
-    private bool UsesMonitorEdid(T039 m)
+    private bool UsesMonitorEdid(MonitorInfo m)
     {
         try { return EdidOverride.HasOverride(m.Id) && !_core.Store.Overrides().Any(u => u.MonitorId == m.Id && u.Method == UnlockMethod.EdidEmulation); }
         catch { return false; }
@@ -355,11 +355,11 @@ internal sealed class T163
     /// The same text is shown in the doctor view and sent to Explain. The driver part is omitted
     /// without a version, and the date is omitted without a driver date.
     /// </summary>
-    private static string ReportText(T039 m, T040? ad, Result r)
+    private static string ReportText(MonitorInfo m, AdapterInfo? ad, Result r)
     {
         var t = new System.Text.StringBuilder();
         t.AppendLine(
-            $"Monitor: {m.Name} ({r.Width} × {r.Height}, agora {r.CurrentHz:0.##} Hz), ligado por {T005.Label(m.Connection)} em {ad?.Name ?? m.AdapterName}{(ad?.DriverVersion == null ? "" : $", driver {ad.DriverVersion}{(ad.DriverDate == null ? "" : $" de {ad.DriverDate:dd/MM/yyyy}")}")}.");
+            $"Monitor: {m.Name} ({r.Width} × {r.Height}, agora {r.CurrentHz:0.##} Hz), ligado por {VideoPortDiagnostics.Label(m.Connection)} em {ad?.Name ?? m.AdapterName}{(ad?.DriverVersion == null ? "" : $", driver {ad.DriverVersion}{(ad.DriverDate == null ? "" : $" de {ad.DriverDate:dd/MM/yyyy}")}")}.");
         t.AppendLine($"Veredito: {Doctor.VerdictLabel(r.Verdict)}. {r.Headline}");
         t.AppendLine("Tetos: " + string.Join("; ", r.Ceilings.Select(c => $"{c.Label} {c.Hz} Hz ({c.Detail}, {Cert(c.Certeza)}){(c.Limiting ? " [limitante]" : "")}")));
         foreach (var c in r.Causes)
@@ -490,7 +490,7 @@ internal sealed class T163
             monitors = mons.Select((m, i) =>
             {
                 var d = wanted.FirstOrDefault(x => x.MonitorId == m.Id);
-                var (mode, certainty) = T005.Mode(m);
+                var (mode, certainty) = VideoPortDiagnostics.Mode(m);
                 var vertical = m.Vertical;
                 return new
                 {
@@ -568,13 +568,13 @@ internal sealed class T163
                     {
                         w = x.Width,
                         h = x.Height,
-                        hz = x.Hz.Select(hz => new { hz, mhz = Math.Round(T053.M0093(x.Width, x.Height, hz).PixelClockHz / 1e6) })
+                        hz = x.Hz.Select(hz => new { hz, mhz = Math.Round(TimingFormulas.CvtRb2(x.Width, x.Height, hz).PixelClockHz / 1e6) })
                     }),
                     extremeLink = m.Connection is DisplayConnection.Hdmi or DisplayConnection.DisplayPort,
                     extreme = Wire(LabMath.PlanPixelReduced(m, ad, false)),
                     extremeOver = Wire(LabMath.PlanPixelReduced(m, ad, true)),
                     full = Wire(LabMath.FullResPlan(m, ad)),
-                    offerFull = m.Edid is { Valid: true } e && e.Native != null && !m.M0069(e.Native.Width, e.Native.Height).Any()
+                    offerFull = m.Edid is { Valid: true } e && e.Native != null && !m.ListedModes(e.Native.Width, e.Native.Height).Any()
                         && m.Connection != DisplayConnection.UsbDisplay,
                     edidOff = EdidOverride.HasOverride(m.Id) && !undo.Any(u => u.MonitorId == m.Id)
                 };
@@ -601,7 +601,7 @@ internal sealed class T163
 
         var mons = Monitors();
         var mon = MonitorOf(mons, Text(args, "id"));
-        var denied = await _core.License.M0606("destravar", mon.Id);
+        var denied = await _core.License.AuthorizeAsync("destravar", mon.Id);
         if (denied != null) return new { ok = false, message = denied };
         var ad = _core.Displays.GetAdapters().FirstOrDefault(a => a.Name == mon.AdapterName);
 
@@ -664,7 +664,7 @@ internal sealed class T163
     /// "m1|EdidEmulation|1920x1080@144|" followed by the ticks. If any of these fields changes
     /// between listing and undo, the lookup misses.
     /// </summary>
-    private static string Key(T050 o) => $"{o.MonitorId}|{o.Method}|{o.Width}x{o.Height}@{o.Hz}|{o.At.Ticks}";
+    private static string Key(UnlockRecord o) => $"{o.MonitorId}|{o.Method}|{o.Width}x{o.Height}@{o.Hz}|{o.At.Ticks}";
 
     private async Task<object> UnlockUndo(JsonObject args)
     {
@@ -706,13 +706,13 @@ internal sealed class T163
             var gpu = _core.Displays.GetAdapters().FirstOrDefault(a => a.Name == mon.AdapterName);
             int w = mon.Vertical ? mon.Height : mon.Width;
             int h = mon.Vertical ? mon.Width : mon.Height;
-            _core.Store.Add(new T019
+            _core.Store.Add(new LabTestResult
             {
                 MonitorId = mon.Id,
                 Monitor = mon.Name,
                 Gpu = gpu?.Name ?? mon.AdapterName,
                 Driver = gpu?.DriverVersion,
-                Connection = T005.Label(mon.Connection),
+                Connection = VideoPortDiagnostics.Label(mon.Connection),
                 Width = w,
                 Height = h,
                 Hz = (int)Math.Round(mon.Hz),
@@ -737,7 +737,7 @@ internal sealed class T163
     /// <summary>
     /// A maximum of 0 or less is sent as 100 so the page always has a range.
     /// </summary>
-    private static object PortCell(DisplayOS.App.Native.T198.Value v, byte code) =>
+    private static object PortCell(DisplayOS.App.Native.Ddc.Value v, byte code) =>
         new { current = v.Current, max = v.Max > 0 ? v.Max : 100 };
 
     /// <summary>
@@ -745,10 +745,10 @@ internal sealed class T163
     /// none, the common inputs stand in. The current source is always put first when missing, and
     /// duplicates that appear after masking are removed.
     /// </summary>
-    private static List<int> InputList(DisplayOS.App.Native.T198.Reading r)
+    private static List<int> InputList(DisplayOS.App.Native.Ddc.Reading r)
     {
         var l = r.Caps.Values(0x60).Select(v => v & 0xFF).ToList();
-        if (l.Count == 0) l = OblaLin.T033.CommonInputs.ToList();
+        if (l.Count == 0) l = OblaLin.VcpCodes.CommonInputs.ToList();
         if (r.Values.TryGetValue(0x60, out var o) && !l.Contains(o.Current & 0xFF))
             l.Insert(0, o.Current & 0xFF);
         return l.Distinct().ToList();
@@ -758,7 +758,7 @@ internal sealed class T163
     /// Each control is null when that code was not read. The preset control also needs the monitor
     /// to list values for 0x14.
     /// </summary>
-    private static object CtlWire(T039 mon, int n, DisplayOS.App.Native.T198.Reading r) => new
+    private static object CtlWire(MonitorInfo mon, int n, DisplayOS.App.Native.Ddc.Reading r) => new
     {
         monitor = MonWire(mon, n),
         ok = r.Ok,
@@ -769,21 +769,21 @@ internal sealed class T163
         volume = r.Values.TryGetValue(0x62, out var v) ? PortCell(v, 0x62) : null,
         input = r.Values.TryGetValue(0x60, out var i)
             ? new { current = i.Current & 0xFF,
-                    options = InputList(r).Select(x => new { code = x, name = OblaLin.T033.InputName(x) }) }
+                    options = InputList(r).Select(x => new { code = x, name = OblaLin.VcpCodes.InputName(x) }) }
             : null,
         preset = r.Values.TryGetValue(0x14, out var p) && r.Caps.Values(0x14).Count > 0
             ? new { current = p.Current & 0xFF,
-                    options = r.Caps.Values(0x14).Select(x => new { code = x & 0xFF, name = OblaLin.T033.PresetName(x) }) }
+                    options = r.Caps.Values(0x14).Select(x => new { code = x & 0xFF, name = OblaLin.VcpCodes.PresetName(x) }) }
             : null
     };
 
     private async Task<object> Ddc(JsonObject args)
     {
-        if (Bool(args, "fresh")) T198.Forget();
+        if (Bool(args, "fresh")) Ddc.Forget();
         var mons = Monitors();
         // All monitors are read one after another in one background task. read[i] lines up with
         // mons[i].
-        var read = await Task.Run(() => mons.Select(m => T198.Read(m)).ToList());
+        var read = await Task.Run(() => mons.Select(m => Ddc.Read(m)).ToList());
         // The cache is replaced whole, so disconnected monitors drop out. The lock guards against
         // the writes in DdcSet and DdcAll.
         lock (_ddc)
@@ -798,9 +798,9 @@ internal sealed class T163
     /// This holds the last reading per monitor id and stays empty until "ddc" runs. DdcAll, the
     /// profile control view and ProfileSave's input check read only this cache.
     /// </summary>
-    private readonly Dictionary<string, DisplayOS.App.Native.T198.Reading> _ddc = new();
+    private readonly Dictionary<string, DisplayOS.App.Native.Ddc.Reading> _ddc = new();
 
-    private DisplayOS.App.Native.T198.Reading? Current(string id)
+    private DisplayOS.App.Native.Ddc.Reading? Current(string id)
     {
         lock (_ddc) return _ddc.TryGetValue(id, out var r) ? r : null;
     }
@@ -808,7 +808,7 @@ internal sealed class T163
     private async Task<object> DdcSet(JsonObject args)
     {
         if (!_core.License.Active) return new { ok = false, message = "O Controle do Monitor faz parte da licença. Ative em Configurações." };
-        var denied = await _core.License.M0606("controle", null);
+        var denied = await _core.License.AuthorizeAsync("controle", null);
         if (denied != null) return new { ok = false, message = denied };
         var mon = MonitorOf(Monitors(), Text(args, "id"));
         var code = Int(args, "code");
@@ -819,23 +819,23 @@ internal sealed class T163
 
         var r = Current(mon.Id);
         // A reading taken here because nothing was cached is used once and is not stored.
-        if (r == null) r = await Task.Run(() => T198.Read(mon));
+        if (r == null) r = await Task.Run(() => Ddc.Read(mon));
         r.Values.TryGetValue((byte)code, out var cur);
         int max = cur?.Max ?? 0;
         // Input is validated against InputList, so a monitor without listed inputs is checked
         // against the common set plus its current source.
         var listed = code == 0x60 ? InputList(r) : r.Caps.Values((byte)code);
-        if (!OblaLin.T033.AcceptsValue((byte)code, value, max, listed))
+        if (!OblaLin.VcpCodes.AcceptsValue((byte)code, value, max, listed))
             return new { ok = false, message = "Esse valor não está entre os que este monitor aceita." };
 
-        var error = await Task.Run(() => T198.Write(mon, (byte)code, value));
+        var error = await Task.Run(() => Ddc.Write(mon, (byte)code, value));
         if (error == null)
         {
             // A successful write updates the cache only when that code was read before, keeping
             // its old maximum.
             lock (_ddc)
                 if (_ddc.TryGetValue(mon.Id, out var cached) && cached.Values.ContainsKey((byte)code))
-                    cached.Values[(byte)code] = new T198.Value(value, cached.Values[(byte)code].Max);
+                    cached.Values[(byte)code] = new Ddc.Value(value, cached.Values[(byte)code].Max);
             _core.Log.Info($"Controle do monitor {mon.Name}: código {code:X2} = {value}");
         }
         return new { ok = error == null, message = error };
@@ -844,7 +844,7 @@ internal sealed class T163
     private async Task<object> DdcAll(JsonObject args)
     {
         if (!_core.License.Active) return new { ok = false, message = "O Controle do Monitor faz parte da licença. Ative em Configurações." };
-        var denied = await _core.License.M0606("controle", null);
+        var denied = await _core.License.AuthorizeAsync("controle", null);
         if (denied != null) return new { ok = false, message = denied };
         var code = Int(args, "code");
         // The percentage is clamped to 0–100 before ValueForPercent, so out-of-range page values
@@ -862,12 +862,12 @@ internal sealed class T163
             // Monitors with no cached reading, or without this code, are skipped and counted
             // neither as done nor as failed.
             if (r == null || !r.Values.TryGetValue((byte)code, out var v)) continue;
-            int want = OblaLin.T033.ValueForPercent(pct, v.Max);
-            var error = await Task.Run(() => T198.Write(m, (byte)code, want));
+            int want = OblaLin.VcpCodes.ValueForPercent(pct, v.Max);
+            var error = await Task.Run(() => Ddc.Write(m, (byte)code, want));
             if (error == null)
             {
                 done++;
-                lock (_ddc) r.Values[(byte)code] = new T198.Value(want, v.Max);
+                lock (_ddc) r.Values[(byte)code] = new Ddc.Value(want, v.Max);
             }
             else fails.Add(m.Name);
         }
@@ -887,7 +887,7 @@ internal sealed class T163
                 id = m.Id,
                 name = m.Name,
                 n = i + 1,
-                kind = T005.Label(m.Connection),
+                kind = VideoPortDiagnostics.Label(m.Connection),
                 indirect = m.Connection == DisplayConnection.UsbDisplay,
                 modes = OblaLin.T027.M0039(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
                 control = Current(m.Id) is { } cr ? CtlWire(m, i + 1, cr) : null
@@ -917,8 +917,8 @@ internal sealed class T163
                     volume = c.Volume,
                     input = c.Input,
                     preset = c.Preset,
-                    inputName = c.Input is int ci ? OblaLin.T033.InputName(ci) : null,
-                    presetName = c.Preset is int cp ? OblaLin.T033.PresetName(cp) : null
+                    inputName = c.Input is int ci ? OblaLin.VcpCodes.InputName(ci) : null,
+                    presetName = c.Preset is int cp ? OblaLin.VcpCodes.PresetName(cp) : null
                 }),
                 windowsList = p.Windows.Select(w => new
                 {
@@ -951,7 +951,7 @@ internal sealed class T163
         // This takes the first free hotkey from 1 to 9. When all are taken, 0 means no hotkey.
         for (var i = 1; i <= 9; i++) if (!_core.Profiles.Any(p => p.Hotkey == i)) { key = i; break; }
 
-        var p = new T044 { Name = name, Hotkey = key, ApplyDisplays = true, Displays = displays };
+        var p = new Profile { Name = name, Hotkey = key, ApplyDisplays = true, Displays = displays };
         // The template is saved at once, before the reply is built.
         _core.Profiles.Add(p);
         _core.SaveProfiles();
@@ -972,7 +972,7 @@ internal sealed class T163
     private async Task RequireProfiles()
     {
         if (!_core.License.Active) throw new InvalidOperationException("Perfis fazem parte da licença. Ative em Configurações.");
-        var blocked = await _core.License.M0606("perfis", null);
+        var blocked = await _core.License.AuthorizeAsync("perfis", null);
         if (blocked != null) throw new InvalidOperationException(blocked);
     }
 
@@ -982,7 +982,7 @@ internal sealed class T163
         var name = Text(args, "name").Trim();
         // An existing profile keeps its own name, and the name sent is ignored. A new one needs a
         // name, cut to 60 characters.
-        T044? existing = _core.Profiles.FirstOrDefault(x => x.Id == Text(args, "id"));
+        Profile? existing = _core.Profiles.FirstOrDefault(x => x.Id == Text(args, "id"));
         if (existing == null && name.Length == 0) throw new InvalidOperationException("Dê um nome ao perfil.");
         if (name.Length > 60) name = name.Substring(0, 60);
 
@@ -1140,7 +1140,7 @@ internal sealed class T163
                 {
                     // A new source is only kept when the monitor lists it.
                     var lr = Current(id);
-                    if (!OblaLin.T033.AcceptsValue(0x60, ni, 0, lr != null ? InputList(lr) : null))
+                    if (!OblaLin.VcpCodes.AcceptsValue(0x60, ni, 0, lr != null ? InputList(lr) : null))
                         next.Input = null;
                 }
                 // An entry whose values are all out of range or missing is dropped, which removes
@@ -1193,10 +1193,10 @@ internal sealed class T163
         var adapters = _core.Displays.GetAdapters();
         return new
         {
-            text = OblaLin.T048.Build(mons, adapters, Environment.MachineName, Environment.OSVersion.VersionString),
+            text = DiagnosticReport.Build(mons, adapters, Environment.MachineName, Environment.OSVersion.VersionString),
             monitors = mons.Select((m, i) =>
             {
-                var (modo, cert) = T005.Mode(m);
+                var (modo, cert) = VideoPortDiagnostics.Mode(m);
                 return new { monitor = MonWire(m, i + 1), mode = modo, certainty = cert.ToString(), signal = m.Edid == null || !m.Edid.Valid ? null : $"{m.Edid.MinVHz}–{m.Edid.MaxVHz} Hz", modes = m.Modes.Count };
             }),
             adapters = adapters.Select(a => new { name = a.Name, indirect = a.IsIndirect }),
@@ -1209,7 +1209,7 @@ internal sealed class T163
         // The test report exists only after a FullTest has succeeded. A cancelled dialog returns
         // false, and write errors propagate.
         if (full && _lastFullTest == null) return false;
-        var text = full ? _lastFullTest! : OblaLin.T048.Build(Monitors(), _core.Displays.GetAdapters(), Environment.MachineName,
+        var text = full ? _lastFullTest! : DiagnosticReport.Build(Monitors(), _core.Displays.GetAdapters(), Environment.MachineName,
             Environment.OSVersion.VersionString);
         using var dlg = new SaveFileDialog
         {
@@ -1296,7 +1296,7 @@ internal sealed class T163
                 Step($"Tela {i + 1} de {mons.Count}: {m.Name}…");
 
                 sb.AppendLine($"[{i + 1}] {m.Name}{(m.Primary ? " (principal)" : "")}");
-                sb.AppendLine($"  Conexão: {T005.Label(m.Connection)} · placa: {m.AdapterName}");
+                sb.AppendLine($"  Conexão: {VideoPortDiagnostics.Label(m.Connection)} · placa: {m.AdapterName}");
                 sb.AppendLine($"  Modo: {w} × {h} a {m.Hz:0.##} Hz{(m.Rotation == 0 ? "" : $" · girada {m.Rotation}°")} · sinal {m.PixelRate / 1e6:0} MHz");
                 sb.AppendLine($"  EDID: {(m.Edid is { Valid: true } e ? $"{e.MinVHz}–{e.MaxVHz} Hz, nativa {e.Native}" : "não lido")} · {m.Modes.Count} modos no Windows");
 
@@ -1308,14 +1308,14 @@ internal sealed class T163
                 if (m.Connection is DisplayConnection.Hdmi or DisplayConnection.DisplayPort)
                     sb.AppendLine($"  Modo extremo: {(ext.Possible ? $"até {ext.Candidates[0].Hz} Hz" : ext.Reason)}");
 
-                var r = await Task.Run(() => T198.Read(m));
+                var r = await Task.Run(() => Ddc.Read(m));
                 sb.AppendLine($"  Controle pelo cabo: {(r.Ok ? $"responde{(r.Caps.Model is string cm ? $" (modelo {cm})" : "")} · {string.Join(", ", r.Values.Select(kv => $"{kv.Key:X2}={kv.Value.Current}/{kv.Value.Max}"))}" : "não responde: " + r.Error)}");
 
                 var v = await Task.Run(() => VBlankMeter.Measure(m.GdiName, 240));
                 sb.AppendLine($"  Medido: {(v.Ok ? $"{v.Hz:0.00} Hz · variação {v.JitterMs:0.00} ms · {v.Missed} atrasos" : "não deu para medir: " + v.Error)}");
                 sb.AppendLine();
 
-                summary.Add(new { n = i + 1, name = m.Name, connection = T005.Label(m.Connection), hz = Math.Round(m.Hz, 2), measuredHz = v.Ok ? Math.Round(v.Hz, 2) : (double?)null, unlockHz = plan.Possible ? plan.Candidates[0].Hz : (int?)null, extremeHz = ext.Possible ? ext.Candidates[0].Hz : (int?)null, controlOk = r.Ok, verdict = Doctor.VerdictLabel(rep.Verdict) });
+                summary.Add(new { n = i + 1, name = m.Name, connection = VideoPortDiagnostics.Label(m.Connection), hz = Math.Round(m.Hz, 2), measuredHz = v.Ok ? Math.Round(v.Hz, 2) : (double?)null, unlockHz = plan.Possible ? plan.Candidates[0].Hz : (int?)null, extremeHz = ext.Possible ? ext.Candidates[0].Hz : (int?)null, controlOk = r.Ok, verdict = Doctor.VerdictLabel(rep.Verdict) });
             }
 
             _core.Log.Info("Teste completo feito");
@@ -1356,7 +1356,7 @@ internal sealed class T163
         return State();
     }
 
-    private T139.UpdateInfo? _update;
+    private LicenseService.UpdateInfo? _update;
 
     /// <summary>
     /// The snapshot is edited in place to become the desired layout. Rows whose id is missing from
@@ -1465,7 +1465,7 @@ internal sealed class T163
     /// This relies on the backup order and on the "Antes de" prefix other code writes into backup
     /// reasons. Only confirmed backups are considered.
     /// </summary>
-    private OblaLin.T051? LastBefore() =>
+    private HistoryEntry? LastBefore() =>
         _core.Store.Backups().FirstOrDefault(b => b.Confirmed && b.Reason.StartsWith("Antes de"));
 
     private object? RestoreInfo()

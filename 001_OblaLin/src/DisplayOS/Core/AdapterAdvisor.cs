@@ -1,4 +1,5 @@
-using DisplayOS.Unlock;
+using OblaLin;
+using DisplayOS.Core.Plataforma;
 using DisplayOS.Core;
 
 namespace DisplayOS.Core;
@@ -7,7 +8,7 @@ namespace DisplayOS.Core;
 public static class AdapterAdvisor
 {
     /// <summary>Maior taxa que a tela anuncia.</summary>
-    public static int MaxAdvertisedHz(DisplayInfo display)
+    public static int MaxAdvertisedHz(MonitorInfo display)
     {
         // Returns 0 without a valid EDID. Callers treat 0 as unknown, so such a display is never a
         // swap target and gets no USB advice.
@@ -18,12 +19,12 @@ public static class AdapterAdvisor
         return Math.Max(edid.MaxVHz, fromModes);
     }
 
-    public static List<Advice> Advise(IReadOnlyList<DisplayInfo> displays, IReadOnlyList<VideoAdapter> adapters)
+    public static List<Advice> Advise(IReadOnlyList<MonitorInfo> displays, IReadOnlyList<AdapterInfo> adapters)
     {
         var list = new List<Advice>();
         if (displays.Count == 0)
         {
-            list.Add(new Advice(AdviceKind.Aviso, "Nenhuma tela encontrada", "O Windows não informou nenhuma tela ativa.", AdviceAction.Nenhuma, null));
+            list.Add(new Advice(Verdict.Aviso, "Nenhuma tela encontrada", "O Windows não informou nenhuma tela ativa.", PrimaryAction.Nenhuma, null));
             return list;
         }
 
@@ -40,23 +41,23 @@ public static class AdapterAdvisor
             // At or below 60 Hz the adapter is not the limit, so nothing is said.
             if (want > 60 && slower != null)
             {
-                list.Add(new Advice(AdviceKind.Trocar,
+                list.Add(new Advice(Verdict.Trocar,
                     $"Troque os cabos: {faster.Name} ↔ {slower.Name}",
                     $"\"{faster.Name}\" aguenta até {want} Hz, mas está no adaptador USB, que trava em torno de 60 Hz. \"{slower.Name}\" aguenta só {MaxAdvertisedHz(slower)} Hz e está numa saída direta do computador. Ligue \"{faster.Name}\" na saída direta e \"{slower.Name}\" no adaptador.",
-                    AdviceAction.Nenhuma, faster.Id));
+                    PrimaryAction.Nenhuma, faster.Id));
             }
             else if (want > 60)
             {
-                list.Add(new Advice(AdviceKind.Aviso,
+                list.Add(new Advice(Verdict.Aviso,
                     $"{faster.Name} está limitado pelo adaptador USB",
                     $"Este monitor aguenta até {want} Hz, mas no adaptador USB fica em {faster.Hz:0} Hz. Para usar mais, ele precisa de uma saída de vídeo direta do computador (HDMI, DisplayPort ou USB-C com vídeo).",
-                    AdviceAction.Nenhuma, faster.Id));
+                    PrimaryAction.Nenhuma, faster.Id));
             }
         }
 
         foreach (var display in displays)
         {
-            var offered = ModeCatalog.BestOffered(display);
+            var offered = T027.M0040(display);
             // For a vertical display, width and height are swapped before comparing with the
             // offered mode and before display.
             var currentW = display.Vertical ? display.Height : display.Width;
@@ -70,45 +71,45 @@ public static class AdapterAdvisor
             // only when higher.
             if (offersMore)
             {
-                list.Add(new Advice(AdviceKind.Melhorar,
+                list.Add(new Advice(Verdict.Melhorar,
                     $"{display.Name}: dá para melhorar sem mexer em nada",
                     $"Hoje: {currentW} × {currentH} a {display.Hz:0} Hz. O Windows já aceita {offered} nesta saída. Use \"Otimizar\".",
-                    AdviceAction.Otimizar, display.Id));
+                    PrimaryAction.Otimizar, display.Id));
             }
 
             // Windows oferece menos que a conexão aguenta: destravar.
-            var unlock = RefreshUnlocker.Analyze(display, null, false);
+            var unlock = ConnectionLimits.Plan(display, null, false);
             // The title reads Candidates[0], so Possible must come with at least one candidate.
             if (unlock.Possible)
             {
-                list.Add(new Advice(AdviceKind.Melhorar,
+                list.Add(new Advice(Verdict.Melhorar,
                     $"{display.Name}: dá para destravar até {unlock.Candidates[0].Hz} Hz",
                     $"O Windows oferece no máximo {unlock.CurrentMaxHz} Hz, mas o cabo e o monitor aguentam mais. Use \"Destravar Hz\" (testa com segurança e volta sozinho se a tela apagar).",
-                    AdviceAction.Destravar, display.Id));
+                    PrimaryAction.Destravar, display.Id));
             }
             else if (!offersMore && display.Connection != ConnectionType.UsbDisplayLink)
             {
                 // Ok only when neither Optimize nor Unlock applies. USB displays never get it.
-                list.Add(new Advice(AdviceKind.Ok, $"{display.Name}: no máximo desta conexão",
-                    $"{currentW} × {currentH} a {display.Hz:0} Hz. {unlock.Reason}", AdviceAction.Nenhuma, display.Id));
+                list.Add(new Advice(Verdict.Ok, $"{display.Name}: no máximo desta conexão",
+                    $"{currentW} × {currentH} a {display.Hz:0} Hz. {unlock.Reason}", PrimaryAction.Nenhuma, display.Id));
             }
         }
 
         // Duas telas no mesmo adaptador USB: dividem a banda.
         if (usb.Count >= 2)
         {
-            list.Add(new Advice(AdviceKind.Aviso, "Duas telas no mesmo adaptador USB",
+            list.Add(new Advice(Verdict.Aviso, "Duas telas no mesmo adaptador USB",
                 "Elas dividem a banda do USB. Use uma porta USB 3.0 (azul) ou USB-C e evite hub entre o computador e o adaptador; se o mouse arrastar nelas, é a compressão do adaptador.",
-                AdviceAction.Nenhuma, null));
+                PrimaryAction.Nenhuma, null));
         }
 
         // All is also true on an empty list, so the summary is added when no advice was produced.
-        if (list.All(a => a.Kind == AdviceKind.Ok))
+        if (list.All(a => a.Kind == Verdict.Ok))
         {
-            list.Insert(0, new Advice(AdviceKind.Ok, "Tudo no máximo", "Cada tela está no melhor modo que a sua conexão permite.", AdviceAction.Nenhuma, null));
+            list.Insert(0, new Advice(Verdict.Ok, "Tudo no máximo", "Cada tela está no melhor modo que a sua conexão permite.", PrimaryAction.Nenhuma, null));
         }
         // OrderBy is stable, so each kind keeps insertion order and the summary stays first among
         // Ok.
-        return list.OrderBy(a => a.Kind switch { AdviceKind.Trocar => 0, AdviceKind.Melhorar => 1, AdviceKind.Aviso => 2, _ => 3 }).ToList();
+        return list.OrderBy(a => a.Kind switch { Verdict.Trocar => 0, Verdict.Melhorar => 1, Verdict.Aviso => 2, _ => 3 }).ToList();
     }
 }

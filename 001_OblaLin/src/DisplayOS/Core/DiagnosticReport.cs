@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using DisplayOS.Core.Unlock;
+using DisplayOS.Core.Plataforma;
+using OblaLin;
 
 namespace DisplayOS.Core
 {
@@ -15,7 +17,7 @@ namespace DisplayOS.Core
         /// <summary>
         /// Laudo de diagnóstico em texto, com as placas de vídeo e cada monitor ativo.
         /// </summary>
-        public static string Build(IReadOnlyList<MonitorInfo> monitors, IReadOnlyList<GpuInfo> adapters, string computerName, string windowsVersion)
+        public static string Build(IReadOnlyList<MonitorInfo> monitors, IReadOnlyList<AdapterInfo> adapters, string computerName, string windowsVersion)
         {
             var text = new StringBuilder();
             text.AppendLine("DISPLAYOS · RELATÓRIO DE DIAGNÓSTICO");
@@ -38,7 +40,7 @@ namespace DisplayOS.Core
                 index++;
                 text.AppendLine();
                 text.AppendLine($"[{index}] {monitor.Name}{(monitor.Primary ? "  (principal)" : "")}");
-                text.AppendLine($"    Conexão: {Connections.Describe(monitor.Connection)}  [Confirmado pelo Windows]");
+                text.AppendLine($"    Conexão: {VideoPortDiagnostics.Describe(monitor.Connection)}  [Confirmado pelo Windows]");
                 if (!string.IsNullOrEmpty(monitor.AdapterName))
                     text.AppendLine($"    Saída por: {monitor.AdapterName}");
                 text.AppendLine($"    Agora: {monitor.Width} × {monitor.Height} a {monitor.Hz:0.##} Hz · rotação {monitor.Rotation}° · posição ({monitor.X}, {monitor.Y})");
@@ -47,7 +49,7 @@ namespace DisplayOS.Core
                 if (monitor.PixelRate != 0) text.AppendLine($"    Taxa de pixels do sinal: {monitor.PixelRate / 1e6:0.0} MHz");
                 text.AppendLine($"    Maior frequência aceita nesta resolução: {monitor.MaxHzAtCurrentResolution} Hz  [Confirmado pelo Windows]");
 
-                var (limit, certainty) = Connections.LinkLimit(monitor);
+                var (limit, certainty) = VideoPortDiagnostics.PortLimit(monitor);
                 text.AppendLine($"    Limite da conexão: {limit}  [{CertaintyLabel(certainty)}]");
 
                 var edid = monitor.Edid;
@@ -69,24 +71,24 @@ namespace DisplayOS.Core
 
                 // Only the first six grouped resolutions are printed, with at most eight rates
                 // each.
-                var modes = DisplayManager.GroupModes(monitor.Modes).Take(6);
+                var modes = T027.M0039(monitor.Modes).Take(6);
                 text.AppendLine("    Modos aceitos pelo Windows (maiores):");
-                foreach (var x in modes) text.AppendLine($"      {x.W} × {x.H}: {string.Join(", ", x.Hz.Take(8))} Hz");
+                foreach (var x in modes) text.AppendLine($"      {x.w} × {x.h}: {string.Join(", ", x.rates.Take(8))} Hz");
 
                 // The adapter is matched by exact name. When no adapter matches, Plan receives
                 // null.
-                var plan = Unlocker.Plan(monitor, adapters.FirstOrDefault(g => g.Name == monitor.AdapterName), false);
+                var plan = ConnectionLimits.Plan(monitor, adapters.FirstOrDefault(g => g.Name == monitor.AdapterName), false);
                 string line;
                 if (!plan.Possible)
                     line = "    DESTRAVAR: não. " + plan.Reason;
                 else
-                    line = $"    DESTRAVAR: dá para testar até {plan.Candidates[0].Hz} Hz ({string.Join(", ", plan.Candidates.Select(c => $"{c.Hz} Hz {c.Timing.PixelClockMHz:0} MHz"))}); métodos: {string.Join(" → ", plan.Methods.Select(Unlocker.MethodName))}";
+                    line = $"    DESTRAVAR: dá para testar até {plan.Candidates[0].Hz} Hz ({string.Join(", ", plan.Candidates.Select(c => $"{c.Hz} Hz {c.Timing.PixelClockMHz:0} MHz"))}); métodos: {string.Join(" → ", plan.Methods.Select(ConnectionLimits.MethodLabel))}";
                 text.AppendLine(line);
                 // Printed only when at least one id is non-zero. The adapter LUID is shown in hex.
                 if (monitor.TargetId != 0 || monitor.AdapterLuid != 0)
                     text.AppendLine($"    Saída do Windows: alvo {monitor.TargetId}, placa {monitor.AdapterLuid:X}");
 
-                var best = DisplayManager.BestMode(monitor);
+                var best = T027.M0040(monitor);
                 // Recommends only a different size or a higher rate than the current one rounded.
                 // For example, at 59.94 Hz (rounded to 60), a best mode of 60 Hz at the same size
                 // prints nothing.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using DisplayOS.Core.Unlock;
+using DisplayOS.Core.Monitors;
 
 namespace DisplayOS.Core
 {
@@ -35,16 +36,16 @@ namespace DisplayOS.Core
             Directory.CreateDirectory(dir);
         }
 
-        public List<LabRecord> LoadLab()
+        public List<LabTestResult> LoadLab()
         {
-            var list = this.Read<List<LabRecord>>(LabPath);
-            return list ?? new List<LabRecord>();
+            var list = this.Read<List<LabTestResult>>(LabPath);
+            return list ?? new List<LabTestResult>();
         }
 
-        public void AddLab(LabRecord record)
+        public void AddLab(LabTestResult record)
         {
-            var list = this.Read<List<LabRecord>>(LabPath);
-            list ??= new List<LabRecord>();
+            var list = this.Read<List<LabTestResult>>(LabPath);
+            list ??= new List<LabTestResult>();
             // Newest record first; past 500 the oldest are dropped.
             list.Insert(0, record);
             if (list.Count > 500) list.RemoveRange(500, list.Count - 500);
@@ -53,7 +54,7 @@ namespace DisplayOS.Core
 
         public void ClearLab()
         {
-            this.Write(LabPath, new List<LabRecord>());
+            this.Write(LabPath, new List<LabTestResult>());
         }
 
         public List<UnlockRecord> LoadUnlocks()
@@ -200,7 +201,7 @@ namespace DisplayOS.Core
     {
         public DateTime At { get; set; } = DateTime.Now;
         public string Reason { get; set; } = "";
-        public List<DisplaySnapshot> Displays { get; set; } = new();
+        public List<MonitorPlacement> Displays { get; set; } = new();
         public bool Confirmed { get; set; }
     }
 }

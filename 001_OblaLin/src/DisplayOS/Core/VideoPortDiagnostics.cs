@@ -60,7 +60,7 @@ public static class VideoPortDiagnostics
     /// HDMI 1.4 não passa de 340 MHz de clock.
     /// HDMI 2.0 chega a 600 MHz.
     /// </summary>
-    public static (string Text, CertaintyLevel Certainty) PortLimit(DisplayInfo display)
+    public static (string Text, Certainty Certainty) PortLimit(MonitorInfo display)
     {
         // PixelRate is in Hz. A rate of 0 skips both HDMI rate checks and falls to the generic
         // HDMI arm.
@@ -68,14 +68,14 @@ public static class VideoPortDiagnostics
         // Arm order matters: the over-340 MHz HDMI check must come before the any-signal one.
         return display.Connection switch
         {
-            ConnectionType.Hdmi when mhz > 340 => ($"A porta HDMI está passando {mhz:0} MHz de pixels agora. HDMI 1.4 não passa de 340 MHz, então esta porta é no mínimo HDMI 2.0 (teto de 600 MHz).", CertaintyLevel.Confirmado),
-            ConnectionType.Hdmi when mhz > 0 => ($"Sinal atual de {mhz:0} MHz. Não dá para saber a versão do HDMI só com isso: o teto é 340 MHz no HDMI 1.4 e 600 MHz no HDMI 2.0.", CertaintyLevel.Inferido),
-            ConnectionType.Hdmi => ("O teto depende da versão da porta HDMI (1.4 até 340 MHz, 2.0 até 600 MHz).", CertaintyLevel.Desconhecido),
-            ConnectionType.DisplayPort or ConnectionType.DisplayPortUsbC => ("DisplayPort tem bastante banda. O limite costuma ser o próprio monitor ou o cabo.", CertaintyLevel.Inferido),
-            ConnectionType.UsbDisplayLink => ("Adaptador USB: quem monta a imagem é o chip dele, comprimindo pela USB. O teto vem do chip (normalmente 60 Hz) e não muda por software.", CertaintyLevel.Confirmado),
-            ConnectionType.SemFio => ("Tela sem fio: depende do Wi-Fi e do receptor. Normalmente até 1920×1080 a 30–60 Hz.", CertaintyLevel.Inferido),
-            ConnectionType.Interna => ("Tela do próprio notebook.", CertaintyLevel.Confirmado),
-            _ => ("O Windows não informou detalhes desta conexão.", CertaintyLevel.Desconhecido)
+            ConnectionType.Hdmi when mhz > 340 => ($"A porta HDMI está passando {mhz:0} MHz de pixels agora. HDMI 1.4 não passa de 340 MHz, então esta porta é no mínimo HDMI 2.0 (teto de 600 MHz).", Certainty.Confirmado),
+            ConnectionType.Hdmi when mhz > 0 => ($"Sinal atual de {mhz:0} MHz. Não dá para saber a versão do HDMI só com isso: o teto é 340 MHz no HDMI 1.4 e 600 MHz no HDMI 2.0.", Certainty.Inferido),
+            ConnectionType.Hdmi => ("O teto depende da versão da porta HDMI (1.4 até 340 MHz, 2.0 até 600 MHz).", Certainty.Desconhecido),
+            ConnectionType.DisplayPort or ConnectionType.DisplayPortUsbC => ("DisplayPort tem bastante banda. O limite costuma ser o próprio monitor ou o cabo.", Certainty.Inferido),
+            ConnectionType.UsbDisplayLink => ("Adaptador USB: quem monta a imagem é o chip dele, comprimindo pela USB. O teto vem do chip (normalmente 60 Hz) e não muda por software.", Certainty.Confirmado),
+            ConnectionType.SemFio => ("Tela sem fio: depende do Wi-Fi e do receptor. Normalmente até 1920×1080 a 30–60 Hz.", Certainty.Inferido),
+            ConnectionType.Interna => ("Tela do próprio notebook.", Certainty.Confirmado),
+            _ => ("O Windows não informou detalhes desta conexão.", Certainty.Desconhecido)
         };
     }
 

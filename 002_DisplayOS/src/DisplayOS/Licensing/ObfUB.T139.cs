@@ -18,8 +18,8 @@ internal sealed class LicenseService
     private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE1ivnmklYRDRVO/ZXpQuWfwun8D7txmUUaZ00289Xkoukssfe5UNkyTJyttcUIW5vf13n+bMhylTXrMqaMhmguw==";
     public const string Server = "https://license-server.example";
 
-    private readonly T049 _store;
-    private readonly T052 _log;
+    private readonly DataStore _store;
+    private readonly AppLog _log;
     private string _build;
     private readonly Dictionary<string, string> _grants = new();
 
@@ -43,7 +43,7 @@ internal sealed class LicenseService
     /// </summary>
     private DateTimeOffset ServerNow => DateTimeOffset.UtcNow + _skew;
 
-    public LicenseService(T049 store, T052 log)
+    public LicenseService(DataStore store, AppLog log)
     {
         _store = store;
         _log = log;
@@ -58,7 +58,7 @@ internal sealed class LicenseService
     private DateTimeOffset TrustedNow()
     {
         var now = DateTimeOffset.UtcNow;
-        var lastSeen = _store.M0077();
+        var lastSeen = _store.ReadClock();
         if (lastSeen <= now.ToUnixTimeSeconds()) return now;
         return DateTimeOffset.FromUnixTimeSeconds(lastSeen);
     }
@@ -67,19 +67,19 @@ internal sealed class LicenseService
     {
         // The saved token is checked against TrustedNow, so setting the clock back cannot make an
         // expired licence look valid again.
-        var (ok, license, reason) = T032.M0052(_store.M0079(), PublicKey, Machine, TrustedNow());
+        var (ok, license, reason) = T032.M0052(_store.ReadLicense(), PublicKey, Machine, TrustedNow());
         // Only the "vencida" reason counts as expired; any other failure leaves Expired false and
         // Current null.
         Expired = !ok && reason == "vencida";
         Current = ok ? license : null;
         // "sem licença" is the normal no-token case, so it is not logged.
         if (!ok && reason != "sem licença")
-            _log.M0089("Licença salva não vale: " + reason);
+            _log.Info("Licença salva não vale: " + reason);
     }
 
     public async Task<string> RenewAsync(bool force = false)
     {
-        var token = _store.M0079();
+        var token = _store.ReadLicense();
         if (string.IsNullOrEmpty(token)) return "Sem licença para confirmar.";
         // This check uses the default time, and only the parsed licence is used here. A null
         // licence means the token could not be read, whatever its dates.
@@ -98,8 +98,8 @@ internal sealed class LicenseService
             // status still clears the stored token.
             if (result?.Revogada == true)
             {
-                _log.M0089("Licença revogada pelo servidor: " + result.Msg);
-                _store.M0080(null);
+                _log.Info("Licença revogada pelo servidor: " + result.Msg);
+                _store.WriteLicense(null);
                 Current = null;
                 Expired = false;
                 return result.Msg ?? "Esta licença não vale mais neste computador.";
@@ -108,11 +108,11 @@ internal sealed class LicenseService
                 return result?.Msg ?? $"O servidor respondeu com erro ({(int)response.StatusCode}).";
             var (ok, license, reason) = T032.M0052(result.Token, PublicKey, Machine, TrustedNow());
             if (!ok) return "O comprovante recebido não confere (" + reason + ").";
-            _store.M0080(result.Token);
+            _store.WriteLicense(result.Token);
             Current = license;
             Expired = false;
             MarkSeen();
-            _log.M0089("Licença confirmada pela internet");
+            _log.Info("Licença confirmada pela internet");
             return null;
         }
         catch (HttpRequestException) { return "Sem internet agora."; }
@@ -127,7 +127,7 @@ internal sealed class LicenseService
     public void MarkSeen()
     {
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        if (now > _store.M0077()) _store.M0078(now);
+        if (now > _store.ReadClock()) _store.WriteClock(now);
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ internal sealed class LicenseService
         // A cached grant is reused only if it would still verify 45 seconds from now, so it cannot
         // lapse while the action runs.
         if (HasGrant(action, target, TimeSpan.FromSeconds(45))) return null;
-        var token = _store.M0079();
+        var token = _store.ReadLicense();
         if (!Active || string.IsNullOrEmpty(token))
             return Expired ? "Confirme a licença pela internet em Configurações."
                            : "Esta função faz parte da licença. Ative em Configurações.";
@@ -171,8 +171,8 @@ internal sealed class LicenseService
             var result = await r.Content.ReadFromJsonAsync<AuthRes>();
             if (result?.Revogada == true)
             {
-                _log.M0089("Licença revogada ao autorizar: " + result.Msg);
-                _store.M0080(null);
+                _log.Info("Licença revogada ao autorizar: " + result.Msg);
+                _store.WriteLicense(null);
                 Current = null;
                 Expired = false;
                 // Cached grants are dropped with the licence, since HasGrant would otherwise keep
@@ -239,7 +239,7 @@ internal sealed class LicenseService
 
     public async Task<(string Answer, string Error, int? Left)> ExplainAsync(string diagnostic)
     {
-        var token = _store.M0079();
+        var token = _store.ReadLicense();
         if (!Active || string.IsNullOrEmpty(token))
             return (null, "Ative a licença para usar a explicação por IA.", null);
         try
@@ -284,25 +284,25 @@ internal sealed class LicenseService
                 return result?.Msg ?? $"O servidor de ativação respondeu com erro ({(int)r.StatusCode}).";
             var (ok, license, reason) = T032.M0052(result.Token, PublicKey, Machine, default);
             if (!ok) return "O comprovante recebido não confere (" + reason + "). Fale com o suporte.";
-            _store.M0080(result.Token);
+            _store.WriteLicense(result.Token);
             Current = license;
             Expired = false;
             MarkSeen();
-            _log.M0089("Licença ativada");
+            _log.Info("Licença ativada");
             return null;
         }
         catch (HttpRequestException) { return "Sem conexão com a internet. A ativação precisa de internet."; }
         catch (TaskCanceledException) { return "O servidor de ativação demorou para responder. Tente de novo."; }
         catch (Exception x)
         {
-            _log.M0090("Ativação", x);
+            _log.Error("Ativação", x);
             return "Não deu para ativar: " + x.Message;
         }
     }
 
     public void Deactivate()
     {
-        _store.M0080(null);
+        _store.WriteLicense(null);
         Current = null;
         Expired = false;
         lock (_grants) _grants.Clear();
@@ -334,7 +334,7 @@ internal sealed class LicenseService
         }
         catch (Exception x)
         {
-            _log.M0089("Verificar versão: " + x.GetType().Name);
+            _log.Info("Verificar versão: " + x.GetType().Name);
             return null;
         }
     }

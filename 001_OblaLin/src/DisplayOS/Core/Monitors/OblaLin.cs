@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using DisplayOS.Core;
-using DisplayOS.Core.Lab;
+using DisplayOS.Core.Unlock;
 
 namespace DisplayOS.Core.Monitors
 {
@@ -697,7 +697,7 @@ namespace DisplayOS.Core.Monitors
         public int Height { get; set; }
         public int Hz { get; set; }
         public int ClockMHz { get; set; }
-        public LaMethod? Method { get; set; }
+        public UnlockMethod? Method { get; set; }
         public string Detail { get; set; } = "";
         public TestOutcome Outcome { get; set; }
 
@@ -715,7 +715,7 @@ namespace DisplayOS.Core.Monitors
     // Laboratório: grade Monitor × modo, com o estado de cada taxa e o
     // último teste feito nela.
     // ---------------------------------------------------------------
-    public sealed record LabCell(int Hz, LabStatus Status, int ClockMHz, TestOutcome? LastTest, DateTime? LastTestAt);
+    public sealed record LabCell(int Hz, ModeStatus Status, int ClockMHz, TestOutcome? LastTest, DateTime? LastTestAt);
 
     public sealed record LabRow(int Width, int Height, bool Native, int ListedMax, int LinkMax, int Best, List<LabCell> Cells);
 }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DisplayOS.Core.Telas;
+using DisplayOS.Core.Unlock;
+using ObfLa;
 
 namespace DisplayOS.Core.Plataforma;
 
@@ -75,45 +77,45 @@ public static class ConnectionLimits
     /// Quanto o cabo desta saída aguenta de clock, e se isso veio do sistema ou de chute.
     /// Por HDMI a diferença é grande: 1.2/1.4 para em 340 MHz, 2.0 vai a 600 MHz.
     /// </summary>
-    public static LinkLimit LinkLimitFor(Display display)
+    public static LinkCeiling LinkLimitFor(MonitorInfo display)
     {
         // Maior clock que um descritor de EDID consegue guardar.
         const long edidClockCeiling = 655_350_000;
         switch (display.Connection)
         {
-            case ConnectionKind.Hdmi:
+            case ConnectionType.Hdmi:
                 // Exatamente 340 MHz não prova HDMI 1.4; só passando de 340 MHz dá para
                 // garantir o 2.0.
                 if ((long)display.PixelRate > Hdmi14ClockHz)
                 {
                     var max = Math.Min(Hdmi20ClockHz, edidClockCeiling);
                     var limit = Math.Min(Hdmi20ClockHz, edidClockCeiling);
-                    return new LinkLimit(max, limit,
+                    return new LinkCeiling(max, limit,
                         $"HDMI 2.0 confirmado: a porta já passa {display.PixelRate / 1e6:0} MHz " +
                         "(o HDMI 1.4 para em 340). Teto: 600 MHz.", Certainty.Confirmado);
                 }
                 // This path starts from the 2.0 ceiling but marks anything above 340 MHz as
                 // unsafe.
-                return new LinkLimit(Math.Min(Hdmi20ClockHz, edidClockCeiling),
+                return new LinkCeiling(Math.Min(Hdmi20ClockHz, edidClockCeiling),
                     Hdmi14ClockHz,
                     "Não dá para saber se a porta é HDMI 1.4 (340 MHz) ou 2.0 (600 MHz). " +
                     "O teste começa pelo 2.0 e desce se a tela não aceitar.", Certainty.Inferido);
-            case ConnectionKind.DisplayPort:
-            case ConnectionKind.DisplayPortUsbC:
+            case ConnectionType.DisplayPort:
+            case ConnectionType.DisplayPortUsbC:
                 // Both limits equal the EDID ceiling, so DisplayPort candidates are never marked
                 // unsafe.
-                return new LinkLimit(edidClockCeiling, edidClockCeiling,
+                return new LinkCeiling(edidClockCeiling, edidClockCeiling,
                     "DisplayPort tem banda de sobra; o limite vem do monitor. " +
                     "Modos acima de 655 MHz não cabem no EDID e ficam de fora.",
                     Certainty.Inferido);
-            case ConnectionKind.Dvi:
+            case ConnectionType.Dvi:
                 // The single-link clock is the safe value, and the dual-link clock is the maximum.
-                return new LinkLimit(DviDualClockHz, 165_000_000,
+                return new LinkCeiling(DviDualClockHz, 165_000_000,
                     "DVI: até 165 MHz em link simples e 330 MHz em link duplo " +
                     "(depende do cabo).", Certainty.Inferido);
             default:
                 // A zero maximum clock is how Plan recognizes an unknown connection.
-                return new LinkLimit(0, 0, "", Certainty.Desconhecido);
+                return new LinkCeiling(0, 0, "", Certainty.Desconhecido);
         }
     }
 
@@ -131,31 +133,31 @@ public static class ConnectionLimits
     static readonly int[] FullResSteps = [75, 60, 50, 40, 30];
 
     /// <param name="advanced">false = respeita o que o monitor declara; true = vai até o limite do cabo.</param>
-    public static RefreshPlan Plan(Display display, DisplayAdapter? adapter = null,
+    public static RefreshUnlockAnalysis Plan(MonitorInfo display, AdapterInfo? adapter = null,
                                    bool advanced = false)
     {
         // Em monitor de pé os timings são calculados deitados.
         int oW = display.Vertical ? display.Height : display.Width;
         int oH = display.Vertical ? display.Width : display.Height;
-        RefreshPlan plan = new() { Width = oW, Height = oH };
+        RefreshUnlockAnalysis plan = new() { Width = oW, Height = oH };
         // With no listed mode at this resolution, the current rate is rounded instead. For
         // example, 59.94 becomes 60.
         plan.CurrentMaxHz = display.ListedModes(oW, oH).DefaultIfEmpty((int)Math.Round(display.Hz)).Max();
 
         string? block = display.Connection switch
         {
-            ConnectionKind.UsbDisplayLink =>
+            ConnectionType.UsbDisplayLink =>
                 "Esta tela está num adaptador USB (DisplayLink, Silicon Motion ou parecido). " +
                 "Quem monta a imagem é o chip do adaptador e ele não aceita modos novos; o teto " +
                 "dele não muda por programa.",
-            ConnectionKind.SemFio =>
+            ConnectionType.SemFio =>
                 "Tela sem fio: a frequência depende do Wi-Fi e do receptor, não dá para destravar.",
-            ConnectionKind.Virtual =>
+            ConnectionType.Virtual =>
                 "Tela virtual: não há sinal de vídeo de verdade para destravar.",
-            ConnectionKind.Interna =>
+            ConnectionType.Interna =>
                 "Tela do próprio notebook: o painel interno é ligado direto na placa e o " +
                 "DisplayOS não mexe nele, para não arriscar a única tela que sempre funciona.",
-            ConnectionKind.Vga =>
+            ConnectionType.Vga =>
                 "Conexão VGA (analógica): não vale a pena forçar frequência por ela.",
             _ => null
         };
@@ -190,9 +192,9 @@ public static class ConnectionLimits
         }
         plan.MonitorMaxHz = monitorMax;
 
-        int linkMax = TimingMath.MaxHz(oW, oH, link.MaxClockHz, TimingMath.Standard, 500);
+        int linkMax = TimingFormulas.LowestLockedRefresh(oW, oH, link.MaxClockHz, TimingFormulas.CvtRb2, 500);
         if (link.SafeClockHz > 0)
-            TimingMath.MaxHz(oW, oH, link.SafeClockHz, TimingMath.Standard, 500);
+            TimingFormulas.LowestLockedRefresh(oW, oH, link.SafeClockHz, TimingFormulas.CvtRb2, 500);
         plan.LinkMaxHz = linkMax;
 
         int target = linkMax;
@@ -233,16 +235,16 @@ public static class ConnectionLimits
                          .ToList();
         foreach (var hz in rates)
         {
-            var t = TimingMath.Standard(oW, oH, hz);
+            var t = TimingFormulas.CvtRb2(oW, oH, hz);
             // Unconfirmed HDMI has a safe clock of 340 MHz, so rates beyond it are flagged as
             // needing HDMI 2.0. DisplayPort's safe clock equals its maximum, so it is never
             // flagged.
             bool overSafe = t.PixelClockHz > link.SafeClockHz;
             bool overMonitor = monitorMax > 0 && hz > monitorMax;
             string note = overSafe
-                ? (display.Connection == ConnectionKind.Dvi ? "precisa de DVI link duplo" : "precisa de HDMI 2.0")
+                ? (display.Connection == ConnectionType.Dvi ? "precisa de DVI link duplo" : "precisa de HDMI 2.0")
                 : overMonitor ? "acima do que o monitor declara" : "dentro do que cabo e monitor aguentam";
-            plan.Candidates.Add(new TimingCandidate(hz, t, note, overSafe, overMonitor));
+            plan.Candidates.Add(new UnlockCandidate(hz, t, note, overSafe, overMonitor));
         }
         plan.Possible = plan.Candidates.Count > 0;
         plan.Reason = plan.Possible
@@ -257,9 +259,9 @@ public static class ConnectionLimits
     /// Resoluções menores, na mesma proporção da tela, que ganham taxa acima do
     /// que a resolução atual alcança.
     /// </summary>
-    public static List<(int, int, List<int>)> LowerResolutions(Display display, DisplayAdapter? adapter = null)
+    public static List<(int Width, int Height, List<int> Hz)> LowerResolutions(MonitorInfo display, AdapterInfo? adapter = null)
     {
-        var result = new List<(int, int, List<int>)>();
+        var result = new List<(int Width, int Height, List<int> Hz)>();
         // The advanced plan is used so that the monitor's declared maximum does not cap the native
         // rate these resolutions have to beat.
         var full = Plan(display, adapter, true);
@@ -275,7 +277,7 @@ public static class ConnectionLimits
             // The aspect ratio may differ by at most 3%. For example, on 2560 × 1440 (1.778), 1920
             // × 1080 passes but 1920 × 1200 (1.6, 10% off) is skipped.
             if (Math.Abs((double)width / height - aspect) / aspect > 0.03) continue;
-            int linkMax = TimingMath.MaxHz(width, height, full.Link.MaxClockHz, TimingMath.Standard, 500);
+            int linkMax = TimingFormulas.LowestLockedRefresh(width, height, full.Link.MaxClockHz, TimingFormulas.CvtRb2, 500);
             var rates = Steps.Concat([144, 165])
                              .Distinct()
                              .Where(z => z > fullTop && z <= linkMax)
@@ -291,10 +293,10 @@ public static class ConnectionLimits
     /// Resolução do PRÓPRIO monitor, na taxa mais alta que o cabo e o monitor
     /// aceitam, para tela que não oferece a resolução nativa.
     /// </summary>
-    public static RefreshPlan FullResPlan(Display m, DisplayAdapter? adapter = null)
+    public static RefreshUnlockAnalysis FullResPlan(MonitorInfo m, AdapterInfo? adapter = null)
     {
         var pet = Plan(m, adapter, true);
-        var plan = new RefreshPlan { Link = pet.Link!, MonitorMaxHz = pet.MonitorMaxHz, Methods = pet.Methods };
+        var plan = new RefreshUnlockAnalysis { Link = pet.Link!, MonitorMaxHz = pet.MonitorMaxHz, Methods = pet.Methods };
         var nat = m.Edid is { Valid: true } e ? e.Native : null;
         if (nat == null || nat.Width <= 0 || nat.Height <= 0)
         { plan.Reason = "O monitor não informou a resolução dele."; return plan; }
@@ -313,16 +315,16 @@ public static class ConnectionLimits
                                                           : pet.Reason; return plan; }
         foreach (var hz in FullResSteps.Where(z => z <= top).OrderByDescending(z => z))
         {
-            var t = TimingMath.Standard(nat.Width, nat.Height, hz);
+            var t = TimingFormulas.CvtRb2(nat.Width, nat.Height, hz);
             if (t.PixelClockHz <= pet.Link.MaxClockHz)
             {
                 // A non-null native mode implies the EDID was valid, so Edid is non-null here.
                 bool below = m.Edid!.MinVHz > 0 && hz < m.Edid.MinVHz;
-                plan.Candidates.Add(new TimingCandidate(hz, t, below ? "abaixo do mínimo que o monitor declara" : "resolução do monitor", t.PixelClockHz > pet.Link.SafeClockHz, below));
+                plan.Candidates.Add(new UnlockCandidate(hz, t, below ? "abaixo do mínimo que o monitor declara" : "resolução do monitor", t.PixelClockHz > pet.Link.SafeClockHz, below));
             }
         }
-        plan.LinkMaxHz = TimingMath.MaxHz(nat.Width, nat.Height, pet.Link.MaxClockHz,
-                                   TimingMath.Standard, 500);
+        plan.LinkMaxHz = TimingFormulas.LowestLockedRefresh(nat.Width, nat.Height, pet.Link.MaxClockHz,
+                                   TimingFormulas.CvtRb2, 500);
         plan.Possible = plan.Candidates.Count > 0;
         plan.Reason = plan.Possible
             ? $"Testa {nat.Width} × {nat.Height} a " +
@@ -336,24 +338,24 @@ public static class ConnectionLimits
     /// Frequências acima do que o Windows já oferece numa resolução escolhida,
     /// até o que o cabo aguenta.
     /// </summary>
-    public static RefreshPlan PlanAtResolution(Display m, DisplayAdapter? adapter, int targetWidth, int targetHeight, int maxHz)
+    public static RefreshUnlockAnalysis PlanAtResolution(MonitorInfo m, AdapterInfo? adapter, int targetWidth, int targetHeight, int maxHz)
     {
-        var plan = new RefreshPlan { Width = targetWidth, Height = targetHeight };
+        var plan = new RefreshUnlockAnalysis { Width = targetWidth, Height = targetHeight };
         var full = Plan(m, adapter, true);
         plan.Link = full.Link;
         plan.MonitorMaxHz = full.MonitorMaxHz;
         plan.CurrentMaxHz = m.ListedModes(targetWidth, targetHeight).DefaultIfEmpty(0).Max();
         if (full.Link is not { MaxClockHz: > 0 })
         { plan.Reason = full.Reason; return plan; }
-        plan.LinkMaxHz = TimingMath.MaxHz(targetWidth, targetHeight, full.Link.MaxClockHz, TimingMath.Standard, 500);
+        plan.LinkMaxHz = TimingFormulas.LowestLockedRefresh(targetWidth, targetHeight, full.Link.MaxClockHz, TimingFormulas.CvtRb2, 500);
         // maxHz joins the step list and can repeat one of the steps, hence Distinct. A rate must
         // beat both the rate listed at this resolution and the native one. At most three are kept.
         foreach (var hz in Steps.Concat([maxHz])
             .Where(z => z <= maxHz && z > Math.Max(plan.CurrentMaxHz, full.CurrentMaxHz) && z <= plan.LinkMaxHz)
             .Distinct().OrderByDescending(z => z).Take(3))
         {
-            var t = TimingMath.Standard(targetWidth, targetHeight, hz);
-            plan.Candidates.Add(new TimingCandidate(hz, t, "resolução menor", t.PixelClockHz > full.Link.SafeClockHz, full.MonitorMaxHz > 0 && hz > full.MonitorMaxHz));
+            var t = TimingFormulas.CvtRb2(targetWidth, targetHeight, hz);
+            plan.Candidates.Add(new UnlockCandidate(hz, t, "resolução menor", t.PixelClockHz > full.Link.SafeClockHz, full.MonitorMaxHz > 0 && hz > full.MonitorMaxHz));
         }
         plan.Possible = plan.Candidates.Count > 0;
         plan.Methods = MethodsFor(DetectVendor(adapter?.Name ?? m.AdapterName));
@@ -366,10 +368,10 @@ public static class ConnectionLimits
     /// <param name="overLimit">
     /// Aceita passar até 4% do clock nominal do cabo em troca de instabilidade.
     /// </param>
-    public static RefreshPlan ExtremePlan(Display display, DisplayAdapter? adapter, bool overLimit)
+    public static RefreshUnlockAnalysis ExtremePlan(MonitorInfo display, AdapterInfo? adapter, bool overLimit)
     {
         var normal = Plan(display, adapter, true);
-        var plan = new RefreshPlan
+        var plan = new RefreshUnlockAnalysis
         {
             Width = normal.Width, Height = normal.Height, CurrentMaxHz = normal.CurrentMaxHz,
             MonitorMaxHz = normal.MonitorMaxHz, Link = normal.Link, LinkMaxHz = normal.LinkMaxHz
@@ -380,11 +382,11 @@ public static class ConnectionLimits
 
         switch (display.Connection)
         {
-            case ConnectionKind.Hdmi:
-            case ConnectionKind.Dvi:
+            case ConnectionType.Hdmi:
+            case ConnectionType.Dvi:
                 // DVI goes straight on. HDMI must first have been confirmed as 2.0 by a live clock
                 // above 340 MHz.
-                if (display.Connection == ConnectionKind.Hdmi && link.Certeza != Certainty.Confirmado)
+                if (display.Connection == ConnectionType.Hdmi && link.Certeza != Certainty.Confirmado)
                 {
                     plan.Reason = "Primeiro destrave pelo modo normal: o Modo extremo só aperta " +
                                   "o sinal depois que a porta já mostrou que é HDMI 2.0 " +
@@ -395,10 +397,10 @@ public static class ConnectionLimits
                 // The optional 4% stretch is still clipped to what an EDID descriptor can hold.
                 long limit = Math.Min(overLimit ? (long)(link.MaxClockHz * ExtremeOverLimit) : link.MaxClockHz,
                                       655_350_000);
-                int tightMax = TimingMath.MaxHz(width, height, limit,
-                    (w, h, hz) => TimingMath.Reduced(w, h, hz, true), 240);
-                int looseMax = TimingMath.MaxHz(width, height, limit,
-                    (w, h, hz) => TimingMath.Reduced(w, h, hz, false), 240);
+                int tightMax = TimingFormulas.LowestLockedRefresh(width, height, limit,
+                    (w, h, hz) => TimingFormulas.ReducedBlankingV1(w, h, hz, true), 240);
+                int looseMax = TimingFormulas.LowestLockedRefresh(width, height, limit,
+                    (w, h, hz) => TimingFormulas.ReducedBlankingV1(w, h, hz, false), 240);
                 // Extreme rates must beat both what Windows lists and the best rate the normal
                 // plan offered.
                 int floor = Math.Max(plan.CurrentMaxHz, normal.Possible ? normal.Candidates[0].Hz : 0);
@@ -424,8 +426,8 @@ public static class ConnectionLimits
                 {
                     DisplayTiming[] options =
                     [
-                        TimingMath.Reduced(width, height, hz, false),
-                        TimingMath.Reduced(width, height, hz, true)
+                        TimingFormulas.ReducedBlankingV1(width, height, hz, false),
+                        TimingFormulas.ReducedBlankingV1(width, height, hz, true)
                     ];
                     long safe = link.SafeClockHz > 0 ? link.SafeClockHz : link.MaxClockHz;
                     // The loose timing is preferred whenever it stays within the safe clock.
@@ -437,7 +439,7 @@ public static class ConnectionLimits
                     // do cabo".
                     string excess = degraded ? $", {(t.PixelClockHz / (double)safe - 1) * 100:0.#}% acima do teto do cabo" : "";
                     string formula = t.Formula.ToLowerInvariant() + excess;
-                    plan.Candidates.Add(new TimingCandidate(hz, t, formula, degraded, plan.MonitorMaxHz > 0 && hz > plan.MonitorMaxHz));
+                    plan.Candidates.Add(new UnlockCandidate(hz, t, formula, degraded, plan.MonitorMaxHz > 0 && hz > plan.MonitorMaxHz));
                 }
                 plan.Possible = plan.Candidates.Count > 0;
                 plan.Methods = MethodsFor(DetectVendor(adapter?.Name ?? display.AdapterName));
