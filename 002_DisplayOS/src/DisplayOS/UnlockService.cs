@@ -6,38 +6,44 @@ using System.Threading;
 using System.Threading.Tasks;
 using DisplayOS.App.Native;
 using DisplayOS.Core;
+using DisplayOS.Core.Monitors;
+using DisplayOS.Core.Plataforma;
+using DisplayOS.Core.Unlock;
+using ObfUB;
+using OblaLin;
+using ObfLa;
 
 namespace DisplayOS;
 
 /// <summary>
 /// Desbloqueio de frequência por monitor, com a mesma escada de métodos do laboratório.
 /// </summary>
-sealed class UnlockService(OsCore core)
+sealed class UnlockService(AppCore core)
 {
-    readonly OsCore _core = core;
-    ActivityLog Log => _core.Log;
+    readonly AppCore _core = core;
+    AppLog Log => _core.Log;
 
     /// <summary>Instala <paramref name="timing"/> pelo método <paramref name="m"/>; devolve o erro ou null.</summary>
-    async Task<string?> BuildAndInstall(Lab.UnlockMethod m, OsCore.Monitor v, DisplayTiming timing, byte[]? edid, EdidOverride.Session? admin)
+    async Task<string?> BuildAndInstall(UnlockMethod m, MonitorInfo v, DisplayTiming timing, byte[]? edid, EdidOverride.Session? admin)
     {
         // BlockAsync returning null means the attempt may go on. Any text it returns is the
         // refusal reason.
-        if (!_core.License.IsAllowed("destravar", v.Id))
+        if (!_core.License.HasGrant("destravar", v.Id))
         {
-            var license = await _core.License.BlockAsync("destravar", v.Id);
+            var license = await _core.License.AuthorizeAsync("destravar", v.Id);
             if (license != null) return license;
         }
 
         switch (m)
         {
-            case Lab.UnlockMethod.NvApi:
-                return await Task.Run(() => Nvapi.Available ? Nvapi.Apply(v.GdiName, timing)
+            case UnlockMethod.Nvidia:
+                return await Task.Run(() => Nvapi.Available ? Nvapi.Try(v.GdiName, timing)
                     : "Driver NVIDIA não encontrado.");
 
-            case Lab.UnlockMethod.Igcl:
-                return await Task.Run(() => IgclModes.Apply(v.GdiName, timing));
+            case UnlockMethod.Amd:
+                return await Task.Run(() => Adl.Apply(v.GdiName, timing));
 
-            case Lab.UnlockMethod.UserEdid:
+            case UnlockMethod.Intel:
                 // O EDID no registro do Windows tem prioridade sobre a ferramenta da Intel.
                 if (edid == null) return "Sem o EDID do monitor não dá para usar a ferramenta da Intel.";
                 // An override already in the registry would take precedence over the Intel tool,
@@ -53,7 +59,7 @@ sealed class UnlockService(OsCore core)
                 var path = EdidOverride.PathOf(v.Id);
                 if (path == null) return "Não achei este monitor no registro do Windows.";
                 var (nb, eb) = BuildWithLearnedModes(edid, v, m, timing);
-                return eb ?? await admin.InstallAsync(path, nb!);
+                return eb ?? await admin.Apply(path, nb!);
         }
     }
 
@@ -62,31 +68,31 @@ sealed class UnlockService(OsCore core)
     /// resoluções e, por fim, o modo novo. Se a frequência nova não couber junto, o
     /// motivo vai para esta mesma tentativa.
     /// </summary>
-    (byte[]? Edid, string? Error) BuildWithLearnedModes(byte[] edid, OsCore.Monitor v, Lab.UnlockMethod m,
+    (byte[]? Edid, string? Error) BuildWithLearnedModes(byte[] edid, MonitorInfo v, UnlockMethod m,
         DisplayTiming atual)
     {
         var edidAtual = edid;
         // Only records on the same monitor by the same method at other resolutions are re-added.
         // The record at this resolution is left out because the new timing takes its place, with
         // the new mode added last. One learned mode that no longer fits fails the whole attempt.
-        foreach (var o in _core.Store.Load().Where(o => o.MonitorId == v.Id && o.Method == m
+        foreach (var o in _core.Store.LoadUnlocks().Where(o => o.MonitorId == v.Id && o.Method == m
             && o.Timing != null
             && (o.Width != atual.HActive || o.Height != atual.VActive)))
         {
-            var (built, error) = Edid.WithExtraPreferred(edidAtual, o.Timing!);
+            var (built, error) = EdidEditor.AddMode(edidAtual, o.Timing!);
             if (error != null)
                 return (null, $"Não coube junto com o modo de {o.Hz} Hz já destravado: {error}");
             edidAtual = built!;
         }
-        return Edid.WithExtraPreferred(edidAtual, atual);
+        return EdidEditor.AddMode(edidAtual, atual);
     }
 
     /// <param name="edid">EDID já lido do monitor; se faltar, é lido de novo.</param>
-    async Task<string?> DiscardAsync(Lab.UnlockMethod m, OsCore.Monitor v, DisplayTiming timing, EdidOverride.Session? admin, byte[]? edid = null, bool revertTest = true)
+    async Task<string?> DiscardAsync(UnlockMethod m, MonitorInfo v, DisplayTiming timing, EdidOverride.Session? admin, byte[]? edid = null, bool revertTest = true)
     {
         var det = m switch
         {
-            Lab.UnlockMethod.NvApi => await Task.Run(() =>
+            UnlockMethod.Nvidia => await Task.Run(() =>
             {
                 // During a test the pending mode is reverted and then deleted, and the delete
                 // result is ignored. Stale cleanup passes revertTest false and gets the delete
@@ -94,8 +100,8 @@ sealed class UnlockService(OsCore core)
                 if (revertTest) { Nvapi.Revert(v.GdiName); Nvapi.Delete(v.GdiName, timing); return null; }
                 return Nvapi.Delete(v.GdiName, timing);
             }),
-            Lab.UnlockMethod.Igcl => await Task.Run(() => IgclModes.Remove(v.GdiName, timing)),
-            Lab.UnlockMethod.UserEdid => await Task.Run(() => RestoreExtraAndInstall(v, edid, null)),
+            UnlockMethod.Amd => await Task.Run(() => Adl.Remove(v.GdiName, timing)),
+            UnlockMethod.Intel => await Task.Run(() => RestoreExtraAndInstall(v, edid, null)),
             _ => admin != null && EdidOverride.PathOf(v.Id) is { } path
                 ? await admin.Discard(path)
                 : "sem sessão de administrador",
@@ -109,10 +115,10 @@ sealed class UnlockService(OsCore core)
     /// as outras frequências ainda destravadas. <paramref name="leaving"/> marca, dentre as
     /// gravadas, as que estão saindo.
     /// </summary>
-    string? RestoreExtraAndInstall(OsCore.Monitor m, byte[]? edid, Func<Lab.Record, bool>? leaving)
+    string? RestoreExtraAndInstall(MonitorInfo m, byte[]? edid, Func<UnlockRecord, bool>? leaving)
     {
-        var keep = _core.Store.Load()
-            .Where(o => o.MonitorId == m.Id && o.Method == Lab.UnlockMethod.UserEdid && o.Timing != null
+        var keep = _core.Store.LoadUnlocks()
+            .Where(o => o.MonitorId == m.Id && o.Method == UnlockMethod.Intel && o.Timing != null
                      && (leaving == null || !leaving(o))).ToList();
         // An EDID passed in avoids rereading the registry.
         edid ??= _core.Displays.ReadEdidBytes(m.Id);
@@ -122,7 +128,7 @@ sealed class UnlockService(OsCore core)
         var nb = edid;
         foreach (var o in keep)
         {
-            var (built, e) = Edid.WithExtraPreferred(nb!, o.Timing!);
+            var (built, e) = EdidEditor.AddMode(nb!, o.Timing!);
             // If any kept mode no longer fits, everything is undone rather than installing a
             // partial set.
             if (e != null) return Igcl.Undo(m.TargetId);
@@ -131,7 +137,7 @@ sealed class UnlockService(OsCore core)
         return Igcl.Override(m.TargetId, nb!);
     }
 
-    static int? GrantedHz(OsCore.Monitor? m, int w, int h, int hz)
+    static int? GrantedHz(MonitorInfo? m, int w, int h, int hz)
     {
         // Either orientation is accepted, so rotated monitors that list height × width still
         // match. The Hz must match exactly.
@@ -143,11 +149,11 @@ sealed class UnlockService(OsCore core)
     /// Tenta destravar a maior frequência acima da atual. Para na primeira
     /// que você confirma.
     /// </summary>
-    public async Task<Outcome> UnlockAsync(OsCore.Monitor v, Lab.Plan plan, Action<string> status)
+    public async Task<Outcome> UnlockAsync(MonitorInfo v, RefreshUnlockAnalysis plan, Action<string> status)
     {
-        if (!_core.License.IsAllowed("destravar", v.Id))
+        if (!_core.License.HasGrant("destravar", v.Id))
         {
-            var license = await _core.License.BlockAsync("destravar", v.Id);
+            var license = await _core.License.AuthorizeAsync("destravar", v.Id);
             if (license != null) return new(false, license, null);
         }
         // This can be null, and only the EDID-based methods fail because of it.
@@ -155,9 +161,9 @@ sealed class UnlockService(OsCore core)
         // Captura das telas para voltar quando nada ficar.
         var before = _core.Displays.Snapshot();
         var beforeHz = plan.CurrentMaxHz;
-        var failed = new HashSet<Lab.UnlockMethod>();
+        var failed = new HashSet<UnlockMethod>();
         var declined = false; // o driver chegou a oferecer e você disse "não"
-        var methodAttempts = new Dictionary<Lab.UnlockMethod, string>();
+        var methodAttempts = new Dictionary<UnlockMethod, string>();
         // The session is started lazily the first time EdidOverride comes up and is disposed in
         // the outer finally.
         EdidOverride.Session? admin = null; // uma UAC para o teste inteiro
@@ -171,7 +177,7 @@ sealed class UnlockService(OsCore core)
                 foreach (var method in plan.Methods)
                 {
                     if (failed.Contains(method)) continue;
-                    if (method == Lab.UnlockMethod.EdidOverride && admin == null)
+                    if (method == UnlockMethod.EdidOverride && admin == null)
                     {
                         status("Pedindo permissão de administrador ao Windows (uma vez para o teste inteiro)…");
                         var (s, adminError) = await EdidOverride.Session.StartAsync(Log);
@@ -183,22 +189,22 @@ sealed class UnlockService(OsCore core)
                             Log.Info("Universal: " + adminError); continue;
                         }
                     }
-                    status($"Testando {cand.Hz} Hz pelo método {Lab.Methods.Label(method)}…");
+                    status($"Testando {cand.Hz} Hz pelo método {ConnectionLimits.MethodLabel(method)}…");
                     Log.Info($"Destravar {v.Name}: {cand.Timing} por {method}");
                     var installed = false; // só cabe restaurar se algo foi alterado de fato
                     var kept = false;
                     var refused = false; // o driver não ofereceu o modo depois de instalar
                     var applyErr = false; // a troca das telas falhou neste Hz
                     // Registra cada tentativa no laboratório.
-                    void Record(Lab.Level lv, string det, DisplayOS.App.Native.VBlankResult? meas = null)
+                    void Record(TestOutcome lv, string det, DisplayOS.App.Native.VBlankResult? meas = null)
                     {
                         try
                         {
-                            _core.Store.Record(new Lab.Attempt
+                            _core.Store.AddLab(new LabTestResult
                             {
                                 MonitorId = v.Id, Monitor = v.Name,
                                 Gpu = adapter?.Name ?? v.AdapterName, Driver = adapter?.DriverVersion,
-                                Connection = OsCore.ConnLabel(v.Connection),
+                                Connection = VideoPortDiagnostics.Describe(v.Connection),
                                 Width = plan.Width, Height = plan.Height,
                                 Hz = cand.Hz, ClockMHz = (int)Math.Round(cand.Timing.PixelClockHz / 1e6),
                                 Method = method, Outcome = lv, Detail = det,
@@ -215,11 +221,11 @@ sealed class UnlockService(OsCore core)
                         {
                             Log.Info($"  método {method} não serviu: {err}");
                             methodAttempts[method] = err;
-                            Record(Lab.Level.Failed, err);
+                            Record(TestOutcome.MetodoFalhou, err);
                             // An override error that asks for a restart has still written to the
                             // registry, so installed is set. The finally block then discards it
                             // even though the method counts as failed.
-                            if (method == Lab.UnlockMethod.EdidOverride && err.Contains("reiniciar o computador"))
+                            if (method == UnlockMethod.EdidOverride && err.Contains("reiniciar o computador"))
                                 installed = true; // gravou no caminho do filtro; volta com Discard
                             failed.Add(method);
                             continue;
@@ -228,7 +234,7 @@ sealed class UnlockService(OsCore core)
 
                         // The NVIDIA mode stays pending until confirmed. A save error after
                         // confirmation counts as a failure and reverts it.
-                        if (method == Lab.UnlockMethod.NvApi)
+                        if (method == UnlockMethod.Nvidia)
                         {
                             // O modo fica em teste no driver; só é gravado depois da confirmação.
                             try { kept = await _core.Confirmer(_core.Settings.RevertSeconds, [], $"Destravar {cand.Hz} Hz"); }
@@ -236,7 +242,7 @@ sealed class UnlockService(OsCore core)
                             if (kept)
                             {
                                 var e = Nvapi.Save(v.GdiName);
-                                if (e != null) { Log.Info("  " + e); kept = false; failed.Add(method); methodAttempts[method] = "a NVIDIA não gravou o modo: " + e; Record(Lab.Level.Failed, methodAttempts[method]); }
+                                if (e != null) { Log.Info("  " + e); kept = false; failed.Add(method); methodAttempts[method] = "a NVIDIA não gravou o modo: " + e; Record(TestOutcome.MetodoFalhou, methodAttempts[method]); }
                             }
                             if (!kept) await Task.Run(() => Nvapi.Revert(v.GdiName));
                         }
@@ -250,7 +256,7 @@ sealed class UnlockService(OsCore core)
                                 Log.Info($"  o driver não ofereceu {cand.Hz} Hz depois de instalar por {method}");
                                 refused = true;
                                 methodAttempts[method] = $"o driver de vídeo recusou {plan.Width} × {plan.Height} a {cand.Hz} Hz";
-                                Record(Lab.Level.Refused, "o modo foi instalado, mas o driver não ofereceu a frequência");
+                                Record(TestOutcome.RecusadoPeloDriver, "o modo foi instalado, mas o driver não ofereceu a frequência");
                                 // A refusal is not added to failed, so this method is tried again
                                 // on lower candidates. The finally block still discards what was
                                 // installed.
@@ -258,7 +264,7 @@ sealed class UnlockService(OsCore core)
                             }
                             var cur = _core.Displays.Snapshot();
                             var d0 = cur.FirstOrDefault(x => x.MonitorId == v.Id);
-                            if (d0 == null) { failed.Add(method); methodAttempts[method] = "a tela sumiu da lista do Windows durante o teste"; Record(Lab.Level.Error, methodAttempts[method]); continue; }
+                            if (d0 == null) { failed.Add(method); methodAttempts[method] = "a tela sumiu da lista do Windows durante o teste"; Record(TestOutcome.Erro, methodAttempts[method]); continue; }
                             // This edits the snapshot entry in place, so cur carries the new rate
                             // to SetHz.
                             d0.Hz = granted.Value;
@@ -271,30 +277,30 @@ sealed class UnlockService(OsCore core)
                             // MosaicFix is applied only when the resolution itself changes.
                             var mudouCanal = d0.Width != dw || d0.Height != dh;
                             d0.Width = dw; d0.Height = dh;
-                            kept = await _core.SetHz(mudouCanal ? Projector.MosaicFix(cur) : cur, $"Destravar {granted} Hz", before);
+                            kept = await _core.ApplyDisplaysAsync(mudouCanal ? T028.M0042(cur) : cur, $"Destravar {granted} Hz", before);
                             // kept can be false with no apply error, which is treated below as a
                             // decline. applyErr is set only when the core reports an error.
                             if (!kept && _core.LastApplyError is { } applyTest)
                             {
                                 applyErr = true;
                                 methodAttempts[method] = applyTest;
-                                Record(Lab.Level.Error, applyTest);
+                                Record(TestOutcome.Erro, applyTest);
                             }
                         }
                         if (kept)
                         {
                             // The registry override is committed only after confirmation. A commit
                             // error continues, and the finally block discards it.
-                            if (method == Lab.UnlockMethod.EdidOverride && admin != null)
+                            if (method == UnlockMethod.EdidOverride && admin != null)
                             {
                                 var apath = EdidOverride.PathOf(v.Id);
                                 string? cerr = null;
                                 try { if (apath != null) cerr = await admin.Commit(apath); }
                                 catch (Exception ce) { cerr = ce.Message; }
                                 if (cerr != null)
-                                { kept = false; failed.Add(method); methodAttempts[method] = "não consegui gravar o modo de vez: " + cerr; Record(Lab.Level.Failed, methodAttempts[method]); continue; }
+                                { kept = false; failed.Add(method); methodAttempts[method] = "não consegui gravar o modo de vez: " + cerr; Record(TestOutcome.MetodoFalhou, methodAttempts[method]); continue; }
                             }
-                            Lab.Record? rec = null;
+                            UnlockRecord? rec = null;
                             string? saveErr = null;
                             // A storage error doesn't undo the confirmed mode. The message only
                             // warns that it can't be undone from the record.
@@ -321,7 +327,7 @@ sealed class UnlockService(OsCore core)
                             var ok2 = meas != null && meas.Ok
                                 ? $"confirmado por você; medido {meas.Hz:0.00} Hz"
                                 : "confirmado por você";
-                            Record(Lab.Level.Ok, ok2, meas);
+                            Record(TestOutcome.Aceito, ok2, meas);
                             Log.Info($"Destravado: {v.Name} em {cand.Hz} Hz por {method}");
                             var sub = $"{v.Name} agora está em {cand.Hz} Hz (antes: {beforeHz} Hz).";
                             if (beforeHz == 0)
@@ -339,7 +345,7 @@ sealed class UnlockService(OsCore core)
                         Log.Error($"Destravar {cand.Hz} Hz por {method}", ex);
                         failed.Add(method);
                         methodAttempts[method] = ex.Message;
-                        Record(Lab.Level.Error, ex.Message);
+                        Record(TestOutcome.Erro, ex.Message);
                     }
                     finally
                     {
@@ -360,7 +366,7 @@ sealed class UnlockService(OsCore core)
                     if (installed && !kept && !failed.Contains(method) && !refused && !applyErr)
                     {
                         declined = true;
-                        Record(Lab.Level.Declined, "a tela ligou, mas não houve confirmação: voltou sozinha");
+                        Record(TestOutcome.Revertido, "a tela ligou, mas não houve confirmação: voltou sozinha");
                         status($"{cand.Hz} Hz não ficou. Desfeito, tentando um valor menor…");
                         // A decline skips the remaining methods for this rate and moves on to the
                         // next candidate.
@@ -375,7 +381,7 @@ sealed class UnlockService(OsCore core)
         // Rede de segurança para todo caminho de término: volta às telas de antes.
         try { _core.Displays.Apply(before); }
         catch { }
-        var lines = string.Join("\n", plan.Methods.Where(methodAttempts.ContainsKey).Select(m => $"• {Lab.Methods.Label(m)}: {methodAttempts[m]}"));
+        var lines = string.Join("\n", plan.Methods.Where(methodAttempts.ContainsKey).Select(m => $"• {ConnectionLimits.MethodLabel(m)}: {methodAttempts[m]}"));
         // The non-short-circuit | still gives the generic message. A single decline anywhere
         // selects it, even if other methods left reasons.
         var msg = methodAttempts.Count <= 0 | declined
@@ -385,21 +391,21 @@ sealed class UnlockService(OsCore core)
         return new(false, msg, null);
     }
 
-    async Task<Lab.Record> GrantAsync(OsCore.Monitor v, Lab.UnlockMethod m, Lab.Candidate cand, Lab.Plan plan, int before, EdidOverride.Session? admin)
+    async Task<UnlockRecord> GrantAsync(MonitorInfo v, UnlockMethod m, UnlockCandidate cand, RefreshUnlockAnalysis plan, int before, EdidOverride.Session? admin)
     {
-        var rec = new Lab.Record
+        var rec = new UnlockRecord
         {
             MonitorId = v.Id, Name = v.Name, TargetId = v.TargetId, GdiName = v.GdiName,
             Method = m, Hz = cand.Hz,
             Width = plan.Width, Height = plan.Height, BeforeHz = before,
             Timing = cand.Timing,
         };
-        var all = _core.Store.Load();
+        var all = _core.Store.LoadUnlocks();
         // Only NvApi and Igcl keep per-mode entries in the driver, so older rates at this
         // resolution are deleted there. The EDID methods rewrite the whole EDID and need no
         // separate removal.
         var stale = all.Where(o => o.MonitorId == v.Id && o.Method == m
-            && m is not (Lab.UnlockMethod.UserEdid or Lab.UnlockMethod.EdidOverride)
+            && m is not (UnlockMethod.Intel or UnlockMethod.EdidOverride)
             && o.Timing != null && o.Width == plan.Width && o.Height == plan.Height && o.Hz != cand.Hz);
         foreach (var o in stale.ToList())
             {
@@ -409,12 +415,12 @@ sealed class UnlockService(OsCore core)
         // at most one record.
         all.RemoveAll(x => x.MonitorId == v.Id && x.Method == m && x.Width == plan.Width && x.Height == plan.Height);
         all.Add(rec);
-        _core.Store.Save(all);
+        _core.Store.SaveUnlocks(all);
         return rec;
     }
 
     /// <summary>Desfaz um modo destravado; o registro só sai depois que o Windows aceitar.</summary>
-    public async Task<string?> RollbackAsync(Lab.Record r)
+    public async Task<string?> RollbackAsync(UnlockRecord r)
     {
         var m = _core.Displays.GetMonitors().FirstOrDefault(x => x.Id == r.MonitorId);
         // Antes de desfazer, a tela volta ao maior modo dentro da frequência original.
@@ -436,13 +442,13 @@ sealed class UnlockService(OsCore core)
                     d0.Width = rot90 ? best.Height : best.Width;
                     d0.Height = rot90 ? best.Width : best.Height;
                     d0.Hz = best.Hz;
-                    _core.Displays.Apply(Projector.MosaicFix(cur));
+                    _core.Displays.Apply(T028.M0042(cur));
                 }
             }
         }
 
         string? det;
-        if (r.Method == Lab.UnlockMethod.EdidOverride)
+        if (r.Method == UnlockMethod.EdidOverride)
         {
             var path = EdidOverride.PathOf(r.MonitorId);
             if (path == null)
@@ -469,12 +475,12 @@ sealed class UnlockService(OsCore core)
             if (m == null)
             {
                 // The saved GDI name and target id stand in for a monitor Windows no longer lists.
-                m = new OsCore.Monitor { Id = r.MonitorId, GdiName = r.GdiName!, TargetId = r.TargetId! };
+                m = new MonitorInfo { Id = r.MonitorId, GdiName = r.GdiName!, TargetId = r.TargetId! };
             }
             det = r.Method switch
             {
-                Lab.UnlockMethod.NvApi => await Task.Run(() => Nvapi.Delete(m.GdiName, r.Timing!)),
-                Lab.UnlockMethod.Igcl => await Task.Run(() => IgclModes.Remove(m.GdiName, r.Timing!)),
+                UnlockMethod.Nvidia => await Task.Run(() => Nvapi.Delete(m.GdiName, r.Timing!)),
+                UnlockMethod.Amd => await Task.Run(() => Adl.Remove(m.GdiName, r.Timing!)),
                 _ => await Task.Run(() => RestoreExtraAndInstall(m, null, e => e.Width == r.Width && e.Height == r.Height)),
             };
         }
@@ -485,12 +491,12 @@ sealed class UnlockService(OsCore core)
             return $"Não consegui desfazer \"{r.Name}\": {det} O registro foi mantido para tentar de novo.";
         }
         // Só remove o registro depois que o Windows aceitou o desfazer.
-        var all = _core.Store.Load();
+        var all = _core.Store.LoadUnlocks();
         // A registry restore removes the whole override, so every EdidOverride record for the
         // monitor goes regardless of resolution. The count then chooses between the single-mode
         // and all-modes message.
-        var left = all.RemoveAll(x => x.MonitorId == r.MonitorId && x.Method == r.Method && (r.Method == Lab.UnlockMethod.EdidOverride || x.Width == r.Width && x.Height == r.Height));
-        _core.Store.Save(all);
+        var left = all.RemoveAll(x => x.MonitorId == r.MonitorId && x.Method == r.Method && (r.Method == UnlockMethod.EdidOverride || x.Width == r.Width && x.Height == r.Height));
+        _core.Store.SaveUnlocks(all);
         return left <= 1
             ? $"{r.Name}: modo de {r.Hz} Hz removido; a tela voltou para {r.BeforeHz} Hz."
             : $"{r.Name}: os {left} modos criados pelo DisplayOS foram removidos; o monitor voltou ao original.";
@@ -499,5 +505,5 @@ sealed class UnlockService(OsCore core)
     /// <summary>
     /// Record is set only on success.
     /// </summary>
-    public sealed record Outcome(bool Success, string Message, Lab.Record? Record);
+    public sealed record Outcome(bool Success, string Message, UnlockRecord? Record);
 }

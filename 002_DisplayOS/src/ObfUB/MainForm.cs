@@ -1,4 +1,7 @@
 using OblaLin;
+using System.Windows.Forms;
+using DisplayOS.App;
+using DisplayOS.Core;
 using System.Drawing;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -140,7 +143,7 @@ internal sealed class MainForm : Form
             // Read before VerifyAsync so the warning is shown only when the license goes from
             // active or expired to neither. It is not repeated on every check.
             var hadValidLicense = _core.License.Active || _core.License.Expired;
-            var expiredMessage = await _core.License.VerifyAsync(false);
+            var expiredMessage = await _core.License.RenewAsync(false);
             if (hadValidLicense && !_core.License.Active && !_core.License.Expired && expiredMessage is not null)
                 Ev("toast", new { text = expiredMessage, kind = "warn" });
             Ev("refresh");
@@ -366,7 +369,7 @@ internal sealed class MainForm : Form
         }
         if (_core.Profiles.Count > 0) menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("Voltar telas (emergência)", null, (_, _) =>
-            _tray.ShowBalloonTip(3000, "DisplayOS", _core.Emergency(), ToolTipIcon.None));
+            _tray.ShowBalloonTip(3000, "DisplayOS", _core.RestoreLastConfirmed(), ToolTipIcon.None));
         menu.Items.Add("Sair", null, (_, _) =>
         {
             if (!Quit())
@@ -457,7 +460,7 @@ internal sealed class MainForm : Form
         {
             if (id == EmergencyId)  // Ctrl+Alt+Shift+R → emergência imediata
             {
-                var a = _core.Emergency();
+                var a = _core.RestoreLastConfirmed();
                 _tray.ShowBalloonTip(3000, "DisplayOS", a, ToolTipIcon.None);
                 Ev("toast", new { text = a });
                 return;
@@ -501,7 +504,7 @@ internal sealed class MainForm : Form
     {
         if (Busy) return false;
         // An unconfirmed layout is reverted rather than left in place after the app exits.
-        if (_core.ApplyPending) _core.Revert();
+        if (_core.ApplyPending) _core.RevertUnconfirmedChange();
         // This makes OnFormClosing close for real instead of hiding to the tray.
         _quitting = true;
         Close();
@@ -527,7 +530,7 @@ internal sealed class MainForm : Form
             _tray.ShowBalloonTip(2500, "DisplayOS", "Continua rodando na bandeja. Os atalhos seguem funcionando.", ToolTipIcon.None);
             return;
         }
-        if (_core.ApplyPending) _core.Revert();
+        if (_core.ApplyPending) _core.RevertUnconfirmedChange();
         // Hotkeys are unregistered while the handle still exists.
         for (var n = 1; n <= 9; n++) Win32.UnregisterHotKey(Handle, n);
         Win32.UnregisterHotKey(Handle, EmergencyId);

@@ -8,6 +8,11 @@ using ObfLa;
 using DisplayOS.App.Native;
 using System.Windows.Forms;
 using OblaLin;
+using DisplayOS.Core;
+using DisplayOS.Core.Monitors;
+using DisplayOS.Core.Plataforma;
+using DisplayOS.Core.Unlock;
+using DisplayOS.Licensing;
 
 namespace ObfUB;
 
@@ -73,7 +78,7 @@ internal sealed class T163
                 return true;
             case "lab": return Lab();
             case "labClear":
-                _core.Store.Clear();
+                _core.Store.ClearLab();
                 return Lab();
             case "unlock": return Unlock();
             case "unlockRun": return await UnlockRun(args);
@@ -111,15 +116,15 @@ internal sealed class T163
             case "ddcAll": return await DdcAll(args);
             case "setting": return Setting(args);
             case "licenseRenew":
-                var renew = await _core.License.Revalidate(force: true);
+                var renew = await _core.License.RenewAsync(force: true);
                 // Revalidate returns null on success; any string it returns is the error shown.
                 return new { ok = renew == null, message = renew ?? "Licença confirmada.", state = State() };
             case "licenseRemove":
-                _core.License.Forget();
+                _core.License.Deactivate();
                 return State();
             case "update":
                 // A null result also clears the cached update, so "openUpdate" then returns false.
-                _update = await _core.License.CheckUpdate(Version);
+                _update = await _core.License.CheckUpdateAsync(Version);
                 return _update == null ? null : new
                 {
                     latest = _update.Latest,
@@ -135,16 +140,16 @@ internal sealed class T163
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_update.Url) { UseShellExecute = true });
                 return true;
             case "activate":
-                var act = await _core.License.Activate(Text(args, "code"));
+                var act = await _core.License.ActivateAsync(Text(args, "code"));
                 return new { ok = act == null, message = act ?? "Licença ativada. Obrigado pela compra.", state = State() };
             case "openLogs":
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(AppCore.LogDir) { UseShellExecute = true });
                 return true;
-            case "emergency": return _core.Emergency();
+            case "emergency": return _core.RestoreLastConfirmed();
             case "assistant": return AssistantState();
             case "onboardDone":
                 _core.Settings.Onboarded = true;
-                _core.Save();
+                _core.SaveSettings();
                 return true;
         }
         // Unknown or null verbs end here, and the message carries the verb.
@@ -191,7 +196,7 @@ internal sealed class T163
         id = m.Id,
         n,
         name = m.Name,
-        kind = VideoPortDiagnostics.Label(m.Connection),
+        kind = VideoPortDiagnostics.Describe(m.Connection),
         connection = m.Connection.ToString(),
         gpu = m.AdapterName,
         x = m.X,
@@ -201,7 +206,7 @@ internal sealed class T163
         hz = Math.Round(m.Hz, 2),
         primary = m.Primary,
         rotation = m.Rotation,
-        indirect = m.Connection == DisplayConnection.Indirect,
+        indirect = m.Connection == ConnectionType.UsbDisplayLink,
         signalMhz = Math.Round(m.PixelRate / 1e6)
     };
 
@@ -213,7 +218,7 @@ internal sealed class T163
     private void SetBusy(bool v)
     {
         Busy = v;
-        _shell.Push("busy", new { busy = v });
+        _shell.Ev("busy", new { busy = v });
     }
 
     private void EnsureIdle()
@@ -232,9 +237,9 @@ internal sealed class T163
             limits = mons.Select(m =>
             {
                 var ad = adapters.FirstOrDefault(x => x.Name == m.AdapterName);
-                var pl = LabMath.PlanUnlock(m, ad, false);
+                var pl = ConnectionLimits.Plan(m, ad, false);
                 // Without a known link, cap stays default, so width, height and hz go out as 0.
-                var cap = pl.Link != null ? LabMath.Grid(m, ad).FirstOrDefault() : default;
+                var cap = pl.Link != null ? ConnectionLimits.LowerResolutions(m, ad).FirstOrDefault() : default;
                 return new
                 {
                     monitor = m.Id,
@@ -258,20 +263,20 @@ internal sealed class T163
         };
     }
 
-    private static string Origin(Certeza o) => o switch
+    private static string Origin(InfoSource o) => o switch
     {
-        Certeza.Confirmed => "Windows",
-        Certeza.Inferred => "EDID do monitor",
-        Certeza.Driver => "Driver",
-        Certeza.Calculated => "Cálculo",
-        Certeza.Tested => "Teste",
+        InfoSource.Windows => "Windows",
+        InfoSource.Edid => "EDID do monitor",
+        InfoSource.Driver => "Driver",
+        InfoSource.Calculo => "Cálculo",
+        InfoSource.Teste => "Teste",
         _ => "Medição"
     };
 
     private static string Cert(Certainty c) => c switch
     {
-        Certainty.Confirmed => "confirmado",
-        Certainty.Inferred => "inferido",
+        Certainty.Confirmado => "confirmado",
+        Certainty.Inferido => "inferido",
         _ => "desconhecido"
     };
 
@@ -279,15 +284,15 @@ internal sealed class T163
     /// Monitors, adapters and the attempt log are read once, so every diagnosis in one call sees
     /// the same data.
     /// </summary>
-    private List<(MonitorInfo mon, AdapterInfo? ad, Result report)> Frozen()
+    private List<(MonitorInfo mon, AdapterInfo? ad, Diagnosis report)> Frozen()
     {
         var mons = Monitors();
         var adapters = _core.Displays.GetAdapters();
-        var logs = _core.Store.Attempts();
+        var logs = _core.Store.LoadLab();
         return mons.Select(m =>
         {
             var ad = adapters.FirstOrDefault(a => a.Name == m.AdapterName);
-            return (m, ad, Doctor.Diagnose(m, ad, logs, UsesMonitorEdid(m), null));
+            return (m, ad, LimitadorHz.Diagnosticar(m, ad, logs, UsesMonitorEdid(m), null));
         }).ToList();
     }
 
@@ -297,7 +302,7 @@ internal sealed class T163
     /// </summary>
     private bool UsesMonitorEdid(MonitorInfo m)
     {
-        try { return EdidOverride.HasOverride(m.Id) && !_core.Store.Overrides().Any(u => u.MonitorId == m.Id && u.Method == UnlockMethod.EdidEmulation); }
+        try { return EdidOverride.HasOverride(m.Id) && !_core.Store.LoadUnlocks().Any(u => u.MonitorId == m.Id && u.Method == UnlockMethod.EdidOverride); }
         catch { return false; }
     }
 
@@ -310,7 +315,7 @@ internal sealed class T163
             calibrated = UsesMonitorEdid(x.mon),
             driver = x.ad == null ? null : new { version = x.ad.DriverVersion, date = x.ad.DriverDate?.ToString("dd/MM/yyyy") },
             verdict = x.report.Verdict.ToString(),
-            verdictLabel = Doctor.VerdictLabel(x.report.Verdict),
+            verdictLabel = LimitadorHz.NomeCategoria(x.report.Verdict),
             headline = x.report.Headline,
             ceilings = x.report.Ceilings.Select(c => new
             {
@@ -323,7 +328,7 @@ internal sealed class T163
             causes = x.report.Causes.Select(c => new
             {
                 category = c.Category.ToString(),
-                categoryLabel = Doctor.VerdictLabel(c.Category),
+                categoryLabel = LimitadorHz.NomeCategoria(c.Category),
                 title = c.Title,
                 explanation = c.Explanation,
                 chance = c.Chance,
@@ -355,12 +360,12 @@ internal sealed class T163
     /// The same text is shown in the doctor view and sent to Explain. The driver part is omitted
     /// without a version, and the date is omitted without a driver date.
     /// </summary>
-    private static string ReportText(MonitorInfo m, AdapterInfo? ad, Result r)
+    private static string ReportText(MonitorInfo m, AdapterInfo? ad, Diagnosis r)
     {
         var t = new System.Text.StringBuilder();
         t.AppendLine(
-            $"Monitor: {m.Name} ({r.Width} × {r.Height}, agora {r.CurrentHz:0.##} Hz), ligado por {VideoPortDiagnostics.Label(m.Connection)} em {ad?.Name ?? m.AdapterName}{(ad?.DriverVersion == null ? "" : $", driver {ad.DriverVersion}{(ad.DriverDate == null ? "" : $" de {ad.DriverDate:dd/MM/yyyy}")}")}.");
-        t.AppendLine($"Veredito: {Doctor.VerdictLabel(r.Verdict)}. {r.Headline}");
+            $"Monitor: {m.Name} ({r.Width} × {r.Height}, agora {r.CurrentHz:0.##} Hz), ligado por {VideoPortDiagnostics.Describe(m.Connection)} em {ad?.Name ?? m.AdapterName}{(ad?.DriverVersion == null ? "" : $", driver {ad.DriverVersion}{(ad.DriverDate == null ? "" : $" de {ad.DriverDate:dd/MM/yyyy}")}")}.");
+        t.AppendLine($"Veredito: {LimitadorHz.NomeCategoria(r.Verdict)}. {r.Headline}");
         t.AppendLine("Tetos: " + string.Join("; ", r.Ceilings.Select(c => $"{c.Label} {c.Hz} Hz ({c.Detail}, {Cert(c.Certeza)}){(c.Limiting ? " [limitante]" : "")}")));
         foreach (var c in r.Causes)
             t.AppendLine(
@@ -378,27 +383,27 @@ internal sealed class T163
         // tested.
         if (one.mon == null) return new { ok = false, message = "Essa tela não está mais ligada. Atualize a página." };
         // An error is only logged here. The page gets both the text and the error.
-        var (text, err, cache) = await _core.License.Explain(ReportText(one.mon, one.ad, one.report));
+        var (text, err, cache) = await _core.License.ExplainAsync(ReportText(one.mon, one.ad, one.report));
         if (err != null) _core.Log.Info("Explicar com IA: " + err);
         return new { ok = err == null, text, error = err, cacheDays = cache };
     }
 
-    private static string Outcome(AttemptOutcome o) => o switch
+    private static string Outcome(TestOutcome o) => o switch
     {
-        AttemptOutcome.Accepted => "Aceito",
-        AttemptOutcome.DriverRejected => "Recusado pelo driver",
-        AttemptOutcome.PanelRefused => "Método não conseguiu",
-        AttemptOutcome.Reverted => "Revertido",
-        AttemptOutcome.Error => "Erro",
+        TestOutcome.Aceito => "Aceito",
+        TestOutcome.RecusadoPeloDriver => "Recusado pelo driver",
+        TestOutcome.MetodoFalhou => "Método não conseguiu",
+        TestOutcome.Revertido => "Revertido",
+        TestOutcome.Erro => "Erro",
         _ => "Medição"
     };
 
-    private static string Status(UnlockStatus s) => s switch
+    private static string Status(ModeStatus s) => s switch
     {
-        UnlockStatus.InUse => "Em uso",
-        UnlockStatus.OnDesktop => "No Windows",
-        UnlockStatus.CanUnlock => "Dá para destravar",
-        UnlockStatus.TooHighForLink => "Acima do monitor",
+        ModeStatus.Ativo => "Em uso",
+        ModeStatus.Disponivel => "No Windows",
+        ModeStatus.Destravavel => "Dá para destravar",
+        ModeStatus.AcimaDoMonitor => "Acima do monitor",
         _ => "Não cabe no cabo"
     };
 
@@ -406,7 +411,7 @@ internal sealed class T163
     {
         var mons = Monitors();
         var adapters = _core.Displays.GetAdapters();
-        var log = _core.Store.Attempts();
+        var log = _core.Store.LoadLab();
         return new
         {
             licensed = _core.License.Active,
@@ -414,7 +419,7 @@ internal sealed class T163
             {
                 var ad = adapters.FirstOrDefault(a => a.Name == m.AdapterName);
                 var cells = OblaLin.T023.M0031(m, ad, log);
-                var plan = LabMath.PlanUnlock(m, ad, false);
+                var plan = ConnectionLimits.Plan(m, ad, false);
                 return new
                 {
                     monitor = MonWire(m, i + 1),
@@ -434,11 +439,11 @@ internal sealed class T163
                             statusLabel = Status(e.Status),
                             clockMhz = e.ClockMHz,
                             result = e.LastTest?.ToString(),
-                            resultLabel = e.LastTest is AttemptOutcome rs ? Outcome(rs) : null,
+                            resultLabel = e.LastTest is TestOutcome rs ? Outcome(rs) : null,
                             when = e.LastTestAt?.ToString("dd/MM HH:mm")
                         })
                     }),
-                    modes = LabMath.Grid(m, ad).Select(x => new
+                    modes = ConnectionLimits.LowerResolutions(m, ad).Select(x => new
                     {
                         w = x.Width,
                         h = x.Height,
@@ -459,7 +464,7 @@ internal sealed class T163
                 height = a.Height,
                 hz = a.Hz,
                 clockMhz = a.ClockMHz,
-                methodLabel = a.Method is UnlockMethod m ? LabMath.MethodName(m) : null,
+                methodLabel = a.Method is UnlockMethod m ? ConnectionLimits.MethodLabel(m) : null,
                 result = a.Outcome.ToString(),
                 resultLabel = Outcome(a.Outcome),
                 detail = a.Detail,
@@ -469,11 +474,11 @@ internal sealed class T163
             }),
             counts = new
             {
-                accepted = log.Count(a => a.Outcome == AttemptOutcome.Accepted),
-                refused = log.Count(a => a.Outcome == AttemptOutcome.DriverRejected),
-                reverted = log.Count(a => a.Outcome == AttemptOutcome.Reverted),
-                other = log.Count(a => a.Outcome is AttemptOutcome.PanelRefused or AttemptOutcome.Error),
-                measured = log.Count(a => a.Outcome == AttemptOutcome.Measured)
+                accepted = log.Count(a => a.Outcome == TestOutcome.Aceito),
+                refused = log.Count(a => a.Outcome == TestOutcome.RecusadoPeloDriver),
+                reverted = log.Count(a => a.Outcome == TestOutcome.Revertido),
+                other = log.Count(a => a.Outcome is TestOutcome.MetodoFalhou or TestOutcome.Erro),
+                measured = log.Count(a => a.Outcome == TestOutcome.Medicao)
             }
         };
     }
@@ -490,7 +495,7 @@ internal sealed class T163
             monitors = mons.Select((m, i) =>
             {
                 var d = wanted.FirstOrDefault(x => x.MonitorId == m.Id);
-                var (mode, certainty) = VideoPortDiagnostics.Mode(m);
+                var (mode, certainty) = VideoPortDiagnostics.PortLimit(m);
                 var vertical = m.Vertical;
                 return new
                 {
@@ -516,7 +521,7 @@ internal sealed class T163
     {
         var mons = Monitors();
         var adapters = _core.Displays.GetAdapters();
-        var undo = _core.Store.Overrides();
+        var undo = _core.Store.LoadUnlocks();
         return new
         {
             licensed = _core.License.Active,
@@ -524,16 +529,16 @@ internal sealed class T163
             monitors = mons.Select((m, i) =>
             {
                 var ad = adapters.FirstOrDefault(a => a.Name == m.AdapterName);
-                var plan = LabMath.PlanUnlock(m, ad, false);
-                var advanced = LabMath.PlanUnlock(m, ad, true);
+                var plan = ConnectionLimits.Plan(m, ad, false);
+                var advanced = ConnectionLimits.Plan(m, ad, true);
                 // This range test depends on the declared order of DisplayConnection: every value
                 // from Internal through Virtual counts as "other", so reordering or inserting enum
                 // members changes which screens are offered an unlock.
-                var other = m.Connection is >= DisplayConnection.Internal and <= DisplayConnection.Virtual;
+                var other = m.Connection is >= ConnectionType.Interna and <= ConnectionType.Virtual;
                 // "Worth" is true when an unlock is possible, or when the monitor or link ceiling
                 // lies above the current maximum.
                 var worth = !other && (plan.Possible || plan.MonitorMaxHz > plan.CurrentMaxHz || plan.LinkMaxHz > plan.CurrentMaxHz);
-                object Wire(UnlockPlan p) => new
+                object Wire(RefreshUnlockAnalysis p) => new
                 {
                     possible = p.Possible,
                     reason = p.Reason,
@@ -555,8 +560,8 @@ internal sealed class T163
                         mhz = Math.Round(c.Timing.PixelClockHz / 1e6),
                         formula = c.Timing.Formula
                     }),
-                    methods = p.Methods.Select(LabMath.MethodName),
-                    canEdid = p.Methods.Contains(UnlockMethod.EdidEmulation)
+                    methods = p.Methods.Select(ConnectionLimits.MethodLabel),
+                    canEdid = p.Methods.Contains(UnlockMethod.EdidOverride)
                 };
                 return new
                 {
@@ -564,18 +569,18 @@ internal sealed class T163
                     recommended = Wire(plan),
                     advanced = Wire(advanced),
                     worth,
-                    ladder = LabMath.Grid(m, ad).Select(x => new
+                    ladder = ConnectionLimits.LowerResolutions(m, ad).Select(x => new
                     {
                         w = x.Width,
                         h = x.Height,
                         hz = x.Hz.Select(hz => new { hz, mhz = Math.Round(TimingFormulas.CvtRb2(x.Width, x.Height, hz).PixelClockHz / 1e6) })
                     }),
-                    extremeLink = m.Connection is DisplayConnection.Hdmi or DisplayConnection.DisplayPort,
-                    extreme = Wire(LabMath.PlanPixelReduced(m, ad, false)),
-                    extremeOver = Wire(LabMath.PlanPixelReduced(m, ad, true)),
-                    full = Wire(LabMath.FullResPlan(m, ad)),
+                    extremeLink = m.Connection is ConnectionType.Hdmi or ConnectionType.DisplayPort,
+                    extreme = Wire(ConnectionLimits.ExtremePlan(m, ad, false)),
+                    extremeOver = Wire(ConnectionLimits.ExtremePlan(m, ad, true)),
+                    full = Wire(ConnectionLimits.FullResPlan(m, ad)),
                     offerFull = m.Edid is { Valid: true } e && e.Native != null && !m.ListedModes(e.Native.Width, e.Native.Height).Any()
-                        && m.Connection != DisplayConnection.UsbDisplay,
+                        && m.Connection != ConnectionType.UsbDisplayLink,
                     edidOff = EdidOverride.HasOverride(m.Id) && !undo.Any(u => u.MonitorId == m.Id)
                 };
             }),
@@ -588,7 +593,7 @@ internal sealed class T163
                 height = u.Height,
                 hz = u.Hz,
                 beforeHz = u.BeforeHz,
-                method = LabMath.MethodName(u.Method),
+                method = ConnectionLimits.MethodLabel(u.Method),
                 when = u.At.ToString("dd/MM/yyyy")
             })
         };
@@ -608,17 +613,17 @@ internal sealed class T163
         var w = Int(args, "w");
         var h = Int(args, "h");
         var hz = Int(args, "hz");
-        UnlockPlan plan;
+        RefreshUnlockAnalysis plan;
         // There are three paths. "full" uses the full-resolution plan. If any of w, h or hz is
         // missing or not positive, a whole plan is picked by the flags. Otherwise the named mode
         // is checked against what the monitor allows.
-        if (Bool(args, "full")) plan = LabMath.FullResPlan(mon, ad);
-        else if (w <= 0 || h <= 0 || hz <= 0) plan = Bool(args, "extreme") ? LabMath.PlanPixelReduced(mon, ad, Bool(args, "overLimit")) : LabMath.PlanUnlock(mon, ad, Bool(args, "advanced"));
+        if (Bool(args, "full")) plan = ConnectionLimits.FullResPlan(mon, ad);
+        else if (w <= 0 || h <= 0 || hz <= 0) plan = Bool(args, "extreme") ? ConnectionLimits.ExtremePlan(mon, ad, Bool(args, "overLimit")) : ConnectionLimits.Plan(mon, ad, Bool(args, "advanced"));
         else
         {
             // Re-plan the one the button names, so the numbers cannot have been edited
             // in the page: every value must be one this monitor allows.
-            var listed = LabMath.PlanUnlock(mon, ad, false);
+            var listed = ConnectionLimits.Plan(mon, ad, false);
             if (w == listed.Width && h == listed.Height)
             {
                 // Candidates[0] is read only after Possible has been checked, thanks to
@@ -631,11 +636,11 @@ internal sealed class T163
             {
                 // Any other size must be a Grid row that lists this exact rate. When no row
                 // matches, the default row has a null Hz, so the request is refused.
-                var cap = LabMath.Grid(mon, ad).FirstOrDefault(r => r.Width == w && r.Height == h);
+                var cap = ConnectionLimits.LowerResolutions(mon, ad).FirstOrDefault(r => r.Width == w && r.Height == h);
                 if (cap.Hz == null || !cap.Hz.Contains(hz))
                     return new { ok = false, message = "Essa opção não cabe nesta tela. Atualize a página." };
             }
-            plan = LabMath.BuildPlan(mon, ad, w, h, hz);
+            plan = ConnectionLimits.PlanAtResolution(mon, ad, w, h, hz);
         }
         if (!plan.Possible) return new { ok = false, message = plan.Reason };
 
@@ -644,12 +649,12 @@ internal sealed class T163
         SetBusy(true);
         try
         {
-            var r = await _core.Unlock.Run(mon, plan, s => _shell.Push("progress", new { message = s }));
+            var r = await _core.Unlock.UnlockAsync(mon, plan, s => _shell.Ev("progress", new { message = s }));
             return new { ok = r.Success, message = r.Message };
         }
         catch (Exception ex)
         {
-            _core.Log.Exception("Destravar", ex);
+            _core.Log.Error("Destravar", ex);
             return new { ok = false, message = "Algo deu errado e o teste foi interrompido; o que estava em teste foi desfeito. " + ex.Message };
         }
         finally
@@ -669,13 +674,13 @@ internal sealed class T163
     private async Task<object> UnlockUndo(JsonObject args)
     {
         if (Busy) return new { ok = false, message = "Já tem um teste rodando." };
-        var items = _core.Store.Overrides();
+        var items = _core.Store.LoadUnlocks();
         var i = items.FindIndex(o => Key(o) == Text(args, "key"));
         if (i < 0) return new { ok = false, message = "Esse modo não está mais na lista. Atualize a página." };
         SetBusy(true);
         try
         {
-            var note = await _core.Unlock.Undo(items[i]);
+            var note = await _core.Unlock.RollbackAsync(items[i]);
             // Success is read from the wording of the message Undo returns. Any note starting with
             // "Não" counts as a failure, so rewording those messages changes what the page
             // reports.
@@ -683,7 +688,7 @@ internal sealed class T163
         }
         catch (Exception ex)
         {
-            _core.Log.Exception("Desfazer", ex);
+            _core.Log.Error("Desfazer", ex);
             return new { ok = false, message = "Não consegui desfazer: " + ex.Message };
         }
         finally
@@ -706,18 +711,18 @@ internal sealed class T163
             var gpu = _core.Displays.GetAdapters().FirstOrDefault(a => a.Name == mon.AdapterName);
             int w = mon.Vertical ? mon.Height : mon.Width;
             int h = mon.Vertical ? mon.Width : mon.Height;
-            _core.Store.Add(new LabTestResult
+            _core.Store.AddLab(new LabTestResult
             {
                 MonitorId = mon.Id,
                 Monitor = mon.Name,
                 Gpu = gpu?.Name ?? mon.AdapterName,
                 Driver = gpu?.DriverVersion,
-                Connection = VideoPortDiagnostics.Label(mon.Connection),
+                Connection = VideoPortDiagnostics.Describe(mon.Connection),
                 Width = w,
                 Height = h,
                 Hz = (int)Math.Round(mon.Hz),
                 ClockMHz = (int)Math.Round(mon.PixelRate / 1e6),
-                Outcome = AttemptOutcome.Measured,
+                Outcome = TestOutcome.Medicao,
                 Detail = $"{r.Samples} quadros, {r.Missed} atrasos",
                 MeasuredHz = Math.Round(r.Hz, 2),
                 JitterMs = Math.Round(r.JitterMs, 2),
@@ -779,11 +784,11 @@ internal sealed class T163
 
     private async Task<object> Ddc(JsonObject args)
     {
-        if (Bool(args, "fresh")) Ddc.Forget();
+        if (Bool(args, "fresh")) DisplayOS.App.Native.Ddc.Forget();
         var mons = Monitors();
         // All monitors are read one after another in one background task. read[i] lines up with
         // mons[i].
-        var read = await Task.Run(() => mons.Select(m => Ddc.Read(m)).ToList());
+        var read = await Task.Run(() => mons.Select(m => DisplayOS.App.Native.Ddc.Read(m)).ToList());
         // The cache is replaced whole, so disconnected monitors drop out. The lock guards against
         // the writes in DdcSet and DdcAll.
         lock (_ddc)
@@ -819,7 +824,7 @@ internal sealed class T163
 
         var r = Current(mon.Id);
         // A reading taken here because nothing was cached is used once and is not stored.
-        if (r == null) r = await Task.Run(() => Ddc.Read(mon));
+        if (r == null) r = await Task.Run(() => DisplayOS.App.Native.Ddc.Read(mon));
         r.Values.TryGetValue((byte)code, out var cur);
         int max = cur?.Max ?? 0;
         // Input is validated against InputList, so a monitor without listed inputs is checked
@@ -828,14 +833,14 @@ internal sealed class T163
         if (!OblaLin.VcpCodes.AcceptsValue((byte)code, value, max, listed))
             return new { ok = false, message = "Esse valor não está entre os que este monitor aceita." };
 
-        var error = await Task.Run(() => Ddc.Write(mon, (byte)code, value));
+        var error = await Task.Run(() => DisplayOS.App.Native.Ddc.Set(mon, (byte)code, value));
         if (error == null)
         {
             // A successful write updates the cache only when that code was read before, keeping
             // its old maximum.
             lock (_ddc)
                 if (_ddc.TryGetValue(mon.Id, out var cached) && cached.Values.ContainsKey((byte)code))
-                    cached.Values[(byte)code] = new Ddc.Value(value, cached.Values[(byte)code].Max);
+                    cached.Values[(byte)code] = new DisplayOS.App.Native.Ddc.Value(value, cached.Values[(byte)code].Max);
             _core.Log.Info($"Controle do monitor {mon.Name}: código {code:X2} = {value}");
         }
         return new { ok = error == null, message = error };
@@ -863,11 +868,11 @@ internal sealed class T163
             // neither as done nor as failed.
             if (r == null || !r.Values.TryGetValue((byte)code, out var v)) continue;
             int want = OblaLin.VcpCodes.ValueForPercent(pct, v.Max);
-            var error = await Task.Run(() => Ddc.Write(m, (byte)code, want));
+            var error = await Task.Run(() => DisplayOS.App.Native.Ddc.Set(m, (byte)code, want));
             if (error == null)
             {
                 done++;
-                lock (_ddc) r.Values[(byte)code] = new Ddc.Value(want, v.Max);
+                lock (_ddc) r.Values[(byte)code] = new DisplayOS.App.Native.Ddc.Value(want, v.Max);
             }
             else fails.Add(m.Name);
         }
@@ -887,8 +892,8 @@ internal sealed class T163
                 id = m.Id,
                 name = m.Name,
                 n = i + 1,
-                kind = VideoPortDiagnostics.Label(m.Connection),
-                indirect = m.Connection == DisplayConnection.UsbDisplay,
+                kind = VideoPortDiagnostics.Describe(m.Connection),
+                indirect = m.Connection == ConnectionType.UsbDisplayLink,
                 modes = OblaLin.T027.M0039(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
                 control = Current(m.Id) is { } cr ? CtlWire(m, i + 1, cr) : null
             }),
@@ -943,7 +948,7 @@ internal sealed class T163
     {
         RequireProfile();
         var gaming = Text(args, "kind") == "jogo";
-        var displays = OblaLin.T029.Build(Monitors(), _core.Displays.Snapshot(), gaming);
+        var displays = OblaLin.T029.M0045(Monitors(), _core.Displays.Snapshot(), gaming);
         var name = gaming ? "Jogo" : "Trabalho";
         var n = 2;
         while (_core.Profiles.Any(p => p.Name == name)) name = (gaming ? "Jogo " : "Trabalho ") + n++;
@@ -965,7 +970,7 @@ internal sealed class T163
 
     private void RequireProfile()
     {
-        if (!_core.License.Active || !_core.License.Gate("perfis"))
+        if (!_core.License.Active || !_core.License.HasGrant("perfis"))
             throw new InvalidOperationException("Perfis fazem parte da licença. Ative em Configurações.");
     }
 
@@ -994,7 +999,7 @@ internal sealed class T163
     {
         RequireProfile();
         var p = _core.Profiles.FirstOrDefault(x => x.Id == Text(args, "id")) ?? throw new InvalidOperationException("Perfil não encontrado.");
-        return new { message = await _core.ApplyProfile(p) };
+        return new { message = await _core.ApplyProfileAsync(p) };
     }
 
     private object ProfileDelete(JsonObject args)
@@ -1079,7 +1084,7 @@ internal sealed class T163
                     // An unknown rotation keeps the stored one here, while ApplyDisplays resets it
                     // to 0.
                     if (rot is not (0 or 90 or 180 or 270)) rot = d.Rotation;
-                    if (!OblaLin.T027.Supports(mon, w, h, hz))
+                    if (!OblaLin.T027.M0041(mon, w, h, hz))
                         throw new InvalidOperationException($"{mon.Name}: {w} × {h} a {hz} Hz não está entre os modos que o Windows aceita nessa saída.");
                     // The stored size is turned to match the rotation. A page value of 1080×1920
                     // with rotation 90 is stored as 1920×1080.
@@ -1113,7 +1118,7 @@ internal sealed class T163
                 foreach (var d in p.Displays) d.Primary = ReferenceEquals(d, keep2);
                 changed = true;
             }
-            if (changed) p.Displays = OblaLin.T028.NormalizePrimary(p.Displays);
+            if (changed) p.Displays = OblaLin.T028.M0042(p.Displays);
         }
 
         if (args["controls"] is JsonArray carr)
@@ -1196,7 +1201,7 @@ internal sealed class T163
             text = DiagnosticReport.Build(mons, adapters, Environment.MachineName, Environment.OSVersion.VersionString),
             monitors = mons.Select((m, i) =>
             {
-                var (modo, cert) = VideoPortDiagnostics.Mode(m);
+                var (modo, cert) = VideoPortDiagnostics.PortLimit(m);
                 return new { monitor = MonWire(m, i + 1), mode = modo, certainty = cert.ToString(), signal = m.Edid == null || !m.Edid.Valid ? null : $"{m.Edid.MinVHz}–{m.Edid.MaxVHz} Hz", modes = m.Modes.Count };
             }),
             adapters = adapters.Select(a => new { name = a.Name, indirect = a.IsIndirect }),
@@ -1251,7 +1256,7 @@ internal sealed class T163
         var summary = new List<object>();
         try
         {
-            void Step(string s) => _shell.Push("progress", new { message = s });
+            void Step(string s) => _shell.Ev("progress", new { message = s });
 
             Step("Lendo o computador…");
             sb.AppendLine("DISPLAYOS · TESTE COMPLETO (não muda nada no computador)");
@@ -1285,7 +1290,7 @@ internal sealed class T163
             sb.AppendLine();
 
             var mons = Monitors();
-            var lab = _core.Store.Attempts();
+            var lab = _core.Store.LoadLab();
             sb.AppendLine($"MONITORES: {mons.Count}");
             for (var i = 0; i < mons.Count; i++)
             {
@@ -1296,26 +1301,26 @@ internal sealed class T163
                 Step($"Tela {i + 1} de {mons.Count}: {m.Name}…");
 
                 sb.AppendLine($"[{i + 1}] {m.Name}{(m.Primary ? " (principal)" : "")}");
-                sb.AppendLine($"  Conexão: {VideoPortDiagnostics.Label(m.Connection)} · placa: {m.AdapterName}");
+                sb.AppendLine($"  Conexão: {VideoPortDiagnostics.Describe(m.Connection)} · placa: {m.AdapterName}");
                 sb.AppendLine($"  Modo: {w} × {h} a {m.Hz:0.##} Hz{(m.Rotation == 0 ? "" : $" · girada {m.Rotation}°")} · sinal {m.PixelRate / 1e6:0} MHz");
                 sb.AppendLine($"  EDID: {(m.Edid is { Valid: true } e ? $"{e.MinVHz}–{e.MaxVHz} Hz, nativa {e.Native}" : "não lido")} · {m.Modes.Count} modos no Windows");
 
-                var plan = LabMath.PlanUnlock(m, ad, false);
-                var ext = LabMath.PlanPixelReduced(m, ad, false);
-                var rep = Doctor.Diagnose(m, ad, lab, UsesMonitorEdid(m), null);
-                sb.AppendLine($"  Doutor: {Doctor.VerdictLabel(rep.Verdict)} · {rep.Headline}");
-                sb.AppendLine($"  Destravar: {(plan.Possible ? $"até {plan.Candidates[0].Hz} Hz pelos métodos {string.Join(", ", plan.Methods.Select(LabMath.MethodName))}" : plan.Reason)}");
-                if (m.Connection is DisplayConnection.Hdmi or DisplayConnection.DisplayPort)
+                var plan = ConnectionLimits.Plan(m, ad, false);
+                var ext = ConnectionLimits.ExtremePlan(m, ad, false);
+                var rep = LimitadorHz.Diagnosticar(m, ad, lab, UsesMonitorEdid(m), null);
+                sb.AppendLine($"  Doutor: {LimitadorHz.NomeCategoria(rep.Verdict)} · {rep.Headline}");
+                sb.AppendLine($"  Destravar: {(plan.Possible ? $"até {plan.Candidates[0].Hz} Hz pelos métodos {string.Join(", ", plan.Methods.Select(ConnectionLimits.MethodLabel))}" : plan.Reason)}");
+                if (m.Connection is ConnectionType.Hdmi or ConnectionType.DisplayPort)
                     sb.AppendLine($"  Modo extremo: {(ext.Possible ? $"até {ext.Candidates[0].Hz} Hz" : ext.Reason)}");
 
-                var r = await Task.Run(() => Ddc.Read(m));
+                var r = await Task.Run(() => DisplayOS.App.Native.Ddc.Read(m));
                 sb.AppendLine($"  Controle pelo cabo: {(r.Ok ? $"responde{(r.Caps.Model is string cm ? $" (modelo {cm})" : "")} · {string.Join(", ", r.Values.Select(kv => $"{kv.Key:X2}={kv.Value.Current}/{kv.Value.Max}"))}" : "não responde: " + r.Error)}");
 
                 var v = await Task.Run(() => VBlankMeter.Measure(m.GdiName, 240));
                 sb.AppendLine($"  Medido: {(v.Ok ? $"{v.Hz:0.00} Hz · variação {v.JitterMs:0.00} ms · {v.Missed} atrasos" : "não deu para medir: " + v.Error)}");
                 sb.AppendLine();
 
-                summary.Add(new { n = i + 1, name = m.Name, connection = VideoPortDiagnostics.Label(m.Connection), hz = Math.Round(m.Hz, 2), measuredHz = v.Ok ? Math.Round(v.Hz, 2) : (double?)null, unlockHz = plan.Possible ? plan.Candidates[0].Hz : (int?)null, extremeHz = ext.Possible ? ext.Candidates[0].Hz : (int?)null, controlOk = r.Ok, verdict = Doctor.VerdictLabel(rep.Verdict) });
+                summary.Add(new { n = i + 1, name = m.Name, connection = VideoPortDiagnostics.Describe(m.Connection), hz = Math.Round(m.Hz, 2), measuredHz = v.Ok ? Math.Round(v.Hz, 2) : (double?)null, unlockHz = plan.Possible ? plan.Candidates[0].Hz : (int?)null, extremeHz = ext.Possible ? ext.Candidates[0].Hz : (int?)null, controlOk = r.Ok, verdict = LimitadorHz.NomeCategoria(rep.Verdict) });
             }
 
             _core.Log.Info("Teste completo feito");
@@ -1326,7 +1331,7 @@ internal sealed class T163
         }
         catch (Exception ex)
         {
-            _core.Log.Exception("Teste completo", ex);
+            _core.Log.Error("Teste completo", ex);
             return new { ok = false, message = "O teste parou: " + ex.Message, full = sb.ToString() };
         }
         finally
@@ -1340,17 +1345,17 @@ internal sealed class T163
         switch (Text(args, "key"))
         {
             case "startWithWindows":
-                _core.SetAutostart(Bool(args, "value"));
+                _core.SetStartWithWindows(Bool(args, "value"));
                 break;
             case "minimizeToTray":
                 _core.Settings.MinimizeToTray = Bool(args, "value");
-                _core.Save();
+                _core.SaveSettings();
                 break;
             case "revertSeconds":
                 var s = Int(args, "value");
                 // Only 10, 15, 20 or 30 seconds are accepted; other values and unknown keys leave
                 // settings unchanged.
-                if (s is 10 or 15 or 20 or 30) { _core.Settings.RevertSeconds = s; _core.Save(); }
+                if (s is 10 or 15 or 20 or 30) { _core.Settings.RevertSeconds = s; _core.SaveSettings(); }
                 break;
         }
         return State();
@@ -1383,7 +1388,7 @@ internal sealed class T163
                 if (rotation is not (0 or 90 or 180 or 270)) rotation = 0;
                 // Only something Windows itself lists: it is the resolution and rate the
                 // connection has accepted before, so the switch cannot be a gamble.
-                if (!OblaLin.T027.Supports(mon, w, h, hz))
+                if (!OblaLin.T027.M0041(mon, w, h, hz))
                     throw new InvalidOperationException($"{mon.Name}: {w} × {h} a {hz} Hz não está entre os modos que o Windows aceita nessa saída.");
                 // A rotated mode's width and height belong to the way the screen already is.
                 var asShown = rotation == 90 || rotation == 270;
@@ -1406,7 +1411,7 @@ internal sealed class T163
             foreach (var m in before) m.Primary = ReferenceEquals(m, p);
         }
 
-        var desired = OblaLin.T028.NormalizePrimary(before);
+        var desired = OblaLin.T028.M0042(before);
         // The result is compared against a fresh snapshot. A screen absent from it counts as a
         // change, and if nothing differs, nothing is applied.
         var now = _core.Displays.Snapshot();
@@ -1422,7 +1427,7 @@ internal sealed class T163
         if (reason.Length == 0) reason = "Mudança manual";
         // A false result falls back to LastApplyError, and then to a generic message that the
         // screens went back.
-        bool applied = await _core.ApplyDisplays(desired, reason);
+        bool applied = await _core.ApplyDisplaysAsync(desired, reason);
         return new
         {
             ok = applied,
@@ -1439,7 +1444,7 @@ internal sealed class T163
         foreach (var m in mons)
         {
             var d = before.First(x => x.MonitorId == m.Id);
-            var native = OblaLin.T027.Best(m);
+            var native = OblaLin.T027.M0040(m);
             int nw = m.Vertical ? m.Height : m.Width;
             int nh = m.Vertical ? m.Width : m.Height;
             int nhz = d.Hz;
@@ -1466,7 +1471,7 @@ internal sealed class T163
     /// reasons. Only confirmed backups are considered.
     /// </summary>
     private HistoryEntry? LastBefore() =>
-        _core.Store.Backups().FirstOrDefault(b => b.Confirmed && b.Reason.StartsWith("Antes de"));
+        _core.Store.LoadHistory().FirstOrDefault(b => b.Confirmed && b.Reason.StartsWith("Antes de"));
 
     private object? RestoreInfo()
     {
@@ -1479,7 +1484,7 @@ internal sealed class T163
     {
         var b = LastBefore();
         if (b == null) return new { ok = false, message = "Ainda não há configuração anterior guardada." };
-        bool applied = await _core.ApplyDisplays(b.Displays, "Restaurar anterior");
+        bool applied = await _core.ApplyDisplaysAsync(b.Displays, "Restaurar anterior");
         return new
         {
             ok = applied,

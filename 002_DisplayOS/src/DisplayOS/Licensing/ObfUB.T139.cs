@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using OblaLin;
+using DisplayOS.Core;
 
 namespace DisplayOS.Licensing;
 #nullable disable
@@ -205,6 +206,12 @@ internal sealed class LicenseService
         {
             return "O servidor da licença está instável agora. Tente de novo em instantes.";
         }
+    }
+
+    /// <summary>Drops the cached grants before the periodic confirmation, so every licensed action asks again.</summary>
+    public void InvalidateCacheForConfirmation()
+    {
+        lock (_grants) _grants.Clear();
     }
 
     public bool HasGrant(string action, string target = null, TimeSpan? margin = null)

@@ -58,7 +58,7 @@ internal static class Adl
     /// <summary>Acha o indece do adaptador e do monitor para criar/apagar o modo.</summary>
     private static string? With(string gdiName, Func<nint, int, int, string?> act)
     {
-        nint ctx = nint.Zero;
+        nint ctx = IntPtr.Zero;
         try
         {
             // Each call creates its own context and destroys it in the finally block. Argument 1
@@ -80,7 +80,7 @@ internal static class Adl
                 if (!AsciiZ(ad, o + OffDisplayName).Equals(gdiName, StringComparison.OrdinalIgnoreCase)) continue;
                 var adapter = BitConverter.ToInt32(ad, o + OffAdapterIndex);
                 // A failure on one adapter moves on to the next instead of aborting the search.
-                if (ADL2_Display_DisplayInfo_Get(ctx, adapter, out var cnt, out var ptr, 0) != ADL_OK || ptr == nint.Zero)
+                if (ADL2_Display_DisplayInfo_Get(ctx, adapter, out var cnt, out var ptr, 0) != ADL_OK || ptr == IntPtr.Zero)
                     continue;
                 // The display list was allocated through Malloc, so it is freed with FreeHGlobal
                 // even when act returns or throws.
@@ -107,7 +107,7 @@ internal static class Adl
         catch (DllNotFoundException) { return "A biblioteca da AMD não está instalada (driver Radeon ausente)."; }
         catch (EntryPointNotFoundException) { return "Esta versão do driver AMD não tem modos personalizados."; }
         catch (Exception ex) { return "Erro na biblioteca da AMD: " + ex.Message; }
-        finally { if (ctx != nint.Zero) { try { ADL2_Main_Control_Destroy(ctx); } catch { } } }
+        finally { if (ctx != IntPtr.Zero) { try { ADL2_Main_Control_Destroy(ctx); } catch { } } }
     }
 
     /// <summary>Monta o ADLDisplayMode (56 bytes) a partir da temporização.</summary>

@@ -1,6 +1,9 @@
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using DisplayOS.Core;
+using DisplayOS.Core.Telas;
+using ObfUB;
+using OblaLin;
 
 namespace DisplayOS.App.Native;
 
@@ -11,7 +14,7 @@ internal sealed class ConnectionAssistant
 {
     public static readonly HashSet<string> Commands = new() { "connCheck", "connFix", "connLayout", "connSet" };
     private readonly AppCore _core;
-    private readonly Shell _shell;
+    private readonly MainForm _shell;
     private bool _running;
     private bool _lastOk = true;
 
@@ -33,7 +36,7 @@ internal sealed class ConnectionAssistant
     private const uint SDC_SAVE_TO_DATABASE = 0x0000_0200;
     private const uint SDC_ALLOW_CHANGES = 0x0000_0400;
 
-    public ConnectionAssistant(AppCore core, Shell shell) { _core = core; _shell = shell; }
+    public ConnectionAssistant(AppCore core, MainForm shell) { _core = core; _shell = shell; }
 
     // ---------------- check ----------------
 
@@ -160,7 +163,7 @@ internal sealed class ConnectionAssistant
                 var (plan, lines) = ConnRules.PlanModes(_core.Displays.Snapshot(), _core.Displays.GetMonitors(), mod.Select(i => i.MonitorId));
                 if (lines.Count > 0)
                 {
-                    if (await _core.ApplyPlan(plan, reason, null))
+                    if (await _core.ApplyDisplaysAsync(plan, reason, null))
                         done.AddRange(lines);
                     else
                     {
@@ -198,7 +201,7 @@ internal sealed class ConnectionAssistant
             var (order, standing, asked) = anchors.Value;
 
             var (plan, lines) = ConnRules.PlanLayout(_core.Displays.Snapshot(), mons, order, standing, asked);
-            if (!await _core.ApplyPlan(plan, "Assistente: posição e ordem das telas", null))
+            if (!await _core.ApplyDisplaysAsync(plan, "Assistente: posição e ordem das telas", null))
             { _lastOk = false; return _core.LastApplyError ?? "As telas voltaram para a configuração anterior."; }
 
             var flip = standing.Count > 0 ? " Se a tela em pé ficou de cabeça para baixo, em Monitores escolha \"Em pé, invertida\"." : "";
@@ -409,20 +412,20 @@ internal sealed class ConnectionAssistant
             // fresh is taken before FixAll runs, so the first sighting still counts as new after
             // Seen.
             var fresh = !(s.ConnHandled ??= new List<string>()).Contains(signature);
-            _shell.Push("conn", new { n = issues.Count });
+            _shell.Ev("conn", new { n = issues.Count });
             // Keeps at most the last 30 connections, dropping the oldest. Settings are saved only
             // when a new one is added.
-            void Seen() { if (!s.ConnHandled.Contains(signature)) { s.ConnHandled.Add(signature); if (s.ConnHandled.Count > 30) s.ConnHandled.RemoveAt(0); _core.Save(); } }
+            void Seen() { if (!s.ConnHandled.Contains(signature)) { s.ConnHandled.Add(signature); if (s.ConnHandled.Count > 30) s.ConnHandled.RemoveAt(0); _core.SaveSettings(); } }
             if (fixable.Count > 0 && fresh && s.ConnAutoFix)
             {
-                _core.Log.Add($"Assistente de conexão: {fixable.Count} problema(s) em {text}");
+                _core.Log.Info($"Assistente de conexão: {fixable.Count} problema(s) em {text}");
                 _shell.Notify("Assistente de conexão", $"Telas novas ligadas. Encontrei {fixable.Count} {(fixable.Count == 1 ? "problema" : "problemas")} e vou arrumar. Confirme na tela com Manter.");
                 var done = await FixAll("Assistente de conexão");
                 // Marked as seen even if the fix failed or was turned back, so the same connection
                 // is not auto-fixed twice.
                 Seen();
                 _shell.Notify("Assistente de conexão", string.Join(" · ", done));
-                _shell.Push("conn", new { n = Check().Count });
+                _shell.Ev("conn", new { n = Check().Count });
                 return;
             }
             Seen();
@@ -461,7 +464,7 @@ internal sealed class ConnectionAssistant
                 // A missing or non-boolean value turns automatic repair off.
                 try { auto = args?["auto"]?.GetValue<bool>() ?? false; } catch { }
                 _core.Settings.ConnAutoFix = auto;
-                _core.Save();
+                _core.SaveSettings();
                 return State();
             }
         }

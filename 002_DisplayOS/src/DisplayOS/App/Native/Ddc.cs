@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text;
 using DisplayOS.Core;
+using OblaLin;
 
 namespace DisplayOS.App.Native;
 
@@ -19,17 +20,17 @@ internal static class Ddc
     // Acha o HMONITOR da tela pelo nome que o Windows dá
     private static nint HMonitorOf(string gdiName)
     {
-        nint found = nint.Zero;
+        nint found = IntPtr.Zero;
         // The callback returns false to stop at the first match. Zero means no monitor has that
         // name right now.
-        Win32.EnumDisplayMonitors(nint.Zero, nint.Zero, (nint h, nint hdc, ref Win32.RECT rc, nint d) =>
+        Win32.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (nint h, nint hdc, ref Win32.RECT rc, nint d) =>
         {
             // cbSize must be set before GetMonitorInfo, or the call fails.
             var info = new Win32.MONITORINFOEX { cbSize = Marshal.SizeOf<Win32.MONITORINFOEX>(), szDevice = "" };
             if (Win32.GetMonitorInfo(h, ref info) && string.Equals(info.szDevice, gdiName, StringComparison.OrdinalIgnoreCase))
             { found = h; return false; }
             return true;
-        }, nint.Zero);
+        }, IntPtr.Zero);
         return found;
     }
     // uma conversa com monitor por vez
@@ -78,7 +79,7 @@ internal static class Ddc
         lock (Gate)
         {
         var hMon = HMonitorOf(gdiName);
-        if (hMon == nint.Zero) return fail("O Windows não achou esta tela agora. Atualize a página.");
+        if (hMon == IntPtr.Zero) return fail("O Windows não achou esta tela agora. Atualize a página.");
         if (!GetNumberOfPhysicalMonitorsFromHMONITOR(hMon, out var n) || n == 0)
             return fail("O Windows não abriu o canal de controle deste monitor.");
         var phys = new PHYSICAL_MONITOR[n];
@@ -138,10 +139,10 @@ internal static class Ddc
 
     /// <summary>Lê os ajustes. Notebook: o brilho dele é pelo
     /// teclado ou pela central do Windows.</summary>
-    public static Reading Read(DisplayInfo m)
+    public static Reading Read(MonitorInfo m)
     {
         // The internal panel returns before any DDC/CI call.
-        if (m.Connection == Connection.Internal)
+        if (m.Connection == ConnectionType.Interna)
             return new Reading(false, "Tela do notebook: o brilho dela é pelas teclas do teclado ou pela central do Windows.", new DdcCaps(), new());
         return With(m.GdiName, h =>
         {
@@ -158,7 +159,7 @@ internal static class Ddc
             }
             // The read counts as success if at least one code answered.
             if (vals.Count > 0) return new Reading(true, null, caps, vals);
-            return new Reading(false, m.Connection == Connection.DisplayLink
+            return new Reading(false, m.Connection == ConnectionType.UsbDisplayLink
                     ? "O adaptador USB não repassa o controle do monitor. "
                       + $"Ligue o DDC/CI no menu do monitor ou controle pela tela ligada direto no computador."
                     : "O monitor não respondeu. Confira no menu dele se a opção DDC/CI está ligada.",
@@ -167,7 +168,7 @@ internal static class Ddc
     }
 
     /// <summary>Aplica um ajuste.</summary>
-    public static string? Set(DisplayInfo m, byte code, int value)
+    public static string? Set(MonitorInfo m, byte code, int value)
     {
         // Only codes in VcpCodes.Writable pass. The value is not range-checked, and a negative one
         // wraps when cast to uint.

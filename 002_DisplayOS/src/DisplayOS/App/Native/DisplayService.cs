@@ -1,6 +1,8 @@
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using DisplayOS.Core;
+using DisplayOS.Core.Monitors;
+using OblaLin;
 
 namespace DisplayOS.App.Native;
 
@@ -9,8 +11,8 @@ namespace DisplayOS.App.Native;
 /// EnumDisplaySettings para listar modos e ChangeDisplaySettingsEx para aplicar.
 internal sealed class DisplayService
 {
-    readonly Logger _log;
-    public DisplayService(Logger log) { _log = log; }
+    readonly AppLog _log;
+    public DisplayService(AppLog log) { _log = log; }
 
     // ---- leitura -----------------------------------------------------------
 
@@ -33,7 +35,7 @@ internal sealed class DisplayService
             modes = new Win32.DISPLAYCONFIG_MODE_INFO[modeCount];
             r = Win32.QueryDisplayConfig(Win32.QDC_ONLY_ACTIVE_PATHS, ref pathCount, paths, ref modeCount, modes, IntPtr.Zero);
         }
-        if (r != 0) { _log.Warn("QueryDisplayConfig falhou: " + r); return result; }
+        if (r != 0) { _log.Error("QueryDisplayConfig falhou: " + r); return result; }
 
         var adapters = GetAdapters().ToDictionary(a => a.DeviceId, a => a.Name, StringComparer.OrdinalIgnoreCase);
 
@@ -66,7 +68,7 @@ internal sealed class DisplayService
                 GdiName = source.viewGdiDeviceName,
                 Name = string.IsNullOrWhiteSpace(target.monitorFriendlyDeviceName) ? "Monitor" : target.monitorFriendlyDeviceName,
                 OutputTechnology = target.outputTechnology,
-                Connection = OutputTech.Connection(target.outputTechnology),
+                Connection = VideoPortDiagnostics.FromOutputTechnology(target.outputTechnology),
                 Rotation = p.targetInfo.rotation switch { Win32.DISPLAYCONFIG_ROTATION_ROTATE90 => 90, Win32.DISPLAYCONFIG_ROTATION_ROTATE180 => 180, Win32.DISPLAYCONFIG_ROTATION_ROTATE270 => 270, _ => 0 },
                 TargetId = p.targetInfo.id,
                 AdapterLuid = ((long)p.targetInfo.adapterId.HighPart << 32) | (uint)p.targetInfo.adapterId.LowPart,
@@ -112,7 +114,7 @@ internal sealed class DisplayService
                 m.Name = m.Edid.Name;
 
             // Internal panel with no EDID name = the notebook screen.
-            if (m.Connection == ConnectionKind.Internal && m.Name == "Monitor")
+            if (m.Connection == ConnectionType.Interna && m.Name == "Monitor")
                 m.Name = "Tela do notebook";
             result.Add(m);
         }
@@ -237,25 +239,25 @@ internal sealed class DisplayService
     {
         try
         {
-            var root = EdidReader.KeyFromDevicePath(devicePath);
+            var root = EdidParser.RegistryKeyPath(devicePath);
             if (root == null) return null;
             using var k = Registry.LocalMachine.OpenSubKey(root);
             return k?.GetValue("EDID") as byte[];
         }
-        catch (Exception ex) { _log.Warn("Leitura do EDID", ex); return null; }
+        catch (Exception ex) { _log.Error("Leitura do EDID", ex); return null; }
     }
 
     EdidInfo? ReadEdid(string devicePath)
     {
         try
         {
-            var root = EdidReader.KeyFromDevicePath(devicePath);
+            var root = EdidParser.RegistryKeyPath(devicePath);
             if (root == null) return null;
             using var k = Registry.LocalMachine.OpenSubKey(root);
             if (k?.GetValue("EDID") is byte[] bytes)
-                return EdidReader.Parse(bytes);
+                return EdidParser.Parse(bytes);
         }
-        catch (Exception ex) { _log.Warn("Leitura do EDID", ex); }
+        catch (Exception ex) { _log.Error("Leitura do EDID", ex); }
         return null;
     }
 
@@ -301,7 +303,7 @@ internal sealed class DisplayService
                     var prim = fixedCopy.FirstOrDefault(x => x.Primary) ?? fixedCopy[0];
                     foreach (var x in fixedCopy) x.Primary = ReferenceEquals(x, prim);
                 }
-                fixedLayout = PlanActions.Normalize(fixedCopy);
+                fixedLayout = T028.M0042(fixedCopy);
             }
         }
         foreach (var w in fixedLayout)
@@ -311,8 +313,8 @@ internal sealed class DisplayService
             // 1920. Both orders are tried so a placement stored either way passes.
             int pelsW = w.Rotation is 90 or 270 ? w.Height : w.Width;
             int pelsH = w.Rotation is 90 or 270 ? w.Width : w.Height;
-            if (!ModeLimits.Allowed(m, pelsW, pelsH, w.Hz)
-                && !ModeLimits.Allowed(m, w.Width, w.Height, w.Hz))
+            if (!T027.M0041(m, pelsW, pelsH, w.Hz)
+                && !T027.M0041(m, w.Width, w.Height, w.Hz))
                 return $"O modo {w.Width} × {w.Height} a {w.Hz} Hz não é aceito pelo Windows para \"{m.Name}\". Nada foi alterado.";
 
             // Start from the current DEVMODE so fields outside dmFields keep the values Windows
@@ -373,7 +375,7 @@ internal sealed class DisplayService
             // as success.
             if (rc != Win32.DISP_CHANGE_SUCCESSFUL && rc != Win32.DISP_CHANGE_RESTART)
             {
-                _log.Warn($"Gravar modo em {m.Name}: {rc}");
+                _log.Error($"Gravar modo em {m.Name}: {rc}");
                 // The failing screen was added to applied just before its own write, so it is left
                 // out here; only screens whose write succeeded get their previous registry values
                 // back.

@@ -11,7 +11,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using static DisplayOS.App.NativeDisplay;
+using DisplayOS.Core;
+using DisplayOS.Core.Monitors;
+using static DisplayOS.Core.Monitors.EdidParser;
 
 namespace DisplayOS.App.Native;
 
@@ -42,7 +44,7 @@ internal static class EdidOverride
 
     public static bool HasOverride(string? devicePath)
     {
-        var p = RegistryPathFromDevicePath(devicePath);
+        var p = RegistryKeyPath(devicePath);
         if (p == null) return false;
         // A key that exists but has no values counts as no override, the same as ReadOverride.
         try { using var k = Registry.LocalMachine.OpenSubKey(p + @"\EDID_OVERRIDE"); return k != null && k.ValueCount > 0; }
@@ -51,7 +53,7 @@ internal static class EdidOverride
 
     public static string? PathOf(string? devicePath)
     {
-        var p = RegistryPathFromDevicePath(devicePath);
+        var p = RegistryKeyPath(devicePath);
         // Returns null unless the path also passes SafePath, which the elevated helper checks
         // again on every command.
         return p != null && SafePath.IsMatch(p) ? p : null;
@@ -170,7 +172,7 @@ internal static class EdidOverride
             catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
             { pipe.Dispose(); return (null, "Você não autorizou a permissão de administrador, então o método universal não foi usado."); }
             catch (Exception e)
-            { pipe.Dispose(); log.Exception("Abrir administrador", e); return (null, "Não consegui abrir o processo de administrador: " + e.Message); }
+            { pipe.Dispose(); log.Error("Abrir administrador", e); return (null, "Não consegui abrir o processo de administrador: " + e.Message); }
             if (proc == null) { pipe.Dispose(); return (null, "O Windows não abriu o pedido de permissão."); }
             // The user has 60 seconds to approve UAC and for the helper to connect. On timeout the
             // helper is killed.
@@ -208,7 +210,7 @@ internal static class EdidOverride
                 };
             }
             catch (Exception e)
-            { _log.Exception("Canal do administrador", e); return "Perdi a comunicação com o processo de administrador."; }
+            { _log.Error("Canal do administrador", e); return "Perdi a comunicação com o processo de administrador."; }
         }
 
         /// <summary>
@@ -385,7 +387,7 @@ internal static class EdidOverride
         for (var i = 0; i < 8; i++) if (e[i] != sig[i]) return false;
         // Byte 126 of the base block is the extension count; e.g. 384 bytes must declare 2.
         if (1 + e[126] != e.Length / 128) return false;
-        for (var i = 0; i < e.Length / 128; i++) if (!EdidParser.ChecksumOk(e, i)) return false;
+        for (var i = 0; i < e.Length / 128; i++) if (!EdidEditor.ChecksumOk(e, i)) return false;
         return EdidParser.Parse(e).Valid;
     }
 

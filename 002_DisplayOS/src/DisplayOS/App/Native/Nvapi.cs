@@ -58,7 +58,7 @@ internal static class Nvapi
         var p = QueryInterface(id);
         // A zero pointer means the driver does not export that function id. Callers turn the null
         // into a user message.
-        return p == nint.Zero ? null : Marshal.GetDelegateForFunctionPointer<T>(p);
+        return p == IntPtr.Zero ? null : Marshal.GetDelegateForFunctionPointer<T>(p);
     }
 
     // Nome como o Windows dá ("\\.\DISPLAY3").

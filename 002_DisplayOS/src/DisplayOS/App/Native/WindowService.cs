@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using DisplayOS.Core;
+using OblaLin;
 
 namespace DisplayOS.App.Native;
 
@@ -11,15 +13,15 @@ namespace DisplayOS.App.Native;
 /// </summary>
 internal sealed class WindowService
 {
-    private readonly Log _log;
+    private readonly AppLog _log;
 
-    public WindowService(Log log) => _log = log;
+    public WindowService(AppLog log) => _log = log;
 
     /// <summary>Mapeia os monitores para as áreas de trabalho do Windows.</summary>
-    public List<ScreenArea> Areas(IReadOnlyList<Monitor> monitors)
+    public List<ScreenArea> Areas(IReadOnlyList<MonitorInfo> monitors)
     {
         var list = new List<ScreenArea>();
-        Win32.EnumDisplayMonitors(nint.Zero, nint.Zero, (nint h, nint hdc, ref Win32.RECT rc, nint data) =>
+        Win32.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, (nint h, nint hdc, ref Win32.RECT rc, nint data) =>
         {
             var info = new Win32.MONITORINFOEX { cbSize = Marshal.SizeOf<Win32.MONITORINFOEX>(), szDevice = "" };
             // A monitor is mapped only when GetMonitorInfo succeeds. Returning true keeps the
@@ -31,17 +33,17 @@ internal sealed class WindowService
                 // When no Monitor matches the GDI name, the GDI device name itself serves as the
                 // id.
                 list.Add(new ScreenArea(dyn?.Id ?? info.szDevice, info.szDevice,
-                    new Rect(info.rcWork.Left, info.rcWork.Top, info.rcWork.Right, info.rcWork.Bottom)));
+                    new Box(info.rcWork.Left, info.rcWork.Top, info.rcWork.Right, info.rcWork.Bottom)));
             }
             return true;
-        }, nint.Zero);
+        }, IntPtr.Zero);
         return list;
     }
 
     /// <summary>Janelas que o Windows considera de aplicação de fato.</summary>
-    public List<OpenWindow> OpenWindows()
+    public List<T025> OpenWindows()
     {
-        var list = new List<OpenWindow>();
+        var list = new List<T025>();
         int self = Environment.ProcessId;
 
         Win32.EnumWindows((h, _) =>
@@ -51,7 +53,7 @@ internal sealed class WindowService
                 if (!Win32.IsWindowVisible(h)) return true;
                 // Owned windows such as dialogs move with their owner, so only top-level windows
                 // are listed.
-                if (Win32.GetWindow(h, Win32.GW_OWNER) != nint.Zero) return true;
+                if (Win32.GetWindow(h, Win32.GW_OWNER) != IntPtr.Zero) return true;
                 if ((Win32.GetWindowLongPtr(h, Win32.GWL_EXSTYLE).ToInt64() & Win32.WS_EX_TOOLWINDOW) != 0) return true;
                 // A cloaked window is skipped only when the DWM query succeeds. If the query
                 // fails, the window is kept.
@@ -67,11 +69,11 @@ internal sealed class WindowService
                 (string process, string path) = ProcessInfo(pid);
                 // janelas do próprio Windows (barra, busca, start)
                 if (Ignore.Contains(process) || Ignore.Contains(process + ":" + cls)) return true;
-                list.Add(new OpenWindow(h, process, path, title.ToString(), cls.ToString()));
+                list.Add(new T025(h, process, path, title.ToString(), cls.ToString()));
             }
             catch { /* janela some ou nega consulta */ }
             return true;
-        }, nint.Zero);
+        }, IntPtr.Zero);
         return list;
     }
 
@@ -92,7 +94,7 @@ internal sealed class WindowService
         nint h = Win32.OpenProcess(Win32.PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
         // On failure the process name is "", so the window is still listed but matches no
         // name-based entry.
-        if (h == nint.Zero) return ("", "");
+        if (h == IntPtr.Zero) return ("", "");
         try
         {
             var buf = new System.Text.StringBuilder(1024);
@@ -110,7 +112,7 @@ internal sealed class WindowService
     }
 
     /// <summary>Fotografa as janelas abertas para virar um perfil.</summary>
-    public List<WindowItem> Capture(IReadOnlyList<Monitor> monitors)
+    public List<WindowItem> Capture(IReadOnlyList<MonitorInfo> monitors)
     {
         var areas = Areas(monitors);
         var found = new List<WindowItem>();
@@ -134,8 +136,8 @@ internal sealed class WindowService
             // A maximized window stores its monitor's whole work area, so when it is restored it
             // fills that area and then maximizes again.
             var rect = maximized
-                ? new Rect(area.Work.Left, area.Work.Top, area.Work.Right, area.Work.Bottom)
-                : new Rect(r.Left, r.Top, r.Right, r.Bottom);
+                ? new Box(area.Work.Left, area.Work.Top, area.Work.Right, area.Work.Bottom)
+                : new Box(r.Left, r.Top, r.Right, r.Bottom);
 
             found.Add(new WindowItem
             {
@@ -145,7 +147,7 @@ internal sealed class WindowService
                 ClassName = w.ClassName,
                 MonitorId = area.MonitorId,
                 Maximized = maximized,
-                Rect = Normalized.Of(rect, area.Work),
+                Rect = T024.M0032(rect, area.Work),
             });
         }
         _log.Info($"Capturadas {found.Count} janelas");
@@ -156,11 +158,11 @@ internal sealed class WindowService
     /// Posiciona as janelas vivas reconhecidas pelo perfil. Retorna quantas
     /// ganharam o lugar.
     /// </summary>
-    public int Arrange(Profile p, IReadOnlyList<Monitor> monitors)
+    public int Arrange(Profile p, IReadOnlyList<MonitorInfo> monitors)
     {
         var areas = Areas(monitors);
         var live = OpenWindows();
-        var matches = ProfileMatcher.Match(p.Windows, live);
+        var matches = T026.M0038(p.Windows, live);
         int done = 0;
         foreach (var (item, hit) in matches)
             if (Place(hit.Handle, item.MonitorId, item.Rect, item.Maximized, areas)) done++;
@@ -179,17 +181,17 @@ internal sealed class WindowService
     {
         var area = areas.FirstOrDefault(a => a.MonitorId == monitorId);
         if (area is null) return false;
-        var abs = Normalized.From(rel, area.Work);
+        var abs = T024.M0033(rel, area.Work);
         try
         {
             // Restore first so the new rect applies to a normal window. Maximize, if asked for, is
             // applied again at the end.
             if (Win32.IsZoomed(h) || Win32.IsIconic(h))
                 Win32.ShowWindow(h, Win32.SW_RESTORE);
-            bool ok = Win32.SetWindowPos(h, nint.Zero, abs.Left, abs.Top, abs.Width, abs.Height,
+            bool ok = Win32.SetWindowPos(h, IntPtr.Zero, abs.Left, abs.Top, abs.Width, abs.Height,
                 Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE);
             // segunda passada corrige desvio de dpi entre monitores
-            ok = Win32.SetWindowPos(h, nint.Zero, abs.Left, abs.Top, abs.Width, abs.Height,
+            ok = Win32.SetWindowPos(h, IntPtr.Zero, abs.Left, abs.Top, abs.Width, abs.Height,
                       Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE) | ok;
             if (maximize) Win32.ShowWindow(h, Win32.SW_MAXIMIZE);
             return ok;
@@ -206,7 +208,7 @@ internal sealed class WindowService
     /// presas à vida do DisplayOS e sumiriam ao fechá-lo. Uma por vez, com o
     /// destino esperado, para o programa não cair no Windows e pousar na tela atual.
     /// </summary>
-    public async Task<int> LaunchAsync(Profile p, IReadOnlyList<Monitor> monitors)
+    public async Task<int> LaunchAsync(Profile p, IReadOnlyList<MonitorInfo> monitors)
     {
         int opened = 0;
         foreach (var item in p.Launch)
@@ -254,7 +256,7 @@ internal sealed class WindowService
 
                 // O perfil precisa esperar a janela surgir para posicioná-la, porque o seu único jeito de "enxergar" as janelas atuais é pela
                 // enumeração do Windows. Se não esperasse, o Chrome ainda não teria sido criado e seria impossível posicioná-lo.
-                OpenWindow? found = null;
+                T025? found = null;
                 // 60 tries of 250 ms each give at most 15 s per item. Items are handled one after
                 // another, so a slow program delays the rest.
                 for (int tries = 0; tries < 60; tries++) // até 15 s
@@ -309,5 +311,5 @@ internal sealed class WindowService
         catch { return (null, null); }
     }
 
-    public sealed record ScreenArea(string MonitorId, string GdiName, Rect Work);
+    public sealed record ScreenArea(string MonitorId, string GdiName, Box Work);
 }
