@@ -19,6 +19,9 @@ static class Program
         // Modo elevado dos overrides de EDID: o próprio executável em outro processo.
         if (args.Length > 0 && args[0] == "--admin-sessao") return EdidOverride.AdminMain(args);
 
+        // Before any window: the single-instance question below is already one.
+        AppStartup.Initialize();
+
         // Uma instância só: se já está rodando, pergunta se deve fechar a outra.
         using var instancia = new Mutex(true, "DisplayOS.SingleInstance", out bool primeira);
         // AutoReset lets one Set wake the listener thread once.
@@ -33,7 +36,6 @@ static class Program
 
         // Log handlers are installed only after the single-instance check, so a copy that quits
         // early logs nothing.
-        AppStartup.Initialize();
         var log = new AppLog(AppCore.LogDir);
         Application.ThreadException += (_, e) => { log.Error("Erro na tela", e.Exception); MessageBox.Show("Algo deu errado: " + e.Exception.Message + "\nO erro foi registrado.", "DisplayOS"); };
         // ExceptionObject may not be an Exception; the cast then passes null.
