@@ -531,8 +531,8 @@ internal sealed class T163
                 var ad = adapters.FirstOrDefault(a => a.Name == m.AdapterName);
                 var plan = ConnectionLimits.Plan(m, ad, false);
                 var advanced = ConnectionLimits.Plan(m, ad, true);
-                // This range test depends on the declared order of DisplayConnection: every value
-                // from Internal through Virtual counts as "other", so reordering or inserting enum
+                // This range test depends on the declared order of ConnectionType: every value
+                // from Interna through Virtual counts as "other", so reordering or inserting enum
                 // members changes which screens are offered an unlock.
                 var other = m.Connection is >= ConnectionType.Interna and <= ConnectionType.Virtual;
                 // "Worth" is true when an unlock is possible, or when the monitor or link ceiling

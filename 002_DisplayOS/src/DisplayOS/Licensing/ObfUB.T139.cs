@@ -17,7 +17,11 @@ namespace DisplayOS.Licensing;
 internal sealed class LicenseService
 {
     private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE1ivnmklYRDRVO/ZXpQuWfwun8D7txmUUaZ00289Xkoukssfe5UNkyTJyttcUIW5vf13n+bMhylTXrMqaMhmguw==";
-    public const string Server = "https://license-server.example";
+    /// <summary>Read once: the DISPLAYOS_LICENSE_SERVER environment variable, else the official address.</summary>
+    public static readonly string Server =
+        Environment.GetEnvironmentVariable("DISPLAYOS_LICENSE_SERVER") is { Length: > 0 } address
+            ? address.TrimEnd('/')
+            : "https://license-server.example";
 
     private readonly DataStore _store;
     private readonly AppLog _log;
