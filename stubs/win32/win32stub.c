@@ -55,7 +55,6 @@ typedef struct {
     unsigned char edid[512];
     Vcp vcp[MAXVCP];
     Placement cur, reg;               /* what is on screen, and what the registry holds for the next apply */
-    struct timespec next_vblank;
 } Monitor;
 typedef struct { char title[256], cls[128], process[128], exe[512]; int l, t, r, b, nl, nt, nr, nb, state, fixed; } Window;
 enum { NORMAL, MAXIMIZED, MINIMIZED, HIDDEN };
@@ -389,6 +388,20 @@ static void sync_machine(void)
 
 #define BEGIN pthread_mutex_lock(&lock); sync_machine()
 #define END(v) do { pthread_mutex_unlock(&lock); return v; } while (0)
+
+/* For tests and tries: forgets every change and reads the machine description again. */
+API void DisplayOSStub_Reset(void)
+{
+    BEGIN;
+    nads = nmons = nwins = 0;
+    memset(mons, 0, sizeof mons);
+    memset(wins, 0, sizeof wins);
+    memset(ads, 0, sizeof ads);
+    unlink(state_path);
+    loaded = 0;
+    sync_machine();
+    pthread_mutex_unlock(&lock);
+}
 
 /* For tests and tries: plugs or unplugs a monitor of the simulated machine, by GDI name. */
 API BOOL DisplayOSStub_SetConnected(const char *gdi, BOOL on)
@@ -1007,16 +1020,14 @@ API int32_t D3DKMTWaitForVerticalBlankEvent(const WAIT_VBLANK *p)
     BEGIN;
     int i = (int)p->hAdapter - 1;
     if (!valid(i) || mons[i].cur.mode.hz <= 0) END((int32_t)0xC01E0006); /* the screen went away */
-    long period = 1000000000L / mons[i].cur.mode.hz;
-    struct timespec now, *next = &mons[i].next_vblank;
-    clock_gettime(CLOCK_MONOTONIC, &now);
-    long long late = (now.tv_sec - next->tv_sec) * 1000000000LL + (now.tv_nsec - next->tv_nsec);
-    /* The refresh keeps its own beat: a caller that falls behind waits for the next blank. */
-    if (next->tv_sec == 0 || late > period) *next = now;
-    next->tv_nsec += period;
-    while (next->tv_nsec >= 1000000000L) { next->tv_nsec -= 1000000000L; next->tv_sec++; }
-    struct timespec until = *next;
+    long long period = 1000000000LL / mons[i].cur.mode.hz;
     pthread_mutex_unlock(&lock);
+    /* Blanks fall on whole periods of the monotonic clock, so every waiter wakes at the same one. */
+    struct timespec now, until;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    long long t = (now.tv_sec * 1000000000LL + now.tv_nsec) / period * period + period;
+    until.tv_sec = (time_t)(t / 1000000000LL);
+    until.tv_nsec = (long)(t % 1000000000LL);
     while (clock_nanosleep(CLOCK_MONOTONIC, TIMER_ABSTIME, &until, NULL) == EINTR) {}
     return 0;
 }
