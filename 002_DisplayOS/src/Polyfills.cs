@@ -1,7 +1,6 @@
 // What .NET Framework 4.8 lacks and the Polyfill package does not bring (or, for the process path,
 // brings in a form that names the Mono runtime instead of DisplayOS.exe).
 using System.Diagnostics;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -24,13 +23,13 @@ internal static class FrameworkPolyfills
             get { using var p = Process.GetCurrentProcess(); return p.Id; }
         }
 
-        /// <summary>The program's own executable; under Mono the process itself is the runtime.</summary>
+        /// <summary>DisplayOS.exe itself; under Mono the process's own file is the runtime.</summary>
         public static string? ProcessPath
         {
             get
             {
-                var entry = Assembly.GetEntryAssembly()?.Location;
-                if (!string.IsNullOrEmpty(entry)) return entry;
+                var self = typeof(FrameworkPolyfills).Assembly.Location;
+                if (!string.IsNullOrEmpty(self)) return self;
                 using var p = Process.GetCurrentProcess();
                 return p.MainModule?.FileName;
             }

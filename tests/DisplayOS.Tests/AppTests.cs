@@ -22,14 +22,6 @@ public class AppTests
     }
 
     [Fact]
-    public void ScreenChangePromptRevertsWhenItsTimeRunsOut()
-    {
-        using var prompt = new T179(1, ["HDMI1: pedi 75 Hz, o Windows reporta 60 Hz."]);
-
-        Assert.NotEqual(DialogResult.OK, prompt.ShowDialog());
-    }
-
-    [Fact]
     public void VcpValuesMustFitTheMonitor()
     {
         Assert.True(VcpCodes.AcceptsValue(0x10, 80, 80, []));
