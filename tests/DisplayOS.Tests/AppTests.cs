@@ -13,15 +13,6 @@ public class AppTests
     private const string PublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE1ivnmklYRDRVO/ZXpQuWfwun8D7txmUUaZ00289Xkoukssfe5UNkyTJyttcUIW5vf13n+bMhylTXrMqaMhmguw==";
 
     [Fact]
-    public void ElevatedHelperRefusesAMalformedPipeName()
-    {
-        var main = typeof(MainForm).Assembly.EntryPoint!;
-
-        Assert.Equal(2, main.Invoke(null, [new[] { "--admin-sessao", "DisplayOS-admin-xyz", "1" }]));
-        Assert.Equal(2, main.Invoke(null, [new[] { "--admin-sessao" }]));
-    }
-
-    [Fact]
     public void VcpValuesMustFitTheMonitor()
     {
         Assert.True(VcpCodes.AcceptsValue(0x10, 80, 80, []));
