@@ -4,8 +4,9 @@
  * description file (DISPLAYOS_MACHINE, default sample-machine.txt beside this library) and what
  * changes (modes, positions, VCP values, windows) is kept in a state file (DISPLAYOS_MACHINE_STATE,
  * default ~/.displayos-machine.state), so other processes and later runs see the same machine.
- * It also puts into Mono's registry what Windows keeps there: each monitor's EDID and the display
- * class's driver entries. Structures and return codes follow Windows' own layouts.
+ * It also puts into Mono's registry what Windows keeps there: each monitor's EDID, the display
+ * class's driver entries and, in the user's store, the Run key. Structures and return codes follow
+ * Windows' own layouts.
  * Built by the DisplayOS build with gcc on non-Windows; Mono maps the DLL names to it (dllmap).
  */
 #define _GNU_SOURCE
@@ -153,20 +154,20 @@ static unsigned long long pixel_rate(const Mode *mo)
 
 /* ------------------------------------------------------------------ Mono's registry */
 
-static void reg_write(const char *key, const char *xml)
+/* Writes a key's values.xml under a hive's folder; with no xml it only makes the key, keeping its values. */
+static void reg_write(const char *hive, const char *key, const char *xml)
 {
-    const char *root = getenv("MONO_REGISTRY_PATH");
     char path[2048];
-    if (!root || !*root) root = "/etc/mono/registry";
-    snprintf(path, sizeof path, "%s/LocalMachine/%s", root, key);
-    /* Mono keeps each key as a lower-case folder under LocalMachine. */
-    for (char *p = path + strlen(root) + strlen("/LocalMachine/"); *p; p++) {
+    snprintf(path, sizeof path, "%s/%s", hive, key);
+    /* Mono keeps each key as a lower-case folder under its hive. */
+    for (char *p = path + strlen(hive) + 1; *p; p++) {
         if (*p == '\\') *p = '/';
         *p = (char)tolower((unsigned char)*p);
     }
     for (char *p = path + 1; *p; p++)
         if (*p == '/') { *p = 0; mkdir(path, 0755); *p = '/'; }
     mkdir(path, 0755);
+    if (!xml) return;
     strncat(path, "/values.xml", sizeof path - strlen(path) - 1);
     FILE *f = fopen(path, "w");
     if (!f) return;
@@ -199,7 +200,10 @@ static void base64(char *dst, const unsigned char *src, int len)
 
 static void fill_registry(void)
 {
-    char key[1024], xml[4096], a[512], b[512], c[512], b64[1024];
+    char key[1024], xml[4096], a[512], b[512], c[512], b64[1024], lm[1024];
+    const char *root = getenv("MONO_REGISTRY_PATH");
+    if (!root || !*root) root = "/etc/mono/registry";
+    snprintf(lm, sizeof lm, "%s/LocalMachine", root);
     for (int i = 0; i < nmons; i++) {
         /* \\?\DISPLAY#SAM0D30#5&1a2b&0&UID4352#{guid} -> Enum\DISPLAY\SAM0D30\5&1a2b&0&UID4352 */
         char p[256], *parts[4] = {0};
@@ -211,7 +215,7 @@ static void fill_registry(void)
         snprintf(key, sizeof key, "SYSTEM\\CurrentControlSet\\Enum\\DISPLAY\\%s\\%s\\Device Parameters", parts[1], parts[2]);
         base64(b64, mons[i].edid, mons[i].edidlen);
         snprintf(xml, sizeof xml, "<values>\n<value name=\"EDID\"\ntype=\"bytearray\">%s</value>\n</values>\n", b64);
-        reg_write(key, xml);
+        reg_write(lm, key, xml);
     }
     for (int i = 0; i < nads; i++) {
         snprintf(key, sizeof key, "SYSTEM\\CurrentControlSet\\Control\\Class\\{4d36e968-e325-11ce-bfc1-08002be10318}\\%04d", i);
@@ -219,7 +223,12 @@ static void fill_registry(void)
         snprintf(xml, sizeof xml,
                  "<values>\n<value name=\"DriverDesc\"\ntype=\"string\">%s</value>\n<value name=\"DriverVersion\"\ntype=\"string\">%s</value>\n"
                  "<value name=\"DriverDate\"\ntype=\"string\">%s</value>\n</values>\n", a, b, c);
-        reg_write(key, xml);
+        reg_write(lm, key, xml);
+    }
+    /* Every Windows has the per-user Run key; Mono's CurrentUser store starts without it. */
+    if (getenv("HOME") && *getenv("HOME")) {
+        snprintf(key, sizeof key, "%s/.mono/registry/CurrentUser", getenv("HOME"));
+        reg_write(key, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", NULL);
     }
 }
 
