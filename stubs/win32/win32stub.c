@@ -226,8 +226,9 @@ static void fill_registry(void)
         reg_write(lm, key, xml);
     }
     /* Every Windows has the per-user Run key; Mono's CurrentUser store starts without it. */
-    if (getenv("HOME") && *getenv("HOME")) {
-        snprintf(key, sizeof key, "%s/.mono/registry/CurrentUser", getenv("HOME"));
+    const char *home = getenv("HOME");
+    if (home && *home) {
+        snprintf(key, sizeof key, "%s/.mono/registry/CurrentUser", home);
         reg_write(key, "Software\\Microsoft\\Windows\\CurrentVersion\\Run", NULL);
     }
 }
