@@ -277,7 +277,7 @@ public static class LimitadorHz
                     report.Causes.Add(new Cause(
                         Limiter.ModoDeVideo,
                         $"Falta o modo de {wantedCeiling} Hz na lista do monitor",
-                        $"O monitor aceita uma faixa até {ready} Hz, mas só traz prontos os modos mais lentos. O driver só oferece o que está na lista. Criando o modo (Destravar Hz), ele passa a aparecer.",
+                        $"{(ready > 0 ? $"O monitor aceita uma faixa até {ready} Hz, mas" : "O monitor não informa a faixa que aceita e")} só traz prontos os modos mais lentos. O driver só oferece o que está na lista. Criando o modo (Destravar Hz), ele passa a aparecer.",
                         75,
                         new List<Evidence>
                         {

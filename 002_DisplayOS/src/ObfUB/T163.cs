@@ -645,7 +645,9 @@ internal sealed class T163
         if (!plan.Possible) return new { ok = false, message = plan.Reason };
 
         // Busy is raised only after every check has passed, so refused requests never flip it. The
-        // finally block lowers it again even when Run throws.
+        // finally block lowers it again even when Run throws. It is looked at again here because
+        // another request may have raised it while this one awaited the licence.
+        if (Busy) return new { ok = false, message = "Já tem um teste rodando." };
         SetBusy(true);
         try
         {
@@ -1020,7 +1022,6 @@ internal sealed class T163
         // A hotkey is unique across profiles. Another profile holding the same key silently loses
         // it, since 0 means no hotkey.
         var dupe = _core.Profiles.FirstOrDefault(x => x != p && key > 0 && x.Hotkey == key);
-        if (dupe != null) dupe.Hotkey = 0;
 
         var picked = new List<T042>();
         foreach (var l in (args["launch"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
@@ -1060,7 +1061,7 @@ internal sealed class T163
         // window.
         var app = args["keepWindows"] as JsonArray ?? new JsonArray();
         var keep = app.Select(x => { try { return x?.GetValue<int>() ?? -1; } catch { return -1; } }).ToHashSet();
-        p.Windows = p.Windows.Where((_, i) => keep.Contains(i)).ToList();
+        var windows = p.Windows.Where((_, i) => keep.Contains(i)).ToList();
 
         if (args["displays"] is JsonArray darr)
         {
@@ -1159,7 +1160,10 @@ internal sealed class T163
         }
 
         p.Name = name.Length > 60 ? name.Substring(0, 60) : name;
+        // The other profile's hotkey and this one's windows change only once nothing above threw.
+        if (dupe != null) dupe.Hotkey = 0;
         p.Hotkey = key;
+        p.Windows = windows;
         p.ApplyDisplays = Bool(args, "applyDisplays");
         // The launch list is replaced wholesale, so a request without "launch" clears all
         // launches.

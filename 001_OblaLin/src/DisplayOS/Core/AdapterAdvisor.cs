@@ -45,6 +45,8 @@ public static class AdapterAdvisor
                     $"Troque os cabos: {faster.Name} ↔ {slower.Name}",
                     $"\"{faster.Name}\" aguenta até {want} Hz, mas está no adaptador USB, que trava em torno de 60 Hz. \"{slower.Name}\" aguenta só {MaxAdvertisedHz(slower)} Hz e está numa saída direta do computador. Ligue \"{faster.Name}\" na saída direta e \"{slower.Name}\" no adaptador.",
                     PrimaryAction.Nenhuma, faster.Id));
+                // Each direct screen is offered for one swap only.
+                direct.Remove(slower);
             }
             else if (want > 60)
             {

@@ -394,6 +394,18 @@ internal sealed class DisplayService
         }
         var r = Win32.ChangeDisplaySettingsEx(null, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero);
         _log.Info($"Configuração aplicada em {plan.Count} tela(s), resultado {r}");
+        if (r != 0)
+        {
+            // The refused layout is still in the registry; every screen written gets its
+            // previous values back, so a later apply or a reboot does not pick it up.
+            foreach (var (gdi, prev, pr) in applied)
+            {
+                var undo = prev;
+                Win32.ChangeDisplaySettingsEx(gdi, ref undo, IntPtr.Zero,
+                    Win32.CDS_UPDATEREGISTRY | Win32.CDS_NORESET | (pr ? Win32.CDS_SET_PRIMARY : 0), IntPtr.Zero);
+            }
+            Win32.ChangeDisplaySettingsEx(null, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero);
+        }
         return r == 0 ? null : $"O Windows não conseguiu aplicar (código {r}).";
     }
 

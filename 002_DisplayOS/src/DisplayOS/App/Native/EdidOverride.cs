@@ -180,7 +180,8 @@ internal static class EdidOverride
             try { await pipe.WaitForConnectionAsync(cts.Token); }
             catch
             {
-                try { proc.Kill(); } catch { }
+                try { proc.Kill(); } catch (Exception e) { log.Error("Fechar administrador", e); }
+                proc.Dispose();
                 pipe.Dispose();
                 return (null, "O processo de administrador não respondeu.");
             }
@@ -258,7 +259,8 @@ internal static class EdidOverride
                 // Captured before any write; it feeds both the backup and the rollback on failure.
                 var currentOverride = ReadOverride(dev);
                 // guarda o original uma vez por adaptador
-                var redundant = dev.OpenSubKey(BackupKey) != null;
+                using var backup = dev.OpenSubKey(BackupKey);
+                var redundant = backup != null;
                 if (!redundant)
                 {
                     try
