@@ -16,7 +16,7 @@ public class LayoutAndWindowTests
     {
         var modes = new[] { new DisplayMode(1920, 1080, 60, 32), new DisplayMode(1920, 1080, 144, 32), new DisplayMode(2560, 1440, 60, 32), new DisplayMode(3840, 2160, 30, 16) };
 
-        var groups = T027.M0039(modes);
+        var groups = ModeCatalog.GroupModes(modes);
 
         Assert.Equal([(2560, 1440), (1920, 1080)], groups.Select(g => (g.w, g.h)));
         Assert.Equal([144, 60], groups[1].rates);
@@ -28,11 +28,11 @@ public class LayoutAndWindowTests
         var m = Sample.Dp165();
         m.Modes.Add(new DisplayMode(2560, 1440, 30, 32));
 
-        Assert.Equal(new DisplayMode(1920, 1080, 144, 32), T027.M0040(m));
+        Assert.Equal(new DisplayMode(1920, 1080, 144, 32), ModeCatalog.BestMode(m));
         m.Edid = null;
-        Assert.Equal(new DisplayMode(2560, 1440, 30, 32), T027.M0040(m));
-        Assert.True(T027.M0041(m, 1920, 1080, 120));
-        Assert.False(T027.M0041(m, 1920, 1080, 75));
+        Assert.Equal(new DisplayMode(2560, 1440, 30, 32), ModeCatalog.BestMode(m));
+        Assert.True(ModeCatalog.Supports(m, 1920, 1080, 120));
+        Assert.False(ModeCatalog.Supports(m, 1920, 1080, 75));
     }
 
     [Fact]
@@ -41,20 +41,20 @@ public class LayoutAndWindowTests
         var a = Slot("A", 500, 1920, 1080, false);
         var b = Slot("B", 3000, 2560, 1440, true);
 
-        var packed = T028.M0042([b, a]);
+        var packed = DisplayLayout.Normalize([b, a]);
 
         Assert.Equal([-1920, 0], packed.Select(p => p.X));
         Assert.Equal(500, a.X);
-        Assert.True(T028.M0042([Slot("C", 0, 10, 10, false)])[0].Primary);
+        Assert.True(DisplayLayout.Normalize([Slot("C", 0, 10, 10, false)])[0].Primary);
     }
 
     [Fact]
     public void RotatingSwapsSidesOnlyBetweenLandscapeAndPortrait()
     {
         var s = Slot("A", 0, 1920, 1080, true);
-        T028.M0044(s, 90);
+        DisplayLayout.SetRotation(s, 90);
         Assert.Equal((1080, 1920), (s.Width, s.Height));
-        T028.M0044(s, 270);
+        DisplayLayout.SetRotation(s, 270);
         Assert.Equal((1080, 1920), (s.Width, s.Height));
     }
 
@@ -62,10 +62,10 @@ public class LayoutAndWindowTests
     public void BuildingALayoutUsesEachMonitorsBestModeTurnedWithTheSlot()
     {
         var m = Sample.Dp165();
-        var layout = T029.M0045([m], [Slot("DP1", 0, 1920, 1080, true, 90)], false);
+        var layout = LayoutTemplate.Build([m], [Slot("DP1", 0, 1920, 1080, true, 90)], false);
 
         Assert.Equal((1080, 1920, 144), (layout[0].Width, layout[0].Height, layout[0].Hz));
-        Assert.Equal(60, T029.M0045([m], [Slot("gone", 0, 800, 600, true)], true)[0].Hz);
+        Assert.Equal(60, LayoutTemplate.Build([m], [Slot("gone", 0, 800, 600, true)], true)[0].Hz);
     }
 
     [Fact]
@@ -165,10 +165,10 @@ public class LayoutAndWindowTests
     {
         var work = new Box(0, 0, 1920, 1080);
 
-        var rel = T024.M0032(new Box(-500, 0, 960, 540), work);
+        var rel = Normalized.Of(new Box(-500, 0, 960, 540), work);
         Assert.Equal((-0.05, 0.5), (rel.L, rel.R));
-        Assert.Equal(new Box(960, 540, 1160, 660), T024.M0033(new RelRect { L = .5, T = .5, R = .5, B = .5 }, work));
-        Assert.Equal(new Box(1900, 0, 1920, 120), T024.M0033(new RelRect { L = 1900 / 1920.0, T = 0, R = 1, B = 0 }, work));
+        Assert.Equal(new Box(960, 540, 1160, 660), Normalized.From(new RelRect { L = .5, T = .5, R = .5, B = .5 }, work));
+        Assert.Equal(new Box(1900, 0, 1920, 120), Normalized.From(new RelRect { L = 1900 / 1920.0, T = 0, R = 1, B = 0 }, work));
     }
 
     [Fact]
@@ -179,17 +179,17 @@ public class LayoutAndWindowTests
             new() { Process = "code", Title = "notas - projeto", ClassName = "Chrome_WidgetWin_1" },
             new() { Process = "code", Title = "outro" },
         };
-        var open = new List<T025>
+        var open = new List<OpenWindow>
         {
             new(1, "Code", "", "outro", "x"),
             new(2, "code", "", "notas - projeto", "Chrome_WidgetWin_1"),
             new(3, "notepad", "", "notas - projeto", "Chrome_WidgetWin_1"),
         };
 
-        var pairs = T026.M0038(saved, open);
+        var pairs = ProfileMatcher.Match(saved, open);
 
         Assert.Equal([(0, 2), (1, 1)], pairs.Select(p => (saved.IndexOf(p.Reg), (int)p.Open.Handle)));
-        Assert.Equal(55, T026.M0036(saved[0], open[1]));
-        Assert.Equal(0.5, T026.M0037("foo - bar", "foo baz"));
+        Assert.Equal(55, ProfileMatcher.Score(saved[0], open[1]));
+        Assert.Equal(0.5, ProfileMatcher.TitleOverlap("foo - bar", "foo baz"));
     }
 }

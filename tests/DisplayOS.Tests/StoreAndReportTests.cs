@@ -19,7 +19,7 @@ public class StoreAndReportTests : IDisposable
     public void ACorruptFileFallsBackToThePreviousWrite()
     {
         var store = new DataStore(_dir);
-        store.SaveProfiles([new Profile { Name = "Trabalho", Hotkey = 1, Controls = [new T035 { MonitorId = "DP1", Brightness = 40 }] }]);
+        store.SaveProfiles([new Profile { Name = "Trabalho", Hotkey = 1, Controls = [new MonitorControls { MonitorId = "DP1", Brightness = 40 }] }]);
         store.SaveProfiles([new Profile { Name = "Jogo", Hotkey = 2 }]);
 
         File.WriteAllText(store.ProfilesPath, "{ quebrado");

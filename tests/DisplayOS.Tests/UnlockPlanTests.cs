@@ -151,7 +151,7 @@ public class UnlockPlanTests
     [Fact]
     public void LabGridMarksWhatIsActiveListedUnlockableAndAboveTheMonitor()
     {
-        var rows = T023.M0031(Sample.Hdmi75(), null!, []);
+        var rows = LabTable.Build(Sample.Hdmi75(), null!, []);
         var native = rows.First(r => r.Native);
         ModeStatus At(int hz) => native.Cells.First(c => c.Hz == hz).Status;
 

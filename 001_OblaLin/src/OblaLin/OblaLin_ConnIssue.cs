@@ -50,7 +50,7 @@ var usb=m.Connection==ConnectionType.UsbDisplayLink;
 // Current mode and native mode are both turned landscape, so a rotated screen still compares equal
 // to its best mode.
 var(mw,mh)=Landscape(m.Width,m.Height);
-var best=T027.M0040(m);
+var best=ModeCatalog.BestMode(m);
 var native=m.Edid?.Native;
 if(native!=null){var(nw,nh)=Landscape(native.Width,native.Height);native=native with{Width=nw,Height=nh};}
 // Compares pixel area as long, because width times height can overflow int for large modes.
@@ -107,7 +107,7 @@ var applied=new List<string>();
 foreach(var w in list){
 var m=mons.FirstOrDefault(x=>x.Id==w.MonitorId);
 if(m==null||!want.Contains(m.Id))continue;
-var best=T027.M0040(m);
+var best=ModeCatalog.BestMode(m);
 if(best==null)continue;
 // At 90 or 270 the best mode is stored swapped: 2560 × 1440 becomes 1440 × 2560.
 bool rotated=w.Rotation==90||w.Rotation==270;
@@ -119,7 +119,7 @@ applied.Add(m.Name+": "+best.Width+" × "+best.Height+" a "+best.Hz+" Hz");
 // Com a resolução nova as telas podem se sobrepor; se estavam lado a lado,
 // a disposição é refeita.
 if(applied.Count>0&&SideBySide(list))
-list=T028.M0042(list);
+list=DisplayLayout.Normalize(list);
 return(list,applied);
 }
 
@@ -155,7 +155,7 @@ var m=mons.FirstOrDefault(x=>x.Id==w.MonitorId);var i=m==null?-1:orderGdi.IndexO
 // Only the order matters here; the 100000 step keeps screens narrower than that from overlapping
 // on one row.
 for(int i=0;i<lido.Count;i++){lido[i].X=i*100000;lido[i].Y=0;}
-var layout=T028.M0042(lido);
+var layout=DisplayLayout.Normalize(lido);
 // A GDI name with no matching monitor is shown as is.
 applied.Add("Ordem: "+string.Join(" · ",orderGdi.Select(g=>mons.FirstOrDefault(m=>m.GdiName==g)?.Name??g)));
 return(layout,applied);

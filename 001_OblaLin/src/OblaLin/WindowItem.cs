@@ -24,7 +24,7 @@ public sealed class RelRect
 }
 
 /// <summary>Ajustes de um monitor num perfil; null deixa como está.</summary>
-public sealed class T035
+public sealed class MonitorControls
 {
     public string MonitorId { get; set; } = "";
     public string Name { get; set; } = "";
@@ -39,7 +39,7 @@ public sealed class T035
 }
 
 /// <summary>O que um perfil abre: um site ou um programa.</summary>
-public sealed class T042
+public sealed class LaunchItem
 {
     /// <summary>"site" ou "programa".</summary>
     public string Kind { get; set; } = "programa";

@@ -277,7 +277,7 @@ sealed class UnlockService(AppCore core)
                             // MosaicFix is applied only when the resolution itself changes.
                             var mudouCanal = d0.Width != dw || d0.Height != dh;
                             d0.Width = dw; d0.Height = dh;
-                            kept = await _core.ApplyDisplaysAsync(mudouCanal ? T028.M0042(cur) : cur, $"Destravar {granted} Hz", before);
+                            kept = await _core.ApplyDisplaysAsync(mudouCanal ? DisplayLayout.Normalize(cur) : cur, $"Destravar {granted} Hz", before);
                             // kept can be false with no apply error, which is treated below as a
                             // decline. applyErr is set only when the core reports an error.
                             if (!kept && _core.LastApplyError is { } applyTest)
@@ -442,7 +442,7 @@ sealed class UnlockService(AppCore core)
                     d0.Width = rot90 ? best.Height : best.Width;
                     d0.Height = rot90 ? best.Width : best.Height;
                     d0.Hz = best.Hz;
-                    _core.Displays.Apply(T028.M0042(cur));
+                    _core.Displays.Apply(DisplayLayout.Normalize(cur));
                 }
             }
         }

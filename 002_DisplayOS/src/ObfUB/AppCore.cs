@@ -261,7 +261,7 @@ namespace ObfUB
         /// </summary>
         public System.Func<int, List<string>, string, Task<bool>> Confirmer { get; set; } = (secs, problems, _) =>
         {
-            using var d = new T179(secs, problems);
+            using var d = new ConfirmChangeDialog(secs, problems);
             return Task.FromResult(d.ShowDialog() == System.Windows.Forms.DialogResult.OK);
         };
 

@@ -34,7 +34,7 @@ internal sealed class MainForm : Form
     };
 
     private readonly AppCore _core;
-    private readonly T163 _bridge;
+    private readonly PageBridge _bridge;
     public bool Busy => _bridge.Busy;
     public SmartWindows Smart { get; }
     public ConnectionAssistant Conn { get; }
@@ -65,7 +65,7 @@ internal sealed class MainForm : Form
     public MainForm(AppCore core, bool startMinimized)
     {
         _core = core;
-        _bridge = new T163(core, this);
+        _bridge = new PageBridge(core, this);
         Smart = new SmartWindows(core, this);
         Conn = new ConnectionAssistant(core, this);
 
@@ -315,7 +315,7 @@ internal sealed class MainForm : Form
         // screen. Otherwise a native dialog asks instead.
         if (!_ready || !Visible || WindowState == FormWindowState.Minimized)
         {
-            using var dlg = new T179(seconds, modes);
+            using var dlg = new ConfirmChangeDialog(seconds, modes);
             return dlg.ShowDialog() == DialogResult.OK;
         }
         var id = Guid.NewGuid().ToString("N");

@@ -59,7 +59,7 @@ public static class AdapterAdvisor
 
         foreach (var display in displays)
         {
-            var offered = T027.M0040(display);
+            var offered = ModeCatalog.BestMode(display);
             // For a vertical display, width and height are swapped before comparing with the
             // offered mode and before display.
             var currentW = display.Vertical ? display.Height : display.Width;

@@ -71,7 +71,7 @@ namespace DisplayOS.Core
 
                 // Only the first six grouped resolutions are printed, with at most eight rates
                 // each.
-                var modes = T027.M0039(monitor.Modes).Take(6);
+                var modes = ModeCatalog.GroupModes(monitor.Modes).Take(6);
                 text.AppendLine("    Modos aceitos pelo Windows (maiores):");
                 foreach (var x in modes) text.AppendLine($"      {x.w} × {x.h}: {string.Join(", ", x.rates.Take(8))} Hz");
 
@@ -88,7 +88,7 @@ namespace DisplayOS.Core
                 if (monitor.TargetId != 0 || monitor.AdapterLuid != 0)
                     text.AppendLine($"    Saída do Windows: alvo {monitor.TargetId}, placa {monitor.AdapterLuid:X}");
 
-                var best = T027.M0040(monitor);
+                var best = ModeCatalog.BestMode(monitor);
                 // Recommends only a different size or a higher rate than the current one rounded.
                 // For example, at 59.94 Hz (rounded to 60), a best mode of 60 Hz at the same size
                 // prints nothing.

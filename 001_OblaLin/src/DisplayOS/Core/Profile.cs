@@ -12,8 +12,8 @@ public sealed class Profile
     public bool ApplyDisplays { get; set; }
     public List<MonitorPlacement> Displays { get; set; } = new();
     public List<WindowItem> Windows { get; set; } = new();
-    public List<T042> Launch { get; set; } = new();
-    public List<T035> Controls { get; set; } = new();
+    public List<LaunchItem> Launch { get; set; } = new();
+    public List<MonitorControls> Controls { get; set; } = new();
     public DateTime UpdatedAt { get; set; } = DateTime.Now;
 }
 

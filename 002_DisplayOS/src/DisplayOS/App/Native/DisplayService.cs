@@ -303,7 +303,7 @@ internal sealed class DisplayService
                     var prim = fixedCopy.FirstOrDefault(x => x.Primary) ?? fixedCopy[0];
                     foreach (var x in fixedCopy) x.Primary = ReferenceEquals(x, prim);
                 }
-                fixedLayout = T028.M0042(fixedCopy);
+                fixedLayout = DisplayLayout.Normalize(fixedCopy);
             }
         }
         foreach (var w in fixedLayout)
@@ -313,8 +313,8 @@ internal sealed class DisplayService
             // 1920. Both orders are tried so a placement stored either way passes.
             int pelsW = w.Rotation is 90 or 270 ? w.Height : w.Width;
             int pelsH = w.Rotation is 90 or 270 ? w.Width : w.Height;
-            if (!T027.M0041(m, pelsW, pelsH, w.Hz)
-                && !T027.M0041(m, w.Width, w.Height, w.Hz))
+            if (!ModeCatalog.Supports(m, pelsW, pelsH, w.Hz)
+                && !ModeCatalog.Supports(m, w.Width, w.Height, w.Hz))
                 return $"O modo {w.Width} × {w.Height} a {w.Hz} Hz não é aceito pelo Windows para \"{m.Name}\". Nada foi alterado.";
 
             // Start from the current DEVMODE so fields outside dmFields keep the values Windows

@@ -41,9 +41,9 @@ internal sealed class WindowService
     }
 
     /// <summary>Janelas que o Windows considera de aplicação de fato.</summary>
-    public List<T025> OpenWindows()
+    public List<OpenWindow> OpenWindows()
     {
-        var list = new List<T025>();
+        var list = new List<OpenWindow>();
         int self = Environment.ProcessId;
 
         Win32.EnumWindows((h, _) =>
@@ -69,7 +69,7 @@ internal sealed class WindowService
                 (string process, string path) = ProcessInfo(pid);
                 // janelas do próprio Windows (barra, busca, start)
                 if (Ignore.Contains(process) || Ignore.Contains(process + ":" + cls)) return true;
-                list.Add(new T025(h, process, path, title.ToString(), cls.ToString()));
+                list.Add(new OpenWindow(h, process, path, title.ToString(), cls.ToString()));
             }
             catch { /* janela some ou nega consulta */ }
             return true;
@@ -147,7 +147,7 @@ internal sealed class WindowService
                 ClassName = w.ClassName,
                 MonitorId = area.MonitorId,
                 Maximized = maximized,
-                Rect = T024.M0032(rect, area.Work),
+                Rect = Normalized.Of(rect, area.Work),
             });
         }
         _log.Info($"Capturadas {found.Count} janelas");
@@ -162,7 +162,7 @@ internal sealed class WindowService
     {
         var areas = Areas(monitors);
         var live = OpenWindows();
-        var matches = T026.M0038(p.Windows, live);
+        var matches = ProfileMatcher.Match(p.Windows, live);
         int done = 0;
         foreach (var (item, hit) in matches)
             if (Place(hit.Handle, item.MonitorId, item.Rect, item.Maximized, areas)) done++;
@@ -181,7 +181,7 @@ internal sealed class WindowService
     {
         var area = areas.FirstOrDefault(a => a.MonitorId == monitorId);
         if (area is null) return false;
-        var abs = T024.M0033(rel, area.Work);
+        var abs = Normalized.From(rel, area.Work);
         try
         {
             // Restore first so the new rect applies to a normal window. Maximize, if asked for, is
@@ -256,7 +256,7 @@ internal sealed class WindowService
 
                 // O perfil precisa esperar a janela surgir para posicioná-la, porque o seu único jeito de "enxergar" as janelas atuais é pela
                 // enumeração do Windows. Se não esperasse, o Chrome ainda não teria sido criado e seria impossível posicioná-lo.
-                T025? found = null;
+                OpenWindow? found = null;
                 // 60 tries of 250 ms each give at most 15 s per item. Items are handled one after
                 // another, so a slow program delays the rest.
                 for (int tries = 0; tries < 60; tries++) // até 15 s

@@ -9,11 +9,11 @@ using System.Collections.Generic;
 using System.Linq;
 using ObfLa;
 
-public static class T023
+public static class LabTable
 {
     public static readonly int[] Rates = { 60, 75, 85, 100, 110, 112, 120, 144, 155, 160, 165, 170, 175, 180, 200, 240 };
 
-    public static List<LabRow> M0031(MonitorInfo m, AdapterInfo adapter, IReadOnlyList<LabTestResult> evidences)
+    public static List<LabRow> Build(MonitorInfo m, AdapterInfo adapter, IReadOnlyList<LabTestResult> evidences)
     {
         MonitorInfo monitor = m;
         var l = new List<LabRow>();

@@ -5,9 +5,9 @@ using System.Collections.Generic;
 using System.Linq;
 using DisplayOS.Core;
 
-public static class T029
+public static class LayoutTemplate
 {
-    public static List<MonitorPlacement> M0045(IReadOnlyList<MonitorInfo> monitors, IReadOnlyList<MonitorPlacement> layout, bool maximumResolution)
+    public static List<MonitorPlacement> Build(IReadOnlyList<MonitorInfo> monitors, IReadOnlyList<MonitorPlacement> layout, bool maximumResolution)
     {
         var result = new List<MonitorPlacement>();
         foreach (MonitorPlacement slot in layout)
@@ -27,7 +27,7 @@ public static class T029
             };
 
             // When the monitor is not found, the slot keeps its own size and rate.
-            DisplayMode? mode = m is null ? null : maximumResolution ? M0046(m) : T027.M0040(m);
+            DisplayMode? mode = m is null ? null : maximumResolution ? FastestMode(m) : ModeCatalog.BestMode(m);
             if (mode is not null)
             {
                 // Rotated 90 or 270, the mode's width and height are stored swapped.
@@ -41,12 +41,12 @@ public static class T029
         }
 
         // The copies are then packed side by side with the primary at X 0.
-        return T028.M0042(result);
+        return DisplayLayout.Normalize(result);
     }
 
-    public static DisplayMode? M0046(MonitorInfo m)
+    public static DisplayMode? FastestMode(MonitorInfo m)
     {
-        DisplayMode? floor = T027.M0040(m);
+        DisplayMode? floor = ModeCatalog.BestMode(m);
         if (floor is null)
         {
             return null;
@@ -55,7 +55,7 @@ public static class T029
         double target = (double)floor.Width / floor.Height;
         // Among sizes within 3% of the default mode's aspect and at least 720 tall, the highest
         // rate wins, then the larger area. Otherwise the default mode is used.
-        return T027.M0039(m.Modes)
+        return ModeCatalog.GroupModes(m.Modes)
             .Where(g => Math.Abs((double)g.w / g.h - target) / target <= 0.03 && g.h >= 720)
             .Select(g => new DisplayMode(g.w, g.h, g.rates[0], Bpp: 32))
             .OrderByDescending(x => x.Hz)

@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using DisplayOS.Core;
 
-public static class T028
+public static class DisplayLayout
 {
-    public static List<MonitorPlacement> M0042(IEnumerable<MonitorPlacement> volume)
+    public static List<MonitorPlacement> Normalize(IEnumerable<MonitorPlacement> volume)
     {
         // Works on copies, so the caller's items are untouched.
         var list = volume.Select(Clone).OrderBy(x => x.X).ThenBy(x => x.Y).ToList();
@@ -54,7 +54,7 @@ public static class T028
         Primary = v.Primary
     };
 
-    public static void M0044(MonitorPlacement t, int rotation)
+    public static void SetRotation(MonitorPlacement t, int rotation)
     {
         bool currentVertical = t.Rotation is 90 or 270;
         bool next = rotation is 90 or 270;

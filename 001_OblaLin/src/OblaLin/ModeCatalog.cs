@@ -4,9 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using DisplayOS.Core;
 
-public static class T027
+public static class ModeCatalog
 {
-    public static List<(int w, int h, List<int> rates)> M0039(IEnumerable<DisplayMode> modes)
+    public static List<(int w, int h, List<int> rates)> GroupModes(IEnumerable<DisplayMode> modes)
     {
         // Modes under 24 bpp are ignored. Rates run highest first, and sizes run largest area
         // first, then widest.
@@ -18,9 +18,9 @@ public static class T027
             .ToList();
     }
 
-    public static DisplayMode? M0040(MonitorInfo m)
+    public static DisplayMode? BestMode(MonitorInfo m)
     {
-        var groups = M0039(m.Modes);
+        var groups = GroupModes(m.Modes);
         if (groups.Count == 0)
         {
             return null;
@@ -42,7 +42,7 @@ public static class T027
         return new DisplayMode(chosen.w, chosen.h, chosen.rates![0], Bpp: 32);
     }
 
-    public static bool M0041(MonitorInfo m, int w, int h, int k)
+    public static bool Supports(MonitorInfo m, int w, int h, int k)
     {
         return m.Modes.Any(x => x.Width == w && x.Height == h && x.Hz == k);
     }

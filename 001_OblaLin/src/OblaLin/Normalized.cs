@@ -2,9 +2,9 @@ namespace OblaLin;
 
 using System;
 
-public static class T024
+public static class Normalized
 {
-    public static RelRect M0032(Box t, Box primary)
+    public static RelRect Of(Box t, Box primary)
     {
         // A floor of 1 keeps a zero-sized primary from dividing by zero.
         double w = Math.Max(1, primary.Width), h = Math.Max(1, primary.Height);
@@ -21,7 +21,7 @@ public static class T024
     /// Enforces a minimum of 200x120, capped at the primary's right and bottom edges, so it can
     /// stay smaller near an edge.
     /// </summary>
-    public static Box M0033(RelRect r, Box primary)
+    public static Box From(RelRect r, Box primary)
     {
         int l = primary.Left + (int)Math.Round(r.L * primary.Width);
         int t = primary.Top + (int)Math.Round(r.T * primary.Height);

@@ -17,7 +17,7 @@ using DisplayOS.Licensing;
 namespace ObfUB;
 
 /// <summary>Handles the requests the page sends.</summary>
-internal sealed class T163
+internal sealed class PageBridge
 {
     public const string Version = "2.9.3";
 
@@ -33,7 +33,7 @@ internal sealed class T163
 
     public bool Busy { get; private set; }
 
-    public T163(AppCore core, MainForm shell)
+    public PageBridge(AppCore core, MainForm shell)
     {
         _core = core;
         _shell = shell;
@@ -418,7 +418,7 @@ internal sealed class T163
             lines = mons.Select((m, i) =>
             {
                 var ad = adapters.FirstOrDefault(a => a.Name == m.AdapterName);
-                var cells = OblaLin.T023.M0031(m, ad, log);
+                var cells = OblaLin.LabTable.Build(m, ad, log);
                 var plan = ConnectionLimits.Plan(m, ad, false);
                 return new
                 {
@@ -503,7 +503,7 @@ internal sealed class T163
                     maxHz = m.MaxHzAtCurrentResolution,
                     mode,
                     certainty = certainty.ToString(),
-                    modes = OblaLin.T027.M0039(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
+                    modes = OblaLin.ModeCatalog.GroupModes(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
                     current = new
                     {
                         w = vertical ? m.Height : m.Width,
@@ -896,7 +896,7 @@ internal sealed class T163
                 n = i + 1,
                 kind = VideoPortDiagnostics.Describe(m.Connection),
                 indirect = m.Connection == ConnectionType.UsbDisplayLink,
-                modes = OblaLin.T027.M0039(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
+                modes = OblaLin.ModeCatalog.GroupModes(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
                 control = Current(m.Id) is { } cr ? CtlWire(m, i + 1, cr) : null
             }),
             list = _core.Profiles.Select(p => new {
@@ -950,7 +950,7 @@ internal sealed class T163
     {
         RequireProfile();
         var gaming = Text(args, "kind") == "jogo";
-        var displays = OblaLin.T029.M0045(Monitors(), _core.Displays.Snapshot(), gaming);
+        var displays = OblaLin.LayoutTemplate.Build(Monitors(), _core.Displays.Snapshot(), gaming);
         var name = gaming ? "Jogo" : "Trabalho";
         var n = 2;
         while (_core.Profiles.Any(p => p.Name == name)) name = (gaming ? "Jogo " : "Trabalho ") + n++;
@@ -1023,7 +1023,7 @@ internal sealed class T163
         // it, since 0 means no hotkey.
         var dupe = _core.Profiles.FirstOrDefault(x => x != p && key > 0 && x.Hotkey == key);
 
-        var picked = new List<T042>();
+        var picked = new List<LaunchItem>();
         foreach (var l in (args["launch"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
         {
             // Any kind other than "site" is treated as a program, and empty targets are dropped.
@@ -1046,7 +1046,7 @@ internal sealed class T163
             // Launch arguments never come from the page. Only an existing launch with the same
             // target passes its Args on, and new targets get an empty string.
             var old = p.Launch.FirstOrDefault(o => o.Target == target);
-            picked.Add(new T042
+            picked.Add(new LaunchItem
             {
                 Kind = kind,
                 Target = target,
@@ -1085,7 +1085,7 @@ internal sealed class T163
                     // An unknown rotation keeps the stored one here, while ApplyDisplays resets it
                     // to 0.
                     if (rot is not (0 or 90 or 180 or 270)) rot = d.Rotation;
-                    if (!OblaLin.T027.M0041(mon, w, h, hz))
+                    if (!OblaLin.ModeCatalog.Supports(mon, w, h, hz))
                         throw new InvalidOperationException($"{mon.Name}: {w} × {h} a {hz} Hz não está entre os modos que o Windows aceita nessa saída.");
                     // The stored size is turned to match the rotation. A page value of 1080×1920
                     // with rotation 90 is stored as 1920×1080.
@@ -1119,18 +1119,18 @@ internal sealed class T163
                 foreach (var d in p.Displays) d.Primary = ReferenceEquals(d, keep2);
                 changed = true;
             }
-            if (changed) p.Displays = OblaLin.T028.M0042(p.Displays);
+            if (changed) p.Displays = OblaLin.DisplayLayout.Normalize(p.Displays);
         }
 
         if (args["controls"] is JsonArray carr)
         {
             var mons = Monitors();
-            var kept = new List<T035>();
+            var kept = new List<MonitorControls>();
             foreach (var o in carr.OfType<JsonObject>())
             {
                 var id = Text(o, "id");
                 var old = p.Controls.FirstOrDefault(c => c.MonitorId == id);
-                var next = new T035
+                var next = new MonitorControls
                 {
                     MonitorId = id,
                     Name = mons.FirstOrDefault(m => m.Id == id)?.Name ?? old?.Name ?? "",
@@ -1392,7 +1392,7 @@ internal sealed class T163
                 if (rotation is not (0 or 90 or 180 or 270)) rotation = 0;
                 // Only something Windows itself lists: it is the resolution and rate the
                 // connection has accepted before, so the switch cannot be a gamble.
-                if (!OblaLin.T027.M0041(mon, w, h, hz))
+                if (!OblaLin.ModeCatalog.Supports(mon, w, h, hz))
                     throw new InvalidOperationException($"{mon.Name}: {w} × {h} a {hz} Hz não está entre os modos que o Windows aceita nessa saída.");
                 // A rotated mode's width and height belong to the way the screen already is.
                 var asShown = rotation == 90 || rotation == 270;
@@ -1415,7 +1415,7 @@ internal sealed class T163
             foreach (var m in before) m.Primary = ReferenceEquals(m, p);
         }
 
-        var desired = OblaLin.T028.M0042(before);
+        var desired = OblaLin.DisplayLayout.Normalize(before);
         // The result is compared against a fresh snapshot. A screen absent from it counts as a
         // change, and if nothing differs, nothing is applied.
         var now = _core.Displays.Snapshot();
@@ -1448,14 +1448,14 @@ internal sealed class T163
         foreach (var m in mons)
         {
             var d = before.First(x => x.MonitorId == m.Id);
-            var native = OblaLin.T027.M0040(m);
+            var native = OblaLin.ModeCatalog.BestMode(m);
             int nw = m.Vertical ? m.Height : m.Width;
             int nh = m.Vertical ? m.Width : m.Height;
             int nhz = d.Hz;
             if (native != null)
             {
                 // The listed "from" rate is the live rate rounded, while the comparison uses the
-                // snapshot's integer rate. Without a result from T027.Best, the current size and
+                // snapshot's integer rate. Without a result from ModeCatalog.BestMode, the current size and
                 // snapshot rate are kept. Nothing is applied here.
                 if (native.Width != nw || native.Height != nh || native.Hz != d.Hz)
                 {

@@ -8,13 +8,13 @@ namespace ObfUB;
 /// Pergunta se a mudança de tela fica. Counts down and closes as "revert" (not OK) at zero; only
 /// the keep button answers OK.
 /// </summary>
-internal sealed class T179 : Form
+internal sealed class ConfirmChangeDialog : Form
 {
     private readonly Label _count = new() { Dock = DockStyle.Top, Height = 40, Font = Theme.Bold, ForeColor = Theme.Accent };
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 1000 };
     private int _left;
 
-    public T179(int seconds, List<string> problems)
+    public ConfirmChangeDialog(int seconds, List<string> problems)
     {
         _left = Math.Max(1, seconds);
         Text = "DisplayOS";

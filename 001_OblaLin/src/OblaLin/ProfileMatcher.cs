@@ -4,13 +4,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-public static class T026
+public static class ProfileMatcher
 {
     /// <summary>
     /// Different processes (case ignored) score 0. Otherwise 10, plus 5 for the class, plus 40 for
     /// an exact title or up to 30 by token overlap, so at most 55.
     /// </summary>
-    public static int M0036(WindowItem reg, T025 open)
+    public static int Score(WindowItem reg, OpenWindow open)
     {
         if (!string.Equals(reg.Process, open.Process, StringComparison.OrdinalIgnoreCase))
         {
@@ -21,7 +21,7 @@ public static class T026
         if (!string.IsNullOrEmpty(reg.ClassName) && reg.ClassName == open.ClassName) score += 5;
         if (!string.IsNullOrEmpty(reg.Title) && !string.IsNullOrEmpty(open.Title))
         {
-            score += reg.Title == open.Title ? 40 : (int)(30 * M0037(reg.Title, open.Title));
+            score += reg.Title == open.Title ? 40 : (int)(30 * TitleOverlap(reg.Title, open.Title));
         }
 
         return score;
@@ -30,28 +30,28 @@ public static class T026
     /// <summary>
     /// Shared tokens divided by the larger set. "foo - bar" against "foo baz" gives 1/2.
     /// </summary>
-    public static double M0037(string? a, string? b)
+    public static double TitleOverlap(string? a, string? b)
     {
         var ta = Tokenize(a);
         var tb = Tokenize(b);
         return ta.Count == 0 || tb.Count == 0 ? 0 : (double)ta.Intersect(tb).Count() / Math.Max(ta.Count, tb.Count);
     }
 
-    public static List<(WindowItem Reg, T025 Open)> M0038(IReadOnlyList<WindowItem> registravel, IReadOnlyList<T025> open)
+    public static List<(WindowItem Reg, OpenWindow Open)> Match(IReadOnlyList<WindowItem> registravel, IReadOnlyList<OpenWindow> open)
     {
         var triple = new List<(int score, int ri, int oi)>();
         for (int ri = 0; ri < registravel.Count; ri++)
         {
             for (int oi = 0; oi < open.Count; oi++)
             {
-                int score = M0036(registravel[ri], open[oi]);
+                int score = Score(registravel[ri], open[oi]);
                 if (score > 0) triple.Add((score, ri, oi));
             }
         }
 
         var usedR = new HashSet<int>();
         var usedO = new HashSet<int>();
-        var result = new List<(WindowItem, T025)>();
+        var result = new List<(WindowItem, OpenWindow)>();
         // Greedy pass: highest score first, ties go to the lower registry index, and each side is
         // used at most once.
         foreach ((_, int ri, int oi) in triple.OrderByDescending(a => a.score).ThenBy(a => a.ri))

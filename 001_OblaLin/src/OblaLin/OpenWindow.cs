@@ -1,0 +1,3 @@
+namespace OblaLin;
+
+public sealed record OpenWindow(nint Handle, string Process, string ExePath, string Title, string ClassName);
