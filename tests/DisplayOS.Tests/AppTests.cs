@@ -1,7 +1,6 @@
 using System.Text;
 using System.Windows.Forms;
 using DisplayOS.App.Native;
-using ObfUB;
 using OblaLin;
 using Xunit;
 

@@ -2,7 +2,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using DisplayOS.App.Native;
 using DisplayOS.Core;
-using ObfUB;
 using Xunit;
 
 namespace DisplayOS.Tests;

@@ -1,6 +1,6 @@
 using DisplayOS.Core;
 using DisplayOS.Core.Monitors;
-using ObfLa;
+using DisplayOS.Core.Unlock;
 using Xunit;
 
 namespace DisplayOS.Tests;
@@ -35,7 +35,7 @@ public class TimingAndEdidTests
     [Fact]
     public void LowestLockedRefreshIsTheLastRateUnderTheClock()
     {
-        var hz = TimingFormulas.LowestLockedRefresh(1920, 1080, ObfLa.TimingFormulas.CvtRb2(1920, 1080, 75).PixelClockHz, TimingFormulas.CvtRb2);
+        var hz = TimingFormulas.LowestLockedRefresh(1920, 1080, TimingFormulas.CvtRb2(1920, 1080, 75).PixelClockHz, TimingFormulas.CvtRb2);
 
         Assert.Equal(75, hz);
         Assert.Equal(0, TimingFormulas.LowestLockedRefresh(3840, 2160, 1_000_000, TimingFormulas.CvtRb2));

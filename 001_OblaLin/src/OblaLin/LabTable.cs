@@ -7,7 +7,6 @@ namespace OblaLin;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ObfLa;
 
 public static class LabTable
 {

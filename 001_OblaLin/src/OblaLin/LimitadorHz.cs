@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using ObfLa;
+using DisplayOS.Core.Unlock;
 using DisplayOS.Core.Monitors;
 using DisplayOS.Core.Plataforma;
 namespace OblaLin;
@@ -163,7 +163,7 @@ public static class LimitadorHz
             // Derived from the safe clock when the link reports one, otherwise it is the link
             // estimate. It is read only by the HDMI 1.4 doubt branch.
             var linkHz = link is not null && link.SafeClockHz > 0
-                ? ObfLa.TimingFormulas.LowestLockedRefresh(width, height, link.SafeClockHz, ObfLa.TimingFormulas.CvtRb2)
+                ? TimingFormulas.LowestLockedRefresh(width, height, link.SafeClockHz, TimingFormulas.CvtRb2)
                 : linkMaxHz;
 
             // Faixa que o monitor aceita, ou o modo pronto mais rápido nesta resolução
@@ -283,7 +283,7 @@ public static class LimitadorHz
                         {
                             new("Faixa que o monitor aceita", ready > 0 ? $"até {ready} Hz" : "não informada", InfoSource.Edid, ready > 0 ? Certainty.Confirmado : Certainty.Desconhecido),
                             listedEv,
-                            new($"Banda para {wantedCeiling} Hz", $"{ObfLa.TimingFormulas.CvtRb2(width, height, wantedCeiling).PixelClockHz / 1e6:0} MHz de {(link?.MaxClockHz ?? 0) / 1e6:0} MHz", InfoSource.Calculo, link?.Certeza ?? Certainty.Desconhecido),
+                            new($"Banda para {wantedCeiling} Hz", $"{TimingFormulas.CvtRb2(width, height, wantedCeiling).PixelClockHz / 1e6:0} MHz de {(link?.MaxClockHz ?? 0) / 1e6:0} MHz", InfoSource.Calculo, link?.Certeza ?? Certainty.Desconhecido),
                         }));
                 }
 

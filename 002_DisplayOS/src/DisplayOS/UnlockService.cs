@@ -9,9 +9,7 @@ using DisplayOS.Core;
 using DisplayOS.Core.Monitors;
 using DisplayOS.Core.Plataforma;
 using DisplayOS.Core.Unlock;
-using ObfUB;
 using OblaLin;
-using ObfLa;
 
 namespace DisplayOS;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DisplayOS.Core.Telas;
 using DisplayOS.Core.Unlock;
-using ObfLa;
 
 namespace DisplayOS.Core.Plataforma;
 

@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using DisplayOS.Core;
 using DisplayOS.Core.Telas;
-using ObfUB;
 using OblaLin;
 
 namespace DisplayOS.App.Native;

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using DisplayOS.Core;
-using ObfUB;
 using OblaLin;
 
 namespace DisplayOS.App.Native;

@@ -12,7 +12,7 @@ using DisplayOS.App.Native;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
-namespace ObfUB;
+namespace DisplayOS;
 
 /// <summary>
 /// Janela principal: WebView2 carregando os arquivos embutidos, host front↔C# (JSON), tray com

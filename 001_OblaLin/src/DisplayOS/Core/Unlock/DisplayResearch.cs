@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using DisplayOS.Core;
 using DisplayOS.Core.Unlock;
 
-namespace ObfLa;
+namespace DisplayOS.Core.Unlock;
 
 /// <summary>Fórmulas de timing (CVT-RB, CVT-RB2 e intervalos reduzidos).</summary>
 public static class TimingFormulas

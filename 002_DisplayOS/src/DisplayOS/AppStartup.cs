@@ -1,4 +1,4 @@
-namespace ObfUB
+namespace DisplayOS
 {
     internal static class AppStartup
     {

@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using DisplayOS.App;
 
-namespace ObfUB;
+namespace DisplayOS;
 
 /// <summary>
 /// Pergunta se a mudança de tela fica. Counts down and closes as "revert" (not OK) at zero; only

@@ -5,11 +5,10 @@ using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using OblaLin;
-using ObfUB;
 using DisplayOS.App.Native;
 using DisplayOS.Core;
 
-namespace ObfUB;
+namespace DisplayOS;
 
 static class Program
 {

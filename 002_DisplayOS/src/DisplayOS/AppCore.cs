@@ -9,7 +9,7 @@ using DisplayOS;
 using DisplayOS.Core;
 using DisplayOS.Licensing;
 
-namespace ObfUB
+namespace DisplayOS
 {
     internal sealed class AppCore
     {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using ObfLa;
 using DisplayOS.App.Native;
 using System.Windows.Forms;
 using OblaLin;
@@ -14,7 +13,7 @@ using DisplayOS.Core.Plataforma;
 using DisplayOS.Core.Unlock;
 using DisplayOS.Licensing;
 
-namespace ObfUB;
+namespace DisplayOS;
 
 /// <summary>Handles the requests the page sends.</summary>
 internal sealed class PageBridge

@@ -5,7 +5,7 @@ using DisplayOS.App;
 using DisplayOS.App.Native;
 using DisplayOS.Core;
 
-namespace ObfUB;
+namespace DisplayOS;
 
 /// <summary>
 /// Teste de quadros: cobre a tela escolhida e avança uma faixa a cada quadro que a placa de vídeo
