@@ -6,10 +6,10 @@ using DisplayOS.Core;
 
 public static class DisplayLayout
 {
-    public static List<MonitorPlacement> Normalize(IEnumerable<MonitorPlacement> volume)
+    public static List<MonitorPlacement> Normalize(IEnumerable<MonitorPlacement> layout)
     {
         // Works on copies, so the caller's items are untouched.
-        var list = volume.Select(Clone).OrderBy(x => x.X).ThenBy(x => x.Y).ToList();
+        var list = layout.Select(Clone).OrderBy(x => x.X).ThenBy(x => x.Y).ToList();
         if (list.Count == 0)
         {
             return list;

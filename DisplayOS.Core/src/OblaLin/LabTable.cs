@@ -12,9 +12,8 @@ public static class LabTable
 {
     public static readonly int[] Rates = { 60, 75, 85, 100, 110, 112, 120, 144, 155, 160, 165, 170, 175, 180, 200, 240 };
 
-    public static List<LabRow> Build(MonitorInfo m, AdapterInfo adapter, IReadOnlyList<LabTestResult> evidences)
+    public static List<LabRow> Build(MonitorInfo monitor, AdapterInfo adapter, IReadOnlyList<LabTestResult> evidences)
     {
-        MonitorInfo monitor = m;
         var l = new List<LabRow>();
         RefreshUnlockAnalysis d = ConnectionLimits.Plan(monitor, adapter, true);
         long cableMax = d.Link?.MaxClockHz ?? 0;
@@ -61,13 +60,12 @@ public static class LabTable
         int activeW = monitor.Vertical ? monitor.Height : monitor.Width;
         int activeH = monitor.Vertical ? monitor.Width : monitor.Height;
 
-        foreach ((int size0, int size1) in sizes)
+        foreach ((int w, int h) in sizes)
         {
-            int w = size0, h = size1;
             var listed = monitor.ListedModes(w, h).ToHashSet();
             int listedMax = listed.DefaultIfEmpty(0).Max();
             int linkMax = cableMax > 0
-                ? TimingFormulas.LowestLockedRefresh(w, h, cableMax, (a,b,c) => TimingFormulas.CvtRb2(a,b,c), 500)
+                ? TimingFormulas.LowestLockedRefresh(w, h, cableMax, TimingFormulas.CvtRb2, 500)
                 : 0;
 
             // Offer table rates up to 25 above the highest of link, listed or 60, plus listed

@@ -7,7 +7,7 @@ using DisplayOS.Core;
 
 public static class LayoutTemplate
 {
-    public static List<MonitorPlacement> Build(IReadOnlyList<MonitorInfo> monitors, IReadOnlyList<MonitorPlacement> layout, bool maximumResolution)
+    public static List<MonitorPlacement> Build(IReadOnlyList<MonitorInfo> monitors, IReadOnlyList<MonitorPlacement> layout, bool fastest)
     {
         var result = new List<MonitorPlacement>();
         foreach (MonitorPlacement slot in layout)
@@ -27,7 +27,7 @@ public static class LayoutTemplate
             };
 
             // When the monitor is not found, the slot keeps its own size and rate.
-            DisplayMode? mode = m is null ? null : maximumResolution ? FastestMode(m) : ModeCatalog.BestMode(m);
+            DisplayMode? mode = m is null ? null : fastest ? FastestMode(m) : ModeCatalog.BestMode(m);
             if (mode is not null)
             {
                 // Rotated 90 or 270, the mode's width and height are stored swapped.

@@ -40,11 +40,11 @@ public static class LimitadorHz
             return false;
         }
 
-        var a1 = (double)w / h;
+        var aspect = (double)w / h;
         var native = (double)nw / nh;
         // Aspect counts as different above 8% relative to the native aspect. Example: 1920 × 1080
         // (1.778) on a 2560 × 1080 panel (2.370) differs by about 25%.
-        var aDiffers = Math.Abs(a1 - native) / native > 0.08;
+        var aDiffers = Math.Abs(aspect - native) / native > 0.08;
         // Area under 45% of native also counts. Example: 2560 × 1440 on 3840 × 2160 is 3,686,400
         // of 8,294,400, about 44%, so it is below native even with the same aspect.
         var areaSmall = (double)w * h < 0.45 * nw * nh;

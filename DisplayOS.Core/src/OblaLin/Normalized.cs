@@ -10,10 +10,10 @@ public static class Normalized
         double w = Math.Max(1, primary.Width), h = Math.Max(1, primary.Height);
         return new RelRect
         {
-            L = Clamp(((t.Left - primary.Left) / w)),
-            T = Clamp(((t.Top - primary.Top) / h)),
-            R = Clamp(((t.Right - primary.Left) / w)),
-            B = Clamp(((t.Bottom - primary.Top) / h))
+            L = Clamp((t.Left - primary.Left) / w),
+            T = Clamp((t.Top - primary.Top) / h),
+            R = Clamp((t.Right - primary.Left) / w),
+            B = Clamp((t.Bottom - primary.Top) / h)
         };
     }
 

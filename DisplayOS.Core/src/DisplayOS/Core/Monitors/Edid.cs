@@ -564,8 +564,8 @@ namespace DisplayOS.Core.Monitors
 
                 // Bytes 18 and 19 hold the EDID version. The offset flags in byte 4 count only
                 // from version 1.4, so older EDIDs are read and written without the 255 offsets.
-                bool base1 = edid[18] == 0x01 && edid[19] >= 0x04;
-                int offs = base1 ? edid[o + 4] : 0;
+                bool atLeast14 = edid[18] == 0x01 && edid[19] >= 0x04;
+                int offs = atLeast14 ? edid[o + 4] : 0;
 
                 int vHzMax = edid[o + 6] + (((offs & 0x02) != 0) ? 255 : 0);
                 int hKhzMax = edid[o + 8] + (((offs & 0x08) != 0) ? 255 : 0);
@@ -579,7 +579,7 @@ namespace DisplayOS.Core.Monitors
                 {
                     // Above 255 Hz on 1.4, the byte stores the excess over 255 with the offset
                     // flag set, so 360 Hz stores 105. Older EDIDs are capped at 255.
-                    if (vHz > 255 && base1)
+                    if (vHz > 255 && atLeast14)
                     {
                         offs |= 0x02;
                         edid[o + 6] = (byte)Math.Min(255, vHz - 255);
@@ -592,7 +592,7 @@ namespace DisplayOS.Core.Monitors
 
                 if (hKhz > hKhzMax)
                 {
-                    if (hKhz > 255 && base1)
+                    if (hKhz > 255 && atLeast14)
                     {
                         offs |= 0x08;
                         edid[o + 8] = (byte)Math.Min(255, hKhz - 255);
@@ -603,7 +603,7 @@ namespace DisplayOS.Core.Monitors
                     }
                 }
 
-                if (base1)
+                if (atLeast14)
                 {
                     edid[o + 4] = (byte)offs;
                 }

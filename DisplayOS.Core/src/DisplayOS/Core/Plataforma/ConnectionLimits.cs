@@ -7,7 +7,7 @@ using DisplayOS.Core.Unlock;
 namespace DisplayOS.Core.Plataforma;
 
 // =====================================================================
-// Plano 10 — descobrir o que NÃO dá para destravar
+// Descobrir o que NÃO dá para destravar
 //
 // Nem toda tela pode ganhar frequência: por USB (DisplayLink/Silicon Motion)
 // quem gera o sinal é o chip do adaptador, não o computador; painel interno
@@ -294,8 +294,8 @@ public static class ConnectionLimits
     /// </summary>
     public static RefreshUnlockAnalysis FullResPlan(MonitorInfo m, AdapterInfo? adapter = null)
     {
-        var pet = Plan(m, adapter, true);
-        var plan = new RefreshUnlockAnalysis { Link = pet.Link!, MonitorMaxHz = pet.MonitorMaxHz, Methods = pet.Methods };
+        var full = Plan(m, adapter, true);
+        var plan = new RefreshUnlockAnalysis { Link = full.Link!, MonitorMaxHz = full.MonitorMaxHz, Methods = full.Methods };
         var nat = m.Edid is { Valid: true } e ? e.Native : null;
         if (nat == null || nat.Width <= 0 || nat.Height <= 0)
         { plan.Reason = "O monitor não informou a resolução dele."; return plan; }
@@ -309,20 +309,20 @@ public static class ConnectionLimits
         { plan.Reason = "O Windows já oferece a resolução do monitor."; return plan; }
         // Methods is filled only when Plan reaches its candidate list, so early returns there stop
         // this plan too.
-        if (pet.Link is not { MaxClockHz: > 0 } || pet.Methods.Count == 0)
-        { plan.Reason = string.IsNullOrEmpty(pet.Reason) ? "Esta saída não aceita modos novos."
-                                                          : pet.Reason; return plan; }
+        if (full.Link is not { MaxClockHz: > 0 } || full.Methods.Count == 0)
+        { plan.Reason = string.IsNullOrEmpty(full.Reason) ? "Esta saída não aceita modos novos."
+                                                           : full.Reason; return plan; }
         foreach (var hz in FullResSteps.Where(z => z <= top).OrderByDescending(z => z))
         {
             var t = TimingFormulas.CvtRb2(nat.Width, nat.Height, hz);
-            if (t.PixelClockHz <= pet.Link.MaxClockHz)
+            if (t.PixelClockHz <= full.Link.MaxClockHz)
             {
                 // A non-null native mode implies the EDID was valid, so Edid is non-null here.
                 bool below = m.Edid!.MinVHz > 0 && hz < m.Edid.MinVHz;
-                plan.Candidates.Add(new UnlockCandidate(hz, t, below ? "abaixo do mínimo que o monitor declara" : "resolução do monitor", t.PixelClockHz > pet.Link.SafeClockHz, below));
+                plan.Candidates.Add(new UnlockCandidate(hz, t, below ? "abaixo do mínimo que o monitor declara" : "resolução do monitor", t.PixelClockHz > full.Link.SafeClockHz, below));
             }
         }
-        plan.LinkMaxHz = TimingFormulas.LowestLockedRefresh(nat.Width, nat.Height, pet.Link.MaxClockHz,
+        plan.LinkMaxHz = TimingFormulas.LowestLockedRefresh(nat.Width, nat.Height, full.Link.MaxClockHz,
                                    TimingFormulas.CvtRb2, 500);
         plan.Possible = plan.Candidates.Count > 0;
         plan.Reason = plan.Possible
