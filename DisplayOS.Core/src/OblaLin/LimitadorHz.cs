@@ -90,7 +90,7 @@ public static class LimitadorHz
         // Só na resolução atual
         var sameRes = edi is null
             ? 0
-            : edi.DetailedModes.Where(x => x.Item1.Width == width && x.Item1.Height == height).Select(x => x.Item1.Hz).DefaultIfEmpty(0).Max();
+            : edi.DetailedModes.Where(x => x.M.Width == width && x.M.Height == height).Select(x => x.M.Hz).DefaultIfEmpty(0).Max();
 
         // O melhor que o monitor declara (nada declarado ⇒ 0)
         var ready = Math.Max(edidMax, sameRes);
@@ -478,15 +478,15 @@ public static class LimitadorHz
                 report.Headline = $"Preso em {current} Hz porque a conexão {VideoPortDiagnostics.Describe(monitor.Connection)} chegou no limite nesta resolução.";
                 // With no candidate the default tuple has a null list, which the next check
                 // handles.
-                var scaleHz = scale.Item3;
+                var scaleHz = scale.Hz;
                 if (scaleHz != null && scaleHz.Count > 0)
                 {
                     report.BestFix = new Fix(
-                        $"{scaleHz[0]} Hz em {scale.Item1} × {scale.Item2}",
+                        $"{scaleHz[0]} Hz em {scale.Width} × {scale.Height}",
                         "Mesma proporção de tela, resolução menor: cabe mais Hz no mesmo cabo. Bom para jogo e vídeo; a resolução cheia continua salva.",
                         SuggestedAction.DestravarResolucao,
-                        scale.Item1,
-                        scale.Item2,
+                        scale.Width,
+                        scale.Height,
                         HzPreferido(scaleHz));
                 }
 

@@ -37,15 +37,15 @@ public static class ProfileMatcher
         return ta.Count == 0 || tb.Count == 0 ? 0 : (double)ta.Intersect(tb).Count() / Math.Max(ta.Count, tb.Count);
     }
 
-    public static List<(WindowItem Reg, OpenWindow Open)> Match(IReadOnlyList<WindowItem> registravel, IReadOnlyList<OpenWindow> open)
+    public static List<(WindowItem Reg, OpenWindow Open)> Match(IReadOnlyList<WindowItem> saved, IReadOnlyList<OpenWindow> open)
     {
-        var triple = new List<(int score, int ri, int oi)>();
-        for (int ri = 0; ri < registravel.Count; ri++)
+        var scored = new List<(int score, int ri, int oi)>();
+        for (int ri = 0; ri < saved.Count; ri++)
         {
             for (int oi = 0; oi < open.Count; oi++)
             {
-                int score = Score(registravel[ri], open[oi]);
-                if (score > 0) triple.Add((score, ri, oi));
+                int score = Score(saved[ri], open[oi]);
+                if (score > 0) scored.Add((score, ri, oi));
             }
         }
 
@@ -54,12 +54,12 @@ public static class ProfileMatcher
         var result = new List<(WindowItem, OpenWindow)>();
         // Greedy pass: highest score first, ties go to the lower registry index, and each side is
         // used at most once.
-        foreach ((_, int ri, int oi) in triple.OrderByDescending(a => a.score).ThenBy(a => a.ri))
+        foreach ((_, int ri, int oi) in scored.OrderByDescending(a => a.score).ThenBy(a => a.ri))
         {
             if (usedR.Contains(ri) || usedO.Contains(oi)) continue;
             usedR.Add(ri);
             usedO.Add(oi);
-            result.Add((registravel[ri], open[oi]));
+            result.Add((saved[ri], open[oi]));
         }
 
         return result;

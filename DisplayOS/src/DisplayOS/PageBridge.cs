@@ -502,7 +502,7 @@ internal sealed class PageBridge
                     maxHz = m.MaxHzAtCurrentResolution,
                     mode,
                     certainty = certainty.ToString(),
-                    modes = OblaLin.ModeCatalog.GroupModes(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
+                    modes = OblaLin.ModeCatalog.GroupModes(m.Modes).Select(g => new { w = g.w, h = g.h, hz = g.rates }),
                     current = new
                     {
                         w = vertical ? m.Height : m.Width,
@@ -895,7 +895,7 @@ internal sealed class PageBridge
                 n = i + 1,
                 kind = VideoPortDiagnostics.Describe(m.Connection),
                 indirect = m.Connection == ConnectionType.UsbDisplayLink,
-                modes = OblaLin.ModeCatalog.GroupModes(m.Modes).Select(g => new { w = g.Item1, h = g.Item2, hz = g.Item3 }),
+                modes = OblaLin.ModeCatalog.GroupModes(m.Modes).Select(g => new { w = g.w, h = g.h, hz = g.rates }),
                 control = Current(m.Id) is { } cr ? CtlWire(m, i + 1, cr) : null
             }),
             list = _core.Profiles.Select(p => new {

@@ -15,7 +15,7 @@ public static class AdapterAdvisor
         var edid = display.Edid;
         if (edid == null || !edid.Valid) return 0;
         // DefaultIfEmpty keeps Max from throwing when there are no detailed modes.
-        var fromModes = edid.DetailedModes.Select(x => x.Item1.Hz).DefaultIfEmpty(0).Max();
+        var fromModes = edid.DetailedModes.Select(x => x.M.Hz).DefaultIfEmpty(0).Max();
         return Math.Max(edid.MaxVHz, fromModes);
     }
 

@@ -185,8 +185,8 @@ public static class ConnectionLimits
         {
             monitorMax = edid.MaxVHz;
             // Também vale no modo exato que está na tela agora.
-            int exact = edid.DetailedModes.Where(x => x.Item1.Width == oW && x.Item1.Height == oH)
-                               .Select(x => x.Item1.Hz).DefaultIfEmpty(0).Max();
+            int exact = edid.DetailedModes.Where(x => x.M.Width == oW && x.M.Height == oH)
+                               .Select(x => x.M.Hz).DefaultIfEmpty(0).Max();
             monitorMax = Math.Max(monitorMax, exact);
         }
         plan.MonitorMaxHz = monitorMax;
