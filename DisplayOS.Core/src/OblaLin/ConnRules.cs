@@ -1,4 +1,3 @@
-using OblaLin;
 using DisplayOS.Core;
 using DisplayOS.Core.Telas;
 using System;

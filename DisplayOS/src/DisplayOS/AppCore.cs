@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using DisplayOS.App.Native;
 using OblaLin;
-using DisplayOS;
 using DisplayOS.Core;
 using DisplayOS.Licensing;
 
