@@ -52,13 +52,12 @@ public static class LimitadorHz
     }
 
     public static Diagnosis Diagnosticar(
-    MonitorInfo tela,
+    MonitorInfo monitor,
     AdapterInfo adapter,
     IReadOnlyList<LabTestResult> resultados,
                                bool edidDeOutroPrograma = false,
                                DateTime? agora = null)
     {
-        var monitor = tela;
         // A caller can pass a fixed clock so the driver-age check is repeatable.
         var now = agora ?? DateTime.Now;
         // A resolução em paisagem (o que o Windows oferece): no monitor em retrato monitor.Width/monitor.Height

@@ -352,7 +352,6 @@ internal sealed class MainForm : Form
         menu.Items.Add(new ToolStripSeparator());
         foreach (var p in _core.Profiles)
         {
-            var pp = p;
             // Profiles with a hotkey show it after the name.
             menu.Items.Add($"{p.Name}{(p.Hotkey > 0 ? "   Ctrl+Alt+" + p.Hotkey : "")}", null, async (_, _) =>
             {
@@ -361,7 +360,7 @@ internal sealed class MainForm : Form
                     // While the test runs, the profile is not applied and the balloon says so.
                     _tray.ShowBalloonTip(3000, "DisplayOS",
                         _bridge.Busy ? "Tem um teste de frequência rodando. O perfil não foi aplicado."
-                                     : await _core.ApplyProfileAsync(pp),
+                                     : await _core.ApplyProfileAsync(p),
                         ToolTipIcon.None);
                 }
                 catch (Exception ex) { _core.Log.Error("Perfil pela bandeja", ex); }
