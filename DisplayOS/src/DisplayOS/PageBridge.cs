@@ -1454,8 +1454,8 @@ internal sealed class PageBridge
             if (native != null)
             {
                 // The listed "from" rate is the live rate rounded, while the comparison uses the
-                // snapshot's integer rate. Without a result from ModeCatalog.BestMode, the current size and
-                // snapshot rate are kept. Nothing is applied here.
+                // snapshot's integer rate. Without a result from ModeCatalog.BestMode, the current
+                // size and snapshot rate are kept. Nothing is applied here.
                 if (native.Width != nw || native.Height != nh || native.Hz != d.Hz)
                 {
                     changes.Add(new { name = m.Name, from = $"{nw} × {nh} a {m.Hz:0} Hz", to = $"{native.Width} × {native.Height} a {native.Hz} Hz" });
