@@ -58,8 +58,8 @@ namespace DisplayOS.Core
                     text.AppendLine($"    EDID: {edid.Manufacturer} {edid.Name} · código {edid.ProductCode:X4} · {(edid.DiagonalInches > 0 ? edid.DiagonalInches + "\"" : "tamanho não informado")} · fabricado em {edid.Year}");
                     if (edid.Native != null) text.AppendLine($"    Modo nativo anunciado: {edid.Native} ({edid.NativePixelClockMHz:0.0} MHz)");
                     if (edid.MaxVHz > 0) text.AppendLine($"    Faixa declarada pelo monitor: {edid.MinVHz}–{edid.MaxVHz} Hz, até {edid.MaxPixelClockMHz} MHz");
-                    // Sorted by refresh rate, highest first, and capped at six. ClockMHz is the pixel
-                    // clock in MHz. With no detailed modes, the line still prints with nothing
+                    // Sorted by refresh rate, highest first, and capped at six. ClockMHz is the
+                    // pixel clock in MHz. With no detailed modes, the line still prints with nothing
                     // after the colon.
                     var detailed = edid.DetailedModes
                         .OrderByDescending(x => x.M.Hz)
